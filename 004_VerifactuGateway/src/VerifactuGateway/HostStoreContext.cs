@@ -1,0 +1,8 @@
+using VerifactuDll.Application.Ports;
+
+namespace VerifactuGateway;
+
+internal sealed class HostStoreContext : IVerifactuStoreContext
+{
+    public long StoreId => 1;
+}
