@@ -12,11 +12,6 @@ using Microsoft.Win32;
 using System.Windows.Forms;
 namespace SyraLor {
     public sealed partial class HttpHost {
-    sealed class PaItem {
-        public string Key, Kind, Id, Uid, Barcode, Name, At, Reason, Src;
-        public double OldPrice, NewPrice, OldCost, NewCost, Markup;
-        public bool Auto;
-    }
     void PaAddLocked(PaItem it) { if (it == null) return; _paItems.Add(it); if (!string.IsNullOrEmpty(it.Key)) _paByKey[it.Key] = it; }
     /// <summary>
     /// Runs under _paLock. Returns true only when the label queue changed. Changes under half a
@@ -45,7 +40,6 @@ namespace SyraLor {
         PaTouchLocked(); return true;
     }
     static string PaReasonOf(string src, bool importRow) { if (src == "chain") return "chain"; return importRow ? "import" : "edit"; }
-    sealed class PaHandPrint { public double Price; public long Ticks; }
     /// <summary>
     /// Remembers a hand-printed price for PaHandPrintWindow, so an incoming price equal to it
     /// raises no label alert. The map is capped at 5000 entries: expired entries are purged first,

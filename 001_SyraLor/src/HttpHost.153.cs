@@ -13,7 +13,6 @@ namespace SyraLor
     /// </summary>
     public sealed partial class HttpHost
     {
-        public string BaseUrl { get; }
 
         /// <summary>
         /// Runs one update-agent pass. Only a slave fetches the desktop package: it asks the

@@ -12,7 +12,6 @@ namespace SyraLor
 {
     public sealed partial class HttpHost
     {
-        public string BaseUrl { get; }
 
         // Lectura atómica de las fechas legales bajo un solo lock.
         private void VfsLegalDates(out string isD, out string otD, out string src, out long seq)

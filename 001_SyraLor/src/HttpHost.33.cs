@@ -16,14 +16,6 @@ namespace SyraLor
 {
     public sealed partial class HttpHost
     {
-        private int _shopProdCount;
-        private int _shopNextId;
-        private Dictionary<string, ProdLite> _prodByBc;    // 条码→商品
-        private Dictionary<string, ProdLite> _prodById;    // 内部ID→商品
-        private volatile bool _prodIdxReady;
-        private long _slvImgRmAt;
-        private long _yunFixNextTry;
-        private long _slvImgKeepAt;
 
         private void SlaveMirrorImgRemoved(string baseUrl)
         {
