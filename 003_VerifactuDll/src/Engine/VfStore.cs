@@ -601,7 +601,7 @@ public sealed class VfStore
             return m;
         }
 
-        public static void Write(string path, IDictionary<string, string> values)
+        public static void Write(string path, Dictionary<string, string> values)
         {
             using var conn = Open(path);
             using var tx = conn.BeginTransaction();

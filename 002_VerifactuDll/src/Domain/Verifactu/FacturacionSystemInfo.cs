@@ -43,6 +43,12 @@ public sealed record FacturacionSystemInfo
     }
 
     /// <summary>
+    /// True when none of the nine values is null or blank.
+    /// </summary>
+    public bool HasAllFields() => new[] { NombreRazon, NifDesarrollador, NombreSistema, IdSistemaInformatico, Version,
+        NumeroInstalacion, TipoUsoPosibleSoloVerifactu, TipoUsoPosibleMultiOT, IndicadorMultiplesOT }.All(v => !string.IsNullOrWhiteSpace(v));
+
+    /// <summary>
     /// Outputs follow the constructor order, so positional patterns like var (nombre, nif, ...) =
     /// info line up with the constructor.
     /// </summary>

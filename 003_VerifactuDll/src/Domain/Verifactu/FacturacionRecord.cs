@@ -40,6 +40,19 @@ public sealed record FacturacionRecord
 	public DateTimeOffset FechaHoraHusoGenRegistro        { get; init; }
 }
 
+/// <summary>
+/// Una línea del desglose por tipo impositivo, con su recargo de equivalencia si lo hay.
+/// </summary>
+public sealed record FacturacionDesgloseLine
+{
+	public decimal TipoImpositivo                    { get; init; }
+	public decimal BaseImponible                     { get; init; }
+	public decimal Cuota                             { get; init; }
+	public string CalificacionOperacion              { get; init; } = "";
+	public decimal? TipoRecargoEquivalencia          { get; init; }
+	public decimal? CuotaRecargoEquivalencia         { get; init; }
+}
+
 public static class FacturacionRecordKinds
 {
 	public const string Alta     = "ALTA";
