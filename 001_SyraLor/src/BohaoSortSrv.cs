@@ -337,7 +337,7 @@ namespace SyraLor
         /// <summary>
         /// A key not seen before starts from 0.
         /// </summary>
-        public void Add(string key, int d) { int v; N.TryGetValue(key, out v); N[key] = v + d; }
+        public void Add(string key, int d = 1) { int v; N.TryGetValue(key, out v); N[key] = v + d; }
         public int Get(string key) { int v; return N.TryGetValue(key, out v) ? v : 0; }
 
         public void Skip(string kind, string why, string detail)

@@ -499,7 +499,7 @@ namespace SyraLor
             if (string.Equals(ht, ticket, StringComparison.OrdinalIgnoreCase)) return raw;
             string r = ShopTicketSync.ReplaceJsonString(raw, "ticket", ht);
             if (ShopTicketSync.TopStr(r, "ticket") != ht) return raw;
-            string sa = WhObjectAfterKey(r, "sale");
+            string sa = ExtractJsonObject(r, "sale");
             if (sa.Length > 0)
             {
                 string sb = ShopTicketSync.ReplaceJsonString(sa, "ticket_number", ht);

@@ -18,7 +18,7 @@ public sealed partial class HttpHost
     {
         dirty = 0;
         // 两阶段：先建整体说明（定位，不解析 JSON），再按位置读回。只读一次但不解析未命中的天。
-        hr hr = new hr();
+        RptIndex hr = new RptIndex();
         hr.posByDay = new Dictionary<string, List<RptPos>>(StringComparer.Ordinal);
         hr.sigByDay = new Dictionary<string, ulong>(StringComparer.Ordinal);
         hr.nByDay = new Dictionary<string, int>(StringComparer.Ordinal);
@@ -26,11 +26,11 @@ public sealed partial class HttpHost
         {
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 64 * 1024))
             {
-                hs hs = new hs();
-                hs.anl = hr;
+                RptIndexScan hs = new RptIndexScan();
+                hs.index = hr;
                 long fileLen = fs.Length;
                 hs.seenObj = 0;
-                bool ok = RptStreamObjects(fs, hs.anm);
+                bool ok = RptStreamObjects(fs, hs.OnObject);
                 if (!ok) return false;   // 坏文件 → 调用方回退
                 List<string> stale = new List<string>(), gone = new List<string>();
                 foreach (var kv in hr.posByDay)
@@ -515,7 +515,7 @@ public sealed partial class HttpHost
         {
             DateTime dt = AiDt(from);
             return thisPeriod ? (L == 1 ? "Este mes" : (L == 0 ? "本月" : "Aquest mes")) :
-                (L == 0 ? dt.Year + "年" + dt.Month + "月" : (L == 1 ? AiMonEs[dt.Month - 1] + " " + dt.Year : AiMonCa[dt.Month - 1] + " " + dt.Year));
+                (L == 0 ? dt.Year + "年" + dt.Month + "月" : (L == 1 ? AiMonEs[dt.Month] + " " + dt.Year : AiMonCa[dt.Month] + " " + dt.Year));
         }
         if (period == "year") return thisPeriod ? (L == 1 ? "Este año" : (L == 0 ? "今年" : "Aquest any")) : (L == 0 ? from.Substring(0, 4) + "年" : from.Substring(0, 4));
         return L == 1 ? "Todas las fechas" : (L == 0 ? "全部日期" : "Totes les dates");

@@ -18,9 +18,9 @@ namespace SyraLor {
             // Ticks are taken before the directories are scanned, so BuiltAt never claims files
             // newer than the scan actually saw.
             long ticks = DateTime.UtcNow.Ticks;
-            Dictionary<string, HttpHost.ImgFileRec> idxA = this.ImgListDir(ProductImages.Dir(_dataDir), '\0');
+            Dictionary<string, HttpHost.ImgFileRec> idxA = ImgListDir(ProductImages.Dir(_dataDir), '\0');
             Dictionary<string, HttpHost.ImgFileRec> idxY = yunOn
-                ? this.ImgListDir(YunImg.Dir(_dataDir), 'y')
+                ? ImgListDir(YunImg.Dir(_dataDir), 'y')
                 : new Dictionary<string, HttpHost.ImgFileRec>(StringComparer.OrdinalIgnoreCase);
             List<HttpHost.ProdLite> prods = this.InsAllProducts();
             HttpHost.ImgListSnap snap = new HttpHost.ImgListSnap();
@@ -149,7 +149,7 @@ namespace SyraLor {
                 if (uid.Length == 0) { continue; }
 
                 string bc = ShopTicketSync.JsonStr(row, "barcode").Trim();
-                bool gone = this.ProdLiteIsDeleted(row);
+                bool gone = ProdLiteIsDeleted(row);
                 // A failed index build is tolerated here. The lookups below then find nothing, and
                 // the row is only remapped if the uid is already in the remap table.
                 if (!_prodIdxReady) { try { this.EnsureProductIndex(); } catch { } }
@@ -175,7 +175,7 @@ namespace SyraLor {
                 // The barcode owner's id wins unless the till flagged the row as a shared barcode.
                 // In that case several products legitimately carry the code and the barcode says
                 // nothing about identity.
-                if (byBc != null && !this.JsonFlagTrue(row, "dupBarcode")) {
+                if (byBc != null && !JsonFlagTrue(row, "dupBarcode")) {
                     if (byBc.Id <= 0 || byBc.Id == wantId) { continue; }
                     remap = byBc.Id;
                 } else {
@@ -238,7 +238,7 @@ namespace SyraLor {
             for (int i = 0; i < products.Count; i++) {
                 string row = products[i];
                 if (string.IsNullOrEmpty(row) || ShopTicketSync.IsGapFill(row)) { continue; }
-                if (this.ProdLiteIsDeleted(row)) { continue; }
+                if (ProdLiteIsDeleted(row)) { continue; }
                 if (HttpHost.JsonHasField(row, "createdAt")) { continue; }
                 if (ShopTicketSync.JsonStr(row, "name").Trim().Length == 0
                     && ShopTicketSync.JsonStr(row, "nameEs").Trim().Length == 0) { continue; }
@@ -256,7 +256,7 @@ namespace SyraLor {
                     }
                     // A shared-barcode row is not recognised by its barcode, because the code
                     // alone does not identify which product it is.
-                    if (!known && bc.Length > 0 && !this.JsonFlagTrue(row, "dupBarcode")
+                    if (!known && bc.Length > 0 && !JsonFlagTrue(row, "dupBarcode")
                         && _prodByBc != null && _prodByBc.TryGetValue(bc.ToLowerInvariant(), out p) && p != null) {
                         known = true;
                     }
@@ -283,7 +283,7 @@ namespace SyraLor {
         /// </summary>
         private int AssignMissingProductId(List<string> products, int i, string uid) {
             string row = products[i];
-            if (string.IsNullOrEmpty(row) || this.ProdLiteIsDeleted(row)) { return 0; }
+            if (string.IsNullOrEmpty(row) || ProdLiteIsDeleted(row)) { return 0; }
             if (ShopTicketSync.JsonStr(row, "name").Trim().Length == 0
                 && ShopTicketSync.JsonStr(row, "nameEs").Trim().Length == 0) {
                 // Sin nombre un id nuevo seria una pieza muerta huerfana en BO.
@@ -514,7 +514,7 @@ namespace SyraLor {
                     if (cur.Length == data.Length && Encoding.UTF8.GetString(cur) == sb.ToString()) { return; }
                 }
             } catch { }
-            HttpHost.WriteAtomic(file, data);
+            WriteAtomic(file, data);
         }
 
         // Ids de un grupo de barcode duplicado desde el archivo, cacheado según su fecha de escritura.

@@ -18,6 +18,7 @@ namespace SyraLor
     {
         sealed class KbUpCfg
         {
+            public bool On;
             public string AgreedAt = "";
             public string AgreedBy = "";
             public string OffAt = "";
@@ -665,7 +666,7 @@ namespace SyraLor
             public string No = "", Dev = "", Kind = "", Name = "", At = "", Uid = "";
             public int Till;
         }
-        sealed class CiLine
+        sealed class RptProd
         {
             public string Bc = "", Id = "", Name = "";
             public double Qty, Amt;
@@ -675,7 +676,7 @@ namespace SyraLor
             public string Uid = "", Day = "";
             public int Cid;
             public bool Refund;
-            public List<CiLine> Lines = new List<CiLine>();
+            public List<RptProd> Lines = new List<RptProd>();
         }
         sealed class CiProdAgg
         {

@@ -235,7 +235,7 @@ namespace SyraLor
             string err;
             string upsert = null, barcode = "";
             string[] before = null, after = null;
-            var addedList = new List<string>(), removedList = new List<string>();
+            List<string> addedList = new List<string>(), removedList = new List<string>();
             StringBuilder refusedList = new StringBuilder();
             int refusedCount = 0;
             // 전체를 한 번에 잡는다 — 적용이 여러 단계로 떨어지면 그 사이에 끼어든 변경을 놓친다.

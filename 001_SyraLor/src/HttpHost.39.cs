@@ -128,7 +128,7 @@ namespace SyraLor
             }
         }
         private static byte[] ChainB64(string s) { if (string.IsNullOrEmpty(s)) return null; try { return Convert.FromBase64String(s); } catch { return null; } }
-        private void ChainMarkLocked(bool cfg, bool prices, bool outbox)
+        private void ChainMarkLocked(bool cfg, bool prices = false, bool outbox = false)
         {
             if (cfg) _chainDirtyCfg = true;
             // _chainPricesRev goes up on every price change, even when the changes fall inside one

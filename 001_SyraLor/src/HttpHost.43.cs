@@ -331,7 +331,7 @@ namespace SyraLor
             }
         }
 
-        private void CsMark(bool cfg, bool exc)
+        private void CsMark(bool cfg, bool exc = false)
         {
             if (cfg) _csDirty = true;
             if (exc) _csDirtyExc = true;

@@ -18,7 +18,7 @@ namespace SyraLor
     public sealed partial class HttpHost
     {
         // 分店從 HQ 同步一批商品 JSON
-        private int[] CsApplyProd(List<object> items, bool full, bool force)
+        private int[] CsApplyProd(List<object> items, bool full, bool force = false)
         {
             // Result counts: [0] new items added, [1] existing items updated, [2] items whose
             // differing values were kept and recorded in full mode, [3] items skipped for a code

@@ -280,7 +280,7 @@ namespace SyraLor
 			for (int i = 0; i < objs.Count && s.Lines.Count < 400; i++)
 			{
 				string o = objs[i];
-				CiLine ln = new CiLine();
+				RptProd ln = new RptProd();
 				ln.Bc = (ShopTicketSync.JsonStr(o, "barcode") ?? "").Trim();
 				string pid = (ShopTicketSync.JsonBare(o, "product_id") ?? "").Trim().Trim('"');
 				// A product_id of "0" or "null" counts as no id; ids are cut to 24 characters and
@@ -334,7 +334,7 @@ namespace SyraLor
 				.Append(",\"it\":[");
 			for (int i = 0; i < s.Lines.Count; i++)
 			{
-				CiLine ln = s.Lines[i];
+				RptProd ln = s.Lines[i];
 				if (i > 0) { sb.Append(','); }
 				sb.Append("{\"b\":").Append(JsonQuote(ln.Bc)).Append(",\"i\":").Append(JsonQuote(ln.Id))
 					.Append(",\"n\":").Append(JsonQuote(ln.Name)).Append(",\"q\":").Append(LoyNum(ln.Qty))
@@ -391,7 +391,7 @@ namespace SyraLor
 							List<string> items = ShopTicketSync.ObjectsInArray(Encoding.UTF8.GetBytes(ln), "it");
 							for (int i = 0; i < items.Count; i++)
 							{
-								CiLine x = new CiLine();
+								RptProd x = new RptProd();
 								x.Bc = ShopTicketSync.JsonStr(items[i], "b");
 								x.Id = ShopTicketSync.JsonStr(items[i], "i");
 								x.Name = ShopTicketSync.JsonStr(items[i], "n");
@@ -740,7 +740,7 @@ namespace SyraLor
 				bool any = false;
 				for (int i = 0; i < s.Lines.Count; i++)
 				{
-					CiLine ln = s.Lines[i];
+					RptProd ln = s.Lines[i];
 					ProdLite p = CiLookup(ln.Bc, ln.Id);
 					// 正規化：補搬舊單用庫存現值校正條碼/編號
 					string bc = (p != null && (p.Barcode ?? "").Length > 0 ? p.Barcode : ln.Bc).Trim();

@@ -204,6 +204,7 @@ namespace SyraLor
                     spEnds.Add(eInc);
                 };
                 ShopTicketSync.ForEachProduct(data, span);
+                spanN = spStarts.Count;
                 try { BootLog.Mark("prod index spans n=" + spStarts.Count); } catch { }
                 // ParseProdSpans returns one entry per span in the same order; a null entry marks
                 // a span that did not parse.

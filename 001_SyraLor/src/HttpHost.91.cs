@@ -163,7 +163,7 @@ namespace SyraLor
             // Amounts are stored as absolute values rounded to cents. The sign comes from Kind,
             // not from the number. For example, -12.345 is stored as 12.35.
             c.Amt = Math.Round(Math.Abs(amt), 2, MidpointRounding.AwayFromZero);
-            string cust = WhObjectAfterKey(ln, "cust");
+            string cust = ExtractJsonObject(ln, "cust");
             if (cust.Length > 0) {
                 c.Cid = (ShopTicketSync.JsonBare(cust, "id") ?? "").Trim().Trim('"');
                 // A customer id of "0" or "null" counts as no id, so the key falls back to the NIF

@@ -18,8 +18,7 @@ namespace SyraLor
             public string ShopBin, WhBin, NetUnit;
             public double Price, Cost, Discount, StockShop, StockWh, MinStock, MaxStock, NetQty;
             public bool HasMaxStock, NoDiscount, DupBarcode, Gone;
-            public int PackQty;
-            public decimal ScanQty;
+            public int PackQty, ScanQty;
             public int FileOff, FileLen, SpanGen;
         }
     }

@@ -125,7 +125,7 @@ namespace SyraLor
         private int _liveMemRev, _liveFileRev;
         private int _shopRecoverTried;
 
-        private static readonly string[] SeriesPrefixes = { "FA", "FS", "FR", "TK", "CR", "DA" };
+        private static readonly string[] SeriesPrefixes = { "SF", "FC", "RC", "FS", "FR", "AL", "PR" };
 
         /// <summary>
         /// These are public fields, not events, so any caller can replace or clear them. They are
@@ -763,10 +763,10 @@ namespace SyraLor
         /// The same publish-by-replacement rule applies to _slChildMain, _slFollow and _slMains.
         /// Writers build a new collection, then assign it. _slGate serializes those writers.
         /// </summary>
-        private static volatile Dictionary<int, int> _slChildMain;
-        private static volatile HashSet<int> _slFollow;
+        private static volatile Dictionary<int, int> _slChildMain = new Dictionary<int, int>();
+        private static volatile HashSet<int> _slFollow = new HashSet<int>();
         private static readonly object _slGate = new object();
-        private static volatile HashSet<int> _slMains;
+        private static volatile HashSet<int> _slMains = new HashSet<int>();
         private int _slSaveQueued;
         private int _slFlushQueued;
         private bool _slInHook;
@@ -993,8 +993,8 @@ namespace SyraLor
         /// </summary>
         private static readonly int OffinMin;
 
-        static readonly int OffinLpWaitS = E.I("POS_LAN_OFFIN_LP_WAIT_S");
-        static readonly int OffinLpSlowFix = E.I("POS_LP_SLOW_FIX_MS");
+        static readonly int OffinLpWaitS = OffinLpReadWait();
+        static readonly int OffinLpSlowFix = OffinLpReadSlow();
         private List<OffinItem> _offinItems;
         private bool _offinLoadBad;
         private bool _offinDirty;
@@ -1919,8 +1919,7 @@ namespace SyraLor
         private System.Threading.Timer _licDirTimer;
         private VfsState _vfs;
         private string _vfsStartText;
-        static readonly long VfsTestOffsetMs =
-            E.L(EN.TEST_VFS_OFFSET_SEC) * 1000;
+        static readonly long VfsTestOffsetMs = VfsReadTestOffset();
         private VfsSnap _vfsSnap;
         private int _vfsSnapTick, _vfsAliveTick;
         private int _vfsLocalPending;

@@ -486,7 +486,7 @@ namespace SyraLor
             string cid = (ShopTicketSync.JsonBare(s, "customer_id") ?? "").Trim().Trim('"');
             // "0" and "null" mean no customer.
             d.Cid = cid == "0" || cid == "null" ? "" : cid;
-            string cust = WhObjectAfterKey(s, "customer");
+            string cust = ExtractJsonObject(s, "customer");
             if (cust.Length > 0)
             {
                 d.Nif = (ShopTicketSync.JsonStr(cust, "nif") ?? "").Trim().ToUpperInvariant();

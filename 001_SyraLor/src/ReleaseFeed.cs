@@ -242,7 +242,7 @@ namespace SyraLor
                 {
                     HttpWebRequest req = (HttpWebRequest)WebRequest.Create(u);
                     req.Timeout = timeoutMs; req.ReadWriteTimeout = timeoutMs;
-                    req.UserAgent = "SYRALOR/" + Version.V;
+                    req.UserAgent = "SYRALOR/" + AppVersion.Text;
                     req.AllowAutoRedirect = true;
                     req.Headers["Cache-Control"] = "no-cache";
                     using (HttpWebResponse rsp = (HttpWebResponse)req.GetResponse())
@@ -313,7 +313,7 @@ namespace SyraLor
                 {
                     HttpWebRequest req = (HttpWebRequest)WebRequest.Create(u);
                     req.Timeout = 20000; req.ReadWriteTimeout = 30000;
-                    req.UserAgent = "SYRALOR/" + Version.V;
+                    req.UserAgent = "SYRALOR/" + AppVersion.Text;
                     req.AllowAutoRedirect = true;
                     if (have > 0) req.AddRange(have);
                     using (HttpWebResponse rsp = (HttpWebResponse)req.GetResponse())

@@ -154,7 +154,7 @@ namespace SyraLor {
     }
 
     // Fila con producto: alguna celda con letras o con un codigo de al menos 6 digitos.
-    static bool RowHasProductText(List<string> row) {
+    internal static bool RowHasProductText(List<string> row) {
       if (row == null) return false;
       for (int i = 0; i < row.Count; i++) {
         string v = row[i];
@@ -172,7 +172,7 @@ namespace SyraLor {
       return false;
     }
 
-    static string FormatNumberCell(string val, string cellType) {
+    internal static string FormatNumberCell(string val, string cellType) {
       if (string.IsNullOrEmpty(val)) return val;
       if (cellType == "s" || cellType == "inlineStr" || cellType == "str" ||
           cellType == "b" || cellType == "e") return val;
@@ -226,7 +226,7 @@ namespace SyraLor {
       return col - 1;
     }
 
-    static string CsvEsc(string s) {
+    internal static string CsvEsc(string s) {
       if (s == null) s = "";
       // Semicolons are quoted too, so the CSV survives tools that use ';' as separator.
       if (s.IndexOfAny(new char[] { ',', '"', '\n', '\r', ';' }) < 0) return s;

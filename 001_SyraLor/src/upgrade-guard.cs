@@ -134,21 +134,21 @@ namespace SyraLor
             State s = Read();
             // The guard only applies when its recorded version is the running one; a leftover file
             // from another version is ignored here and deleted by HostStarting.
-            return s != null && s.Version == AppInfo.Version;
+            return s != null && s.Version == AppVersion.Text;
         }
 
         // Host after 3 failed tries
         public static bool Due()
         {
             State s = Read();
-            return s != null && s.Version == AppInfo.Version
+            return s != null && s.Version == AppVersion.Text
                 && s.Tries >= MaxTries && PrevUsable();
         }
 
         // UI only
         public static bool ExeReplaced()
         {
-            return WasRolledBack(AppInfo.Version);
+            return WasRolledBack(AppVersion.Text);
         }
 
         // ---------- Host start ----------
@@ -162,7 +162,7 @@ namespace SyraLor
             {
                 State s = Read();
                 if (s == null) return false;
-                if (s.Version != AppInfo.Version)
+                if (s.Version != AppVersion.Text)
                 {
                     DeleteGuard();
                     return false;
@@ -204,7 +204,7 @@ namespace SyraLor
                     State s = Read();
                     // The version is checked again under the gate, in case a rollback or a new
                     // install replaced the guard during the wait.
-                    if (s != null && s.Version == AppInfo.Version)
+                    if (s != null && s.Version == AppVersion.Text)
                     {
                         DeleteGuard();
                         Log("confirmed ver=" + s.Version + " tries=" + s.Tries);
@@ -262,14 +262,14 @@ namespace SyraLor
         // Host 没动的时候点自动更新 也先试退回。
         public static bool RollbackFromUi()
         {
-            string bad = AppInfo.Version;
+            string bad = AppVersion.Text;
             string prevVer = "", err = "";
             bool rolled;
             Mutex gate = OpenGate();
             try
             {
                 State s = Read();
-                if (s == null || s.Version != AppInfo.Version) rolled = false;
+                if (s == null || s.Version != AppVersion.Text) rolled = false;
                 else
                     rolled = RollbackLocked(s, true, out prevVer, out err);
             }
@@ -323,7 +323,7 @@ namespace SyraLor
             }
             try
             {
-                MessageBox.Show(NoticeText(AppInfo.Version, prev), NoticeTitle(),
+                MessageBox.Show(NoticeText(AppVersion.Text, prev), NoticeTitle(),
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             catch { }
