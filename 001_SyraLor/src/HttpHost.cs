@@ -412,7 +412,8 @@ namespace SyraLor
         const long WebJoinWindowMs = 30 * 60 * 1000;
         private long _webJoinUntilMs;
         private int _webJoinFails;
-        private ECDiffieHellmanCng _relayEcdh;
+        // The base type, so HttpHost still loads where the runtime has no CNG (Mono).
+        private ECDiffieHellman _relayEcdh;
         /// <summary>
         /// Measured in base64 characters. Every 4 characters decode to 3 bytes, so 700,000
         /// characters decode to at most 525,000 bytes.

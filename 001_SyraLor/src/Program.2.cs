@@ -542,9 +542,10 @@ namespace SyraLor {
                         WriteAtomic(file, System.Security.Cryptography.ProtectedData.Protect(priv, null, System.Security.Cryptography.DataProtectionScope.LocalMachine));
                     } catch { }
                 }
-                _relayEcdh = new System.Security.Cryptography.ECDiffieHellmanCng(key);
-                _relayEcdh.KeyDerivationFunction = System.Security.Cryptography.ECDiffieHellmanKeyDerivationFunction.Hash;
-                _relayEcdh.HashAlgorithm = System.Security.Cryptography.CngAlgorithm.Sha256;
+                var ecdh = new System.Security.Cryptography.ECDiffieHellmanCng(key);
+                ecdh.KeyDerivationFunction = System.Security.Cryptography.ECDiffieHellmanKeyDerivationFunction.Hash;
+                ecdh.HashAlgorithm = System.Security.Cryptography.CngAlgorithm.Sha256;
+                _relayEcdh = ecdh;
                 byte[] pub = key.Export(System.Security.Cryptography.CngKeyBlobFormat.EccPublicBlob);
                 byte[] point = new byte[65];
                 point[0] = 4;
@@ -574,7 +575,7 @@ namespace SyraLor {
             using (var peer = System.Security.Cryptography.CngKey.Import(blob, System.Security.Cryptography.CngKeyBlobFormat.EccPublicBlob)) {
                 // Derives under the lock because the shared ECDH object is created and used under
                 // that lock.
-                lock (_webJoinLock) return _relayEcdh.DeriveKeyMaterial(peer);
+                lock (_webJoinLock) return ((System.Security.Cryptography.ECDiffieHellmanCng)_relayEcdh).DeriveKeyMaterial(peer);
             }
         }
     }
