@@ -148,7 +148,7 @@ namespace SyraLor
             Dictionary<string, object> pk = null;
             // With no user name, only a loopback call, or a shop with no users defined yet, counts
             // as owner.
-            if (w.User.Length == 0) owner = loop || HaiUserList().Count == 0;
+            if (w.User.Length == 0) owner = loop || (HaiUserList() ?? new List<object>()).Count == 0;
             else pk = HaiUserPack(w.User, kind, out owner);
             if (owner)
             {
@@ -414,7 +414,7 @@ namespace SyraLor
         bool OutboundUserCan(string user, string kind, bool loop)
         {
             if (string.IsNullOrEmpty((user ?? "").Trim()))
-                return loop || HaiUserList().Count == 0;   // 本机 / 首配前本机超管
+                return loop || (HaiUserList() ?? new List<object>()).Count == 0;   // 本机 / 首配前本机超管
             bool iu;
             Dictionary<string, object> pk = HaiUserPack(user, kind, out iu);
             if (iu) return true;                            // owner 全权

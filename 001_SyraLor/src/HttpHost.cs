@@ -1932,12 +1932,10 @@ namespace SyraLor
         private int _vfsGwFails;
         private long _vfsLastOkAt, _vfsOldestAt, _vfsLastErrAt, _vfsUnsentSince;
         /// <summary>
-        /// This matches only when the "label" member with this exact value is directly followed by
-        /// a "hardwareId" key. JSON with those members in another order, or with another member
-        /// between them, does not match. Whitespace around ':' and ',' is allowed. The pattern is
-        /// unanchored, so it can hit anywhere inside a larger body.
+        /// The stored and posted supermarket config, {"rev":N,"cfg":{...}}: group 1 is the rev
+        /// (missing or empty reads as 0), group 2 the cfg object as it stands.
         /// </summary>
-        static readonly Regex SmCfgBody = new Regex(@"""label""\s*:\s*""TORRELOR""\s*,\s*""hardwareId""");
+        static readonly Regex SmCfgBody = new Regex(@"^\{\s*(?:""rev""\s*:\s*(\d*)\s*,\s*)?""cfg""\s*:\s*(\{.*\})\s*\}$", RegexOptions.Singleline);
 
         private bool _clawLoaded;
         private long _clawRev;
