@@ -20,28 +20,35 @@ namespace SyraLor.Tests
         static Dictionary<string, object> Parse(InProc ip, string json) { return (Dictionary<string, object>)ip.Call("WsParse", json); }
         static Reply Res(object r) { return InProc.Res(r); }
 
-        // J6 merma: the retail till refuses it; behind the gate a write-off takes stock off once,
+        // J6 merma: a till whose licence on record does not verify is refused before anything
+        // else, a retail till by its industry; behind the gate a write-off takes stock off once,
         // shows in today's list, and is undone.
         [Fact]
         public void Merma_refused_then_write_off_and_undo()
         {
+            using (var bad = new InProc(d => File.WriteAllText(Path.Combine(d, "hub_license.json"), "{\"code\":\"NOT-A-LICENCE\"}")))
+            {
+                Reply r = bad.Local("GET", "/api/merma?op=cfg");
+                Assert.Equal(403, r.Code);
+                Assert.Equal("license_bad", r["error"]);
+            }
             Assert.Equal("not_supermarket", _h.Get("/api/merma?op=cfg")["error"]);
             Assert.Equal(404, _h.Post("/api/merma", "{\"op\":\"add\"}").Code);
             using (var ip = new InProc(StockHost.Seed))
             {
                 object who = ip.Call("MermaWhoOf", ip.Req("GET", "/api/merma"), true, "", "pc", "");
                 string add = "{\"uid\":\"mm-t0001\",\"barcode\":\"8410000000062\",\"qty\":3,\"reason\":\"exp\"}";
-                Reply a = T.Ok(Res(ip.Call("MermaAdd", Parse(ip, add), who)));
-                var rec = T.O(a["rec"]);
-                Assert.Equal(8.0, T.D(rec["before"]));
-                Assert.Equal(5.0, T.D(rec["after"]));
+                Reply a = Stk.Ok(Res(ip.Call("MermaAdd", Parse(ip, add), who)));
+                var rec = Stk.O(a["rec"]);
+                Assert.Equal(8.0, Stk.D(rec["before"]));
+                Assert.Equal(5.0, Stk.D(rec["after"]));
                 Assert.Equal(true, Res(ip.Call("MermaAdd", Parse(ip, add), who))["dup"]);
                 Assert.Equal("reason", Res(ip.Call("MermaAdd", Parse(ip, add.Replace("exp", "x").Replace("t0001", "t0002")), who))["error"]);
                 Assert.Equal("qty_int", Res(ip.Call("MermaAdd", Parse(ip, add.Replace("3", "1.5").Replace("t0001", "t0003")), who))["error"]);
-                Assert.Contains(T.A(Res(ip.Call("MermaToday", ip.Req("GET", "/api/merma?op=today"), who))["rows"]),
-                    o => (string)T.O(o)["uid"] == "mm-t0001");
-                T.Ok(Res(ip.Call("MermaUndo", Parse(ip, "{\"uid\":\"mm-t0001\"}"), who)));
-                Assert.Equal(8.0, T.D(T.O(Res(ip.Call("MermaProd", ip.Req("GET", "/api/merma?op=prod&barcode=8410000000062"), who))["p"])["stock"]));
+                Assert.Contains(Stk.A(Res(ip.Call("MermaToday", ip.Req("GET", "/api/merma?op=today"), who))["rows"]),
+                    o => (string)Stk.O(o)["uid"] == "mm-t0001");
+                Stk.Ok(Res(ip.Call("MermaUndo", Parse(ip, "{\"uid\":\"mm-t0001\"}"), who)));
+                Assert.Equal(8.0, Stk.D(Stk.O(Res(ip.Call("MermaProd", ip.Req("GET", "/api/merma?op=prod&barcode=8410000000062"), who))["p"])["stock"]));
             }
         }
 
@@ -56,10 +63,10 @@ namespace SyraLor.Tests
                 Reply g = Res(ip.Call("SmCfgGet", ip.Req("GET", "/api/sm-config")));
                 Assert.Equal(0, g["rev"]);
                 Reply p = Res(ip.Call("SmCfgPost", ip.Req("POST", "/api/sm-config", "{\"rev\":0,\"cfg\":{\"scale\":{\"prefix\":\"21\"}}}")));
-                Assert.Equal(1, T.Ok(p)["rev"]);
+                Assert.Equal(1, Stk.Ok(p)["rev"]);
                 Reply stale = Res(ip.Call("SmCfgPost", ip.Req("POST", "/api/sm-config", "{\"rev\":0,\"cfg\":{\"scale\":{}}}")));
                 Assert.Equal(409, stale.Code);
-                Assert.Equal("21", T.O(T.O(stale["cfg"])["scale"])["prefix"]);
+                Assert.Equal("21", Stk.O(Stk.O(stale["cfg"])["scale"])["prefix"]);
                 Assert.Equal(true, Res(ip.Call("SmCfgGet", ip.Req("GET", "/api/sm-config?rev=1")))["same"]);
                 Assert.Equal("bad_body", Res(ip.Call("SmCfgPost", ip.Req("POST", "/api/sm-config", "[1]")))["error"]);
             }
@@ -78,17 +85,17 @@ namespace SyraLor.Tests
                 Func<string, Dictionary<string, object>> P = j => (Dictionary<string, object>)typeof(HttpHost).Assembly
                     .GetType("SyraLor.MiniJson").GetMethod("Parse").Invoke(null, new object[] { j });
                 Assert.Equal(true, ip.Call("ClawLoadLocked"));
-                Reply m = T.Ok(Res(ip.Call("ClawMachinePostLocked", P("{\"uid\":\"cm-1\",\"m\":{\"no\":\"1\",\"name\":\"Osos\"}}"))));
-                Assert.Equal("M01", T.O(m["m"])["id"]);
+                Reply m = Stk.Ok(Res(ip.Call("ClawMachinePostLocked", P("{\"uid\":\"cm-1\",\"m\":{\"no\":\"1\",\"name\":\"Osos\"}}"))));
+                Assert.Equal("M01", Stk.O(m["m"])["id"]);
                 Assert.Equal("dup_no", Res(ip.Call("ClawMachinePostLocked", P("{\"m\":{\"no\":\"1\",\"name\":\"Otra\"}}")))["error"]);
-                T.Ok(Res(ip.Call("ClawTrLocked", P("{\"uid\":\"ctr-1\",\"from\":\"WH\",\"to\":\"M01\",\"lines\":[{\"pid\":\"7\",\"qty\":3}]}"))));
+                Stk.Ok(Res(ip.Call("ClawTrLocked", P("{\"uid\":\"ctr-1\",\"from\":\"WH\",\"to\":\"M01\",\"lines\":[{\"pid\":\"7\",\"qty\":3}]}"))));
                 Assert.Equal("short", Res(ip.Call("ClawTrLocked", P("{\"uid\":\"ctr-2\",\"from\":\"WH\",\"to\":\"M01\",\"lines\":[{\"pid\":\"7\",\"qty\":10}]}")))["error"]);
-                T.Ok(Res(ip.Call("ClawPrizeLocked", P("{\"uid\":\"cjp-1\",\"mid\":\"M01\",\"pid\":\"7\",\"qty\":1}"))));
-                Assert.Equal(11.0, T.D(T.O(T.A(ip.Local("GET", "/api/products?q=8410000000079")["products"])[0])["stockShop"]));
-                T.Ok(Res(ip.Call("ClawCoinSaleLocked", P("{\"uid\":\"ccs-1\",\"eur\":10,\"coins\":10,\"cust\":\"C1\",\"give\":\"acct\"}"))));
+                Stk.Ok(Res(ip.Call("ClawPrizeLocked", P("{\"uid\":\"cjp-1\",\"mid\":\"M01\",\"pid\":\"7\",\"qty\":1}"))));
+                Assert.Equal(11.0, Stk.D(Stk.O(Stk.A(ip.Local("GET", "/api/products?q=8410000000079")["products"])[0])["stockShop"]));
+                Stk.Ok(Res(ip.Call("ClawCoinSaleLocked", P("{\"uid\":\"ccs-1\",\"eur\":10,\"coins\":10,\"cust\":\"C1\",\"give\":\"acct\"}"))));
                 Assert.Equal("short_coin", Res(ip.Call("ClawTakeLocked", P("{\"uid\":\"cct-1\",\"cust\":\"C1\",\"qty\":15}")))["error"]);
-                Assert.Equal(6.0, T.D(T.Ok(Res(ip.Call("ClawTakeLocked", P("{\"uid\":\"cct-2\",\"cust\":\"C1\",\"qty\":4}"))))["coins"]));
-                Reply st = T.Ok(Res(ip.Call("ClawStateLocked")));
+                Assert.Equal(6.0, Stk.D(Stk.Ok(Res(ip.Call("ClawTakeLocked", P("{\"uid\":\"cct-2\",\"cust\":\"C1\",\"qty\":4}"))))["coins"]));
+                Reply st = Stk.Ok(Res(ip.Call("ClawStateLocked")));
                 Assert.Contains("\"M01\"", st.Text);
             }
         }
@@ -102,20 +109,20 @@ namespace SyraLor.Tests
             using (var ip = new InProc(StockHost.Seed))
             {
                 string q = "{\"uid\":\"wq-t1\",\"updMs\":1,\"items\":[{\"barcode\":\"8410000000031\",\"qty\":10,\"price\":0.8}]}";
-                Reply a = T.Ok(Res(ip.Call("WhQuotesPost", ip.Req("POST", "/api/wh-quotes", q))));
-                string no = (string)T.O(T.A(a["items"])[0])["no"];
+                Reply a = Stk.Ok(Res(ip.Call("WhQuotesPost", ip.Req("POST", "/api/wh-quotes", q))));
+                string no = (string)Stk.O(Stk.A(a["items"])[0])["no"];
                 Assert.StartsWith("PR", no);
-                Reply again = T.Ok(Res(ip.Call("WhQuotesPost", ip.Req("POST", "/api/wh-quotes", q.Replace("\"updMs\":1", "\"updMs\":2")))));
-                Assert.Equal(no, T.O(T.A(again["items"])[0])["no"]);
+                Reply again = Stk.Ok(Res(ip.Call("WhQuotesPost", ip.Req("POST", "/api/wh-quotes", q.Replace("\"updMs\":1", "\"updMs\":2")))));
+                Assert.Equal(no, Stk.O(Stk.A(again["items"])[0])["no"]);
                 Assert.Equal("empty", Res(ip.Call("WhQuotesPost", ip.Req("POST", "/api/wh-quotes", "{}")))["error"]);
                 Assert.Equal(true, Res(ip.Call("WhQuotesGet", ip.Req("GET", "/api/wh-quotes?rev=2")))["same"]);
 
-                T.Ok(Res(ip.Call("WhSharePost", ip.Req("POST", "/api/wh-share", "{\"uid\":\"ws-t1\",\"ticket\":\"AL-000001\",\"sale\":{}}"))));
+                Stk.Ok(Res(ip.Call("WhSharePost", ip.Req("POST", "/api/wh-share", "{\"uid\":\"ws-t1\",\"ticket\":\"AL-000001\",\"sale\":{}}"))));
                 Assert.Equal("uid", Res(ip.Call("WhSharePost", ip.Req("POST", "/api/wh-share", "{\"ticket\":\"x\"}")))["error"]);
-                Assert.Equal("ws-t1", T.O(T.Ok(Res(ip.Call("WhShareGet", ip.Req("GET", "/api/wh-share?uid=ws-t1"))))["share"])["uid"]);
+                Assert.Equal("ws-t1", Stk.O(Stk.Ok(Res(ip.Call("WhShareGet", ip.Req("GET", "/api/wh-share?uid=ws-t1"))))["share"])["uid"]);
 
                 ip.Call("WhDebtWarm");
-                T.Ok(Res(ip.Call("HandleWhDebt", "GET", ip.Req("GET", "/api/wh-debt?op=list"))));
+                Stk.Ok(Res(ip.Call("HandleWhDebt", "GET", ip.Req("GET", "/api/wh-debt?op=list"))));
                 Assert.Equal("op", Res(ip.Call("HandleWhDebt", "GET", ip.Req("GET", "/api/wh-debt?op=x")))["error"]);
             }
         }
@@ -129,15 +136,15 @@ namespace SyraLor.Tests
             using (var ip = new InProc(StockHost.Seed))
             {
                 string f = Path.Combine(ip.Data, "pkg.zip");
-                File.WriteAllBytes(f, Bohao.Package("phone"));
+                File.WriteAllBytes(f, BohaoPkg.Package("phone"));
                 Type pkgT = typeof(HttpHost).Assembly.GetType("SyraLor.BhPkg");
                 object pk = pkgT.GetMethod("Open").Invoke(null, new object[] { f, new byte[0], null });
                 Assert.Equal("sig", pkgT.GetField("Error").GetValue(pk));
                 string planText = (string)ip.Call("BhPlan", pk);
-                var plan = T.O(PosProc.Json.DeserializeObject(planText));
-                Assert.Equal(1, T.O(plan["sup"])["new"]);
-                Assert.Equal(1, T.O(plan["sup"])["existing"]);
-                var prod = T.O(plan["prod"]);
+                var plan = Stk.O(PosProc.Json.DeserializeObject(planText));
+                Assert.Equal(1, Stk.O(plan["sup"])["new"]);
+                Assert.Equal(1, Stk.O(plan["sup"])["existing"]);
+                var prod = Stk.O(plan["prod"]);
                 Assert.Equal(3, prod["total"]);
                 Assert.Equal(1, prod["new"]);
                 Assert.True(1 == (int)prod["existing"] && 1 == (int)prod["skip"], planText);
@@ -153,7 +160,7 @@ namespace SyraLor.Tests
             using (var ip = new InProc(d => { StockHost.Seed(d); File.Delete(Path.Combine(d, "users.json")); }))
             {
                 object req = ip.Req("GET", "/api/outbound");
-                T.Ok(Res(ip.Call("TryOutboundRoute", req, "/api/outbound", "GET", false, "dev-t1", "", "phone")));
+                Stk.Ok(Res(ip.Call("TryOutboundRoute", req, "/api/outbound", "GET", false, "dev-t1", "", "phone")));
                 object who = ip.Call("MermaWhoOf", req, false, "", "phone", "dev-t1");
                 Assert.Equal(true, who.GetType().GetField("All").GetValue(who));
             }

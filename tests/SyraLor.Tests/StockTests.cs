@@ -50,7 +50,7 @@ namespace SyraLor.Tests
     [CollectionDefinition("stock")]
     public sealed class StockCollection : ICollectionFixture<StockHost> { }
 
-    static class T
+    static class Stk
     {
         public static double D(object v) { return Convert.ToDouble(v, System.Globalization.CultureInfo.InvariantCulture); }
         public static Dictionary<string, object> O(object v) { return (Dictionary<string, object>)v; }
@@ -93,27 +93,27 @@ namespace SyraLor.Tests
             Assert.Equal(true, _h.Post("/api/purchase-log", po)["ok"]);
             Assert.Equal(true, _h.Post("/api/purchase-log", po)["dup"]);
             Assert.Equal("bad", _h.Post("/api/purchase-log", po + " x")["error"]);
-            Assert.Single(T.A(T.O(_h.Get("/api/purchase-log?uid=po-t1")["purchase"])["items"]));
-            double stock0 = T.D(T.Prod(_h, bc)["stockShop"]);
+            Assert.Single(Stk.A(Stk.O(_h.Get("/api/purchase-log?uid=po-t1")["purchase"])["items"]));
+            double stock0 = Stk.D(Stk.Prod(_h, bc)["stockShop"]);
 
-            Reply fix = T.Ok(_h.Post("/api/purchase-log/fix", "{\"uid\":\"po-t1\",\"op\":\"fix\",\"rev\":0,\"by\":\"jefe\",\"items\":[{\"i\":0,\"barcode\":\"" + bc + "\",\"qty\":7,\"cost\":0.6}]}"));
+            Reply fix = Stk.Ok(_h.Post("/api/purchase-log/fix", "{\"uid\":\"po-t1\",\"op\":\"fix\",\"rev\":0,\"by\":\"jefe\",\"items\":[{\"i\":0,\"barcode\":\"" + bc + "\",\"qty\":7,\"cost\":0.6}]}"));
             Assert.Equal(1, fix["rev"]);
-            var prod = T.Prod(_h, bc);
-            Assert.Equal(stock0 + 2, T.D(prod["stockShop"]));
-            Assert.Equal(0.6, T.D(prod["cost"]));
+            var prod = Stk.Prod(_h, bc);
+            Assert.Equal(stock0 + 2, Stk.D(prod["stockShop"]));
+            Assert.Equal(0.6, Stk.D(prod["cost"]));
             Reply stale = _h.Post("/api/purchase-log/fix", "{\"uid\":\"po-t1\",\"op\":\"undo\",\"rev\":0}");
             Assert.Equal("rev", stale["error"]);
             Assert.Equal("fix_blocked", _h.Post("/api/purchase-log/fix", "{\"uid\":\"po-t1\",\"items\":[{\"i\":3,\"qty\":1}]}")["error"]);
 
-            Assert.Equal("undo", T.Ok(_h.Post("/api/purchase-log/fix", "{\"uid\":\"po-t1\",\"op\":\"undo\",\"rev\":1}"))["op"]);
-            Assert.Equal(stock0, T.D(T.Prod(_h, bc)["stockShop"]));
+            Assert.Equal("undo", Stk.Ok(_h.Post("/api/purchase-log/fix", "{\"uid\":\"po-t1\",\"op\":\"undo\",\"rev\":1}"))["op"]);
+            Assert.Equal(stock0, Stk.D(Stk.Prod(_h, bc)["stockShop"]));
             // Anyone but the owner needs the owner's password to void.
             Assert.Equal("bad_password", _h.Post("/api/purchase-log/fix", "{\"uid\":\"po-t1\",\"op\":\"void\",\"by\":\"caja\"}")["error"]);
-            T.Ok(_h.Post("/api/purchase-log/fix", "{\"uid\":\"po-t1\",\"op\":\"void\",\"by\":\"caja\",\"password\":\"1234\"}"));
-            Assert.Equal(stock0 - 5, T.D(T.Prod(_h, bc)["stockShop"]));
+            Stk.Ok(_h.Post("/api/purchase-log/fix", "{\"uid\":\"po-t1\",\"op\":\"void\",\"by\":\"caja\",\"password\":\"1234\"}"));
+            Assert.Equal(stock0 - 5, Stk.D(Stk.Prod(_h, bc)["stockShop"]));
             Assert.Equal("voided", _h.Post("/api/purchase-log/fix", "{\"uid\":\"po-t1\",\"op\":\"fix\",\"items\":[{\"i\":0,\"qty\":1}]}")["error"]);
-            var list = T.A(_h.Get("/api/purchase-log")["purchases"]);
-            Assert.Contains(list, o => (string)T.O(o)["uid"] == "pv-po-t1" && (string)T.O(o)["voidOf"] == "po-t1");
+            var list = Stk.A(_h.Get("/api/purchase-log")["purchases"]);
+            Assert.Contains(list, o => (string)Stk.O(o)["uid"] == "pv-po-t1" && (string)Stk.O(o)["voidOf"] == "po-t1");
             Assert.Equal("uid", _h.Post("/api/purchase-log/fix", "{}")["error"]);
             Assert.Equal("missing", _h.Post("/api/purchase-log/fix", "{\"uid\":\"po-none\"}")["error"]);
         }
@@ -128,26 +128,26 @@ namespace SyraLor.Tests
             _h.Post("/api/ingest", "{\"products\":[{\"id\":7,\"barcode\":\"" + bc + "\",\"costSeen\":0.6,\"costSup\":\"07\",\"costSrc\":\"po\"}]}");
             _h.Post("/api/purchase-log", "{\"uid\":\"po-t2\",\"id\":9102,\"created_at\":\"2026-01-11 09:00:00\",\"supplier\":\"07\","
                 + "\"items\":[{\"barcode\":\"" + bc + "\",\"productId\":7,\"qty\":4,\"cost\":0.6}]}");
-            Reply hist = T.Until(() => _h.Get("/api/cost-hist?op=bc&bcs=" + bc), r => T.A(T.O(r["rows"])[bc]).Length > 0);
-            var row = T.O(T.A(T.O(hist["rows"])[bc])[0]);
+            Reply hist = Stk.Until(() => _h.Get("/api/cost-hist?op=bc&bcs=" + bc), r => Stk.A(Stk.O(r["rows"])[bc]).Length > 0);
+            var row = Stk.O(Stk.A(Stk.O(hist["rows"])[bc])[0]);
             Assert.Equal("07", row["sup"]);
-            Assert.Equal(0.6, T.D(row["cost"]));
-            Reply cheaper = T.Until(() => _h.Get("/api/cost-hist?op=list"), r => !(r["loading"] is bool));
-            Assert.Contains(T.A(cheaper["rows"]), o => (string)T.O(o)["bc"] == bc && (string)T.O(o)["bSup"] == "07");
+            Assert.Equal(0.6, Stk.D(row["cost"]));
+            Reply cheaper = Stk.Until(() => _h.Get("/api/cost-hist?op=list"), r => !(r["loading"] is bool));
+            Assert.Contains(Stk.A(cheaper["rows"]), o => (string)Stk.O(o)["bc"] == bc && (string)Stk.O(o)["bSup"] == "07");
             Assert.Equal("months", _h.Post("/api/cost-hist?op=cfg", "{\"months\":99}")["error"]);
             Assert.Equal("op", _h.Get("/api/cost-hist")["error"]);
 
             Reply ps = _h.Get("/api/product-suppliers?op=cheapest&bc=" + bc);
-            Assert.Equal("Distribuciones Sol", T.O(ps["best"])["sup"]);
-            Assert.Equal(0.6, T.D(T.O(ps["best"])["cost"]));
-            Reply hidden = _h.Get("/api/product-suppliers?ids=7", T.User("caja"));
+            Assert.Equal("Distribuciones Sol", Stk.O(ps["best"])["sup"]);
+            Assert.Equal(0.6, Stk.D(Stk.O(ps["best"])["cost"]));
+            Reply hidden = _h.Get("/api/product-suppliers?ids=7", Stk.User("caja"));
             Assert.Equal(false, hidden["cost"]);
-            Assert.False(T.O(T.A(T.O(T.O(hidden["items"])["7"])["sups"])[0]).ContainsKey("cost"));
-            Assert.Equal(true, _h.Get("/api/product-suppliers?ids=7", T.User("jefe"))["cost"]);
+            Assert.False(Stk.O(Stk.A(Stk.O(Stk.O(hidden["items"])["7"])["sups"])[0]).ContainsKey("cost"));
+            Assert.Equal(true, _h.Get("/api/product-suppliers?ids=7", Stk.User("jefe"))["cost"]);
             Assert.Equal(405, _h.Post("/api/product-suppliers", "{}").Code);
 
-            var sups = T.A(_h.Get("/api/suppliers")["suppliers"]);
-            Assert.Contains(sups, o => (string)T.O(o)["code"] == "12" && (string)T.O(o)["name"] == "Bebidas Mar");
+            var sups = Stk.A(_h.Get("/api/suppliers")["suppliers"]);
+            Assert.Contains(sups, o => (string)Stk.O(o)["code"] == "12" && (string)Stk.O(o)["name"] == "Bebidas Mar");
         }
 
         // Supplier views over the catalogue and the sales: out-of-stock list (the index is built first), in-stock list
@@ -155,27 +155,27 @@ namespace SyraLor.Tests
         [Fact]
         public void Supplier_stockouts_totals_and_sales()
         {
-            Assert.Equal(0.0, T.D(T.Prod(_h, "8410000000086")["stockShop"]));
-            var outs = T.A(_h.Get("/api/stockouts?supplier=07")["items"]);
-            Assert.Contains(outs, o => (string)T.O(o)["barcode"] == "8410000000086");
+            Assert.Equal(0.0, Stk.D(Stk.Prod(_h, "8410000000086")["stockShop"]));
+            var outs = Stk.A(_h.Get("/api/stockouts?supplier=07")["items"]);
+            Assert.Contains(outs, o => (string)Stk.O(o)["barcode"] == "8410000000086");
             // Leche is under its minimum in the shop, but the warehouse covers it.
-            Assert.DoesNotContain(outs, o => (string)T.O(o)["barcode"] == "8410000000024");
-            Assert.DoesNotContain(outs, o => (string)T.O(o)["barcode"] == "8410000000017");
+            Assert.DoesNotContain(outs, o => (string)Stk.O(o)["barcode"] == "8410000000024");
+            Assert.DoesNotContain(outs, o => (string)Stk.O(o)["barcode"] == "8410000000017");
             var ok = _h.Get("/api/stockouts?supplier=Distribuciones+Sol&mode=ok");
-            Assert.Contains(T.A(ok["items"]), o => (string)T.O(o)["barcode"] == "8410000000017");
-            Assert.Empty(T.A(_h.Get("/api/stockouts?supplier=Nadie")["items"]));
+            Assert.Contains(Stk.A(ok["items"]), o => (string)Stk.O(o)["barcode"] == "8410000000017");
+            Assert.Empty(Stk.A(_h.Get("/api/stockouts?supplier=Nadie")["items"]));
             Assert.Equal(400, _h.Get("/api/stockouts").Code);
 
-            Reply tot = T.Until(() => _h.Get("/api/supplier-totals"), r => r["ready"] is bool b && b);
-            Assert.Contains(T.A(tot["rows"]), o => (string)T.O(o)["k"] == "distribuciones sol" && T.D(T.O(o)["stockout"]) >= 1);
+            Reply tot = Stk.Until(() => _h.Get("/api/supplier-totals"), r => r["ready"] is bool b && b);
+            Assert.Contains(Stk.A(tot["rows"]), o => (string)Stk.O(o)["k"] == "distribuciones sol" && Stk.D(Stk.O(o)["stockout"]) >= 1);
 
             _h.Post("/api/ingest", "{\"sales\":[{\"uid\":\"T-ss1\",\"ticket_number\":\"T-ss1\",\"created_at\":\"2026-02-03 11:00:00\",\"total\":3.6,"
                 + "\"items\":[{\"product_id\":7,\"barcode\":\"8410000000079\",\"product_name\":\"Zumo\",\"quantity\":2,\"price\":1.8,\"subtotal\":3.6}]}]}");
             Reply ss = _h.Get("/api/supplier-sales?supplier=12&from=2026-02-01&to=2026-02-28");
-            var it = T.O(Array.Find(T.A(ss["items"]), o => (string)T.O(o)["barcode"] == "8410000000079"));
-            Assert.Equal(2.0, T.D(it["qty"]));
-            Assert.Equal(3.6, T.D(it["amt"]));
-            Assert.Empty(T.A(_h.Get("/api/supplier-sales?supplier=07&from=2026-02-01&to=2026-02-28")["items"]));
+            var it = Stk.O(Array.Find(Stk.A(ss["items"]), o => (string)Stk.O(o)["barcode"] == "8410000000079"));
+            Assert.Equal(2.0, Stk.D(it["qty"]));
+            Assert.Equal(3.6, Stk.D(it["amt"]));
+            Assert.Empty(Stk.A(_h.Get("/api/supplier-sales?supplier=07&from=2026-02-01&to=2026-02-28")["items"]));
             Assert.Equal("supplier", _h.Get("/api/supplier-sales")["error"]);
         }
 
@@ -185,37 +185,37 @@ namespace SyraLor.Tests
         public void Vendor_returns_and_outbounds()
         {
             const string bc = "8410000000031";
-            double s0 = T.D(T.Prod(_h, bc)["stockShop"]);
+            double s0 = Stk.D(Stk.Prod(_h, bc)["stockShop"]);
             string vr = "{\"uid\":\"vr-t1\",\"supplierCode\":\"12\",\"items\":[{\"barcode\":\"" + bc + "\",\"qty\":2}]}";
             Reply r = _h.Post("/api/vendor-return", vr);
             Assert.Equal(true, r["ok"]);
             Assert.StartsWith("DP-", (string)r["number"]);
             Assert.Equal(true, _h.Post("/api/vendor-return", vr)["dup"]);
-            Assert.Equal(s0 - 2, T.D(T.Prod(_h, bc)["stockShop"]));
-            Assert.Contains(T.A(_h.Get("/api/vendor-return")["returns"]), o => (string)T.O(o)["supplier"] == "Bebidas Mar");
+            Assert.Equal(s0 - 2, Stk.D(Stk.Prod(_h, bc)["stockShop"]));
+            Assert.Contains(Stk.A(_h.Get("/api/vendor-return")["returns"]), o => (string)Stk.O(o)["supplier"] == "Bebidas Mar");
             Assert.Equal("supplier", _h.Post("/api/vendor-return", "{\"items\":[{\"barcode\":\"" + bc + "\",\"qty\":1}]}")["error"]);
             Assert.Equal("empty", _h.Post("/api/vendor-return", "{\"supplier\":\"X\",\"items\":[]}")["error"]);
 
             string ob = "{\"uid\":\"ob-t1\",\"reason\":\"loss\",\"note\":\"roto\",\"items\":[{\"barcode\":\"" + bc + "\",\"qty\":1},{\"barcode\":\"000\",\"qty\":1}]}";
             Reply o1 = _h.Post("/api/outbound", ob);
             Assert.StartsWith("CK-", (string)o1["number"]);
-            Assert.Equal(new object[] { "000" }, T.A(o1["miss"]));
+            Assert.Equal(new object[] { "000" }, Stk.A(o1["miss"]));
             Assert.Equal(true, _h.Post("/api/outbound", ob)["dup"]);
-            Assert.Equal(s0 - 3, T.D(T.Prod(_h, bc)["stockShop"]));
-            Assert.Contains(T.A(_h.Get("/api/outbound")["outbounds"]), o => (string)T.O(o)["clientUid"] == "ob-t1");
+            Assert.Equal(s0 - 3, Stk.D(Stk.Prod(_h, bc)["stockShop"]));
+            Assert.Contains(Stk.A(_h.Get("/api/outbound")["outbounds"]), o => (string)Stk.O(o)["clientUid"] == "ob-t1");
             Assert.Equal("note", _h.Post("/api/outbound", "{\"reason\":\"other\",\"items\":[{\"barcode\":\"" + bc + "\",\"qty\":1}]}")["error"]);
             Assert.Equal("reason", _h.Post("/api/outbound", "{\"reason\":\"robo\",\"items\":[{\"barcode\":\"" + bc + "\",\"qty\":1}]}")["error"]);
-            Assert.Equal("perm", _h.Get("/api/outbound", T.User("caja"))["error"]);
+            Assert.Equal("perm", _h.Get("/api/outbound", Stk.User("caja"))["error"]);
 
             Assert.Equal(true, _h.Post("/api/held-vendor-returns", "{\"holds\":[{\"id\":\"hv-t1\",\"supplier\":\"12\",\"items\":[{\"barcode\":\"" + bc + "\",\"qty\":1}]}]}")["ok"]);
-            Assert.Single(T.A(_h.Get("/api/held-vendor-returns")["holds"]));
-            Assert.Equal("hv-t1", T.O(_h.Post("/api/held-vendor-returns", "{\"claim\":\"hv-t1\"}")["hold"])["id"]);
+            Assert.Single(Stk.A(_h.Get("/api/held-vendor-returns")["holds"]));
+            Assert.Equal("hv-t1", Stk.O(_h.Post("/api/held-vendor-returns", "{\"claim\":\"hv-t1\"}")["hold"])["id"]);
             Assert.Equal("claimed", _h.Post("/api/held-vendor-returns", "{\"claim\":\"hv-t1\"}")["error"]);
             Assert.Equal(true, _h.Post("/api/held-vendor-returns", "")["kept"]);
 
             Assert.Equal("lines", _h.Post("/api/held-outbounds", "{\"hold\":{\"uid\":\"ho-t1\",\"reason\":\"loss\"}}")["error"]);
             Assert.Equal(true, _h.Post("/api/held-outbounds", "{\"hold\":{\"uid\":\"ho-t1\",\"reason\":\"loss\",\"lines\":[{\"barcode\":\"" + bc + "\",\"qty\":1}]}}")["ok"]);
-            Assert.Contains(T.A(_h.Get("/api/held-outbounds")["holds"]), o => (string)T.O(o)["uid"] == "ho-t1");
+            Assert.Contains(Stk.A(_h.Get("/api/held-outbounds")["holds"]), o => (string)Stk.O(o)["uid"] == "ho-t1");
             Assert.Equal(0, _h.Post("/api/held-outbounds", "{\"drop\":\"ho-t1\"}")["n"]);
             Assert.Equal("claimed", _h.Post("/api/held-outbounds", "{\"claim\":\"ho-t1\"}")["error"]);
         }
@@ -230,7 +230,7 @@ namespace SyraLor.Tests
             Assert.Equal("date", _h.Post("/api/zones", "{\"op\":\"save\",\"zone\":{\"name\":\"Mal\",\"mode\":\"dates\",\"from\":\"2026-12-31\",\"to\":\"2026-12-01\"}}")["error"]);
             Assert.Equal(2, _h.Post("/api/zones", "{\"op\":\"tag\",\"zone\":\"Navidad\",\"add\":[6,7]}")["n"]);
             Assert.Equal(2, _h.Get("/api/zones?op=products&zone=Navidad")["total"]);
-            Assert.Contains(T.A(_h.Get("/api/zones")["zones"]), o => (string)T.O(o)["name"] == "Navidad" && T.D(T.O(o)["n"]) == 2);
+            Assert.Contains(Stk.A(_h.Get("/api/zones")["zones"]), o => (string)Stk.O(o)["name"] == "Navidad" && Stk.D(Stk.O(o)["n"]) == 2);
             _h.Post("/api/zones", "{\"op\":\"undo\",\"zone\":\"Navidad\"}");
             Assert.Equal(0, _h.Get("/api/zones?op=products&zone=Navidad")["total"]);
             Assert.Equal("op", _h.Post("/api/zones", "{\"op\":\"x\"}")["error"]);
@@ -247,7 +247,7 @@ namespace SyraLor.Tests
             Assert.Equal(true, _h.Get("/api/auto-minmax?op=item&id=6&bc=8410000000062")["hand"]);
             Reply run = _h.Post("/api/auto-minmax", "{\"op\":\"run\"}");
             Assert.Equal("ok", run["result"]);
-            Assert.NotEqual("", T.O(run["last"])["id"]);
+            Assert.NotEqual("", Stk.O(run["last"])["id"]);
             Assert.Equal("product", _h.Post("/api/auto-minmax", "{\"op\":\"hand\"}")["error"]);
             Assert.Equal("body", _h.Post("/api/auto-minmax", "x")["error"]);
         }
@@ -261,11 +261,11 @@ namespace SyraLor.Tests
                 + "\"items\":[{\"barcode\":\"8410000000048\",\"productId\":4,\"qty\":6,\"cost\":1}]}");
             Assert.Equal("auth", _h.Post("/api/torrelor-ai?kind=consent", "{\"agree\":true,\"ver\":\"ia-2026-11-18\",\"pass\":\"0000\"}")["error"]);
             Assert.Equal(true, _h.Post("/api/torrelor-ai?kind=consent", "{\"agree\":true,\"ver\":\"ia-2026-11-18\",\"pass\":\"1234\"}")["ok"]);
-            Reply cyc = T.Until(() => _h.Get("/api/buy-cycle?sup=12"), r => !(r["pending"] is bool));
+            Reply cyc = Stk.Until(() => _h.Get("/api/buy-cycle?sup=12"), r => !(r["pending"] is bool));
             Assert.Equal(true, cyc["ok"]);
             Assert.NotEqual("", cyc["at"]);
             Reply one = _h.Get("/api/buy-cycle?b=8410000000048");
-            Assert.Contains(T.A(T.O(one["p"])["arr"]), a => (string)T.O(a)["d"] == "2026-03-01" && T.D(T.O(a)["q"]) == 6);
+            Assert.Contains(Stk.A(Stk.O(one["p"])["arr"]), a => (string)Stk.O(a)["d"] == "2026-03-01" && Stk.D(Stk.O(a)["q"]) == 6);
             Assert.Equal("sup", _h.Get("/api/buy-cycle")["error"]);
             Assert.Equal(405, _h.Post("/api/buy-cycle", "{}").Code);
         }

@@ -22,13 +22,13 @@ namespace SyraLor.Tests
         public void Warehouse_pick_bins_and_wholesale_gate()
         {
             Assert.Equal(true, _h.Get("/api/hh-wh")["on"]);
-            var pick = T.O(Array.Find(T.A(_h.Get("/api/wh-pick")["items"]), o => (string)T.O(o)["barcode"] == "8410000000024"));
-            Assert.Equal(5.0, T.D(pick["wh"]));
-            Assert.Equal(3.0, T.D(pick["min"]));
+            var pick = Stk.O(Array.Find(Stk.A(_h.Get("/api/wh-pick")["items"]), o => (string)Stk.O(o)["barcode"] == "8410000000024"));
+            Assert.Equal(5.0, Stk.D(pick["wh"]));
+            Assert.Equal(3.0, Stk.D(pick["min"]));
             Assert.Equal(true, _h.Get("/api/wh-pick?count=1")["on"]);
-            Assert.Equal(1, T.O(_h.Get("/api/wh-bins")["wh"])["W2"]);
-            var bin = T.A(_h.Get("/api/wh-bins?bin=w2&kind=wh")["items"]);
-            Assert.Equal("Leche", T.O(Assert.Single(bin))["name"]);
+            Assert.Equal(1, Stk.O(_h.Get("/api/wh-bins")["wh"])["W2"]);
+            var bin = Stk.A(_h.Get("/api/wh-bins?bin=w2&kind=wh")["items"]);
+            Assert.Equal("Leche", Stk.O(Assert.Single(bin))["name"]);
             Assert.Equal(405, _h.Post("/api/wh-bins", "{}").Code);
             foreach (string p in new[] { "/api/wh-quotes", "/api/wh-share", "/api/wh-debt" })
                 Assert.Equal("not_wholesale", _h.Get(p)["error"]);
@@ -50,24 +50,24 @@ namespace SyraLor.Tests
         public void Stocktake_and_its_history()
         {
             Reply r = _h.Post("/api/stocktake", "{\"items\":[{\"barcode\":\"8410000000048\",\"arriveQty\":6},{\"barcode\":\"000999\"}]}");
-            var row = T.O(T.A(r["rows"])[0]);
-            Assert.Equal(6.0, T.D(row["after"]) - T.D(row["before"]));
-            Assert.Equal(new object[] { "000999" }, T.A(r["missing"]));
-            double before = T.D(row["after"]);
+            var row = Stk.O(Stk.A(r["rows"])[0]);
+            Assert.Equal(6.0, Stk.D(row["after"]) - Stk.D(row["before"]));
+            Assert.Equal(new object[] { "000999" }, Stk.A(r["missing"]));
+            double before = Stk.D(row["after"]);
             string imp = "{\"importId\":\"imp-t1\",\"items\":[{\"barcode\":\"8410000000048\",\"add\":2,\"toWh\":true}]}";
-            Assert.Equal(2.0, T.D(T.O(T.A(_h.Post("/api/stocktake", imp)["rows"])[0])["after"]));
+            Assert.Equal(2.0, Stk.D(Stk.O(Stk.A(_h.Post("/api/stocktake", imp)["rows"])[0])["after"]));
             Assert.Equal(true, _h.Post("/api/stocktake", imp)["dup"]);
-            Assert.Equal(2.0, T.D(T.Prod(_h, "8410000000048")["stockWarehouse"]));
+            Assert.Equal(2.0, Stk.D(Stk.Prod(_h, "8410000000048")["stockWarehouse"]));
             Assert.Equal("empty", _h.Post("/api/stocktake", "{\"items\":[]}")["error"]);
 
             _h.Post("/api/stocktake", "{\"items\":[{\"barcode\":\"8410000000048\",\"add\":-1}]}");
             string h = "{\"uid\":\"st-t1\",\"by\":\"jefe\",\"items\":[{\"barcode\":\"8410000000048\",\"add\":-1}]}";
             Assert.Equal(true, _h.Post("/api/stocktake-history", h)["ok"]);
             Assert.Equal(true, _h.Post("/api/stocktake-history", h)["dup"]);
-            var item = T.O(T.A(T.O(_h.Get("/api/stocktake-history?uid=st-t1")["row"])["items"])[0]);
-            Assert.Equal(before, T.D(item["before"]));
-            Assert.Equal(before - 1, T.D(item["after"]));
-            Assert.Contains(T.A(_h.Get("/api/stocktake-history")["rows"]), o => (string)T.O(o)["uid"] == "st-t1");
+            var item = Stk.O(Stk.A(Stk.O(_h.Get("/api/stocktake-history?uid=st-t1")["row"])["items"])[0]);
+            Assert.Equal(before, Stk.D(item["before"]));
+            Assert.Equal(before - 1, Stk.D(item["after"]));
+            Assert.Contains(Stk.A(_h.Get("/api/stocktake-history")["rows"]), o => (string)Stk.O(o)["uid"] == "st-t1");
             Assert.Equal("missing", _h.Get("/api/stocktake-history?uid=st-none")["error"]);
             Assert.Equal("empty", _h.Post("/api/stocktake-history", "{\"uid\":\"st-t2\",\"items\":[]}")["skipped"]);
             Assert.Equal("bad", _h.Post("/api/stocktake-history", "{\"items\":[{\"barcode\":\"1\"}]}")["error"]);
@@ -81,12 +81,12 @@ namespace SyraLor.Tests
             Assert.Equal(1, _h.Post("/api/stocktake-history?op=scanlog&d=pda-t1",
                 "{\"rows\":[{\"uid\":\"sl-t1\",\"bc\":\"8410000000055\",\"pid\":5,\"q\":2},{\"uid\":\"sl-t2\",\"q\":1}]}")["n"]);
             var log = _h.Get("/api/stocktake-history?op=scanlog&bc=8410000000055");
-            Assert.Equal("pda-t1", T.O(Assert.Single(T.A(log["rows"])))["dev"]);
+            Assert.Equal("pda-t1", Stk.O(Assert.Single(Stk.A(log["rows"])))["dev"]);
 
             Assert.Equal("owner", _h.Post("/api/stocktake-history?op=setpw-clear", "{\"dev\":\"pda-t1\"}")["error"]);
-            Assert.Equal(true, _h.Post("/api/stocktake-history?op=setpw-clear", "{\"dev\":\"pda-t1\"}", T.User("jefe"))["ok"]);
+            Assert.Equal(true, _h.Post("/api/stocktake-history?op=setpw-clear", "{\"dev\":\"pda-t1\"}", Stk.User("jefe"))["ok"]);
             Assert.Equal(true, _h.Get("/api/stocktake-history?op=setpw&d=pda-t1")["clear"]);
-            Assert.Contains("pda-t1", T.A(_h.Get("/api/stocktake-history?op=setpw-list")["devs"]));
+            Assert.Contains("pda-t1", Stk.A(_h.Get("/api/stocktake-history?op=setpw-list")["devs"]));
             _h.Post("/api/stocktake-history?op=setpw-done&d=pda-t1", "{}");
             Assert.Equal(false, _h.Get("/api/stocktake-history?op=setpw&d=pda-t1")["clear"]);
         }
@@ -98,12 +98,12 @@ namespace SyraLor.Tests
         {
             string hold = "{\"op\":\"hold\",\"hold\":{\"uid\":\"hs-t1\",\"name\":\"Pasillo 3\",\"rows\":[{\"barcode\":\"8410000000055\",\"qty\":3}]}}";
             Assert.Equal(true, _h.Post("/api/held-stocktakes", hold)["ok"]);
-            Assert.Contains(T.A(_h.Get("/api/held-stocktakes")["holds"]), o => (string)T.O(o)["uid"] == "hs-t1" && T.D(T.O(o)["rowsN"]) == 1);
-            Assert.Equal("Pasillo 3", T.O(_h.Post("/api/held-stocktakes", "{\"op\":\"claim\",\"uid\":\"hs-t1\"}")["hold"])["name"]);
+            Assert.Contains(Stk.A(_h.Get("/api/held-stocktakes")["holds"]), o => (string)Stk.O(o)["uid"] == "hs-t1" && Stk.D(Stk.O(o)["rowsN"]) == 1);
+            Assert.Equal("Pasillo 3", Stk.O(_h.Post("/api/held-stocktakes", "{\"op\":\"claim\",\"uid\":\"hs-t1\"}")["hold"])["name"]);
             Assert.Equal(true, _h.Post("/api/held-stocktakes", "{\"op\":\"claim\",\"uid\":\"hs-t1\"}")["again"]);
             Assert.Equal(true, _h.Post("/api/held-stocktakes", hold)["gone"]);
             _h.Post("/api/held-stocktakes", hold.Replace("hs-t1", "hs-t2"));
-            Assert.Equal(true, T.Ok(_h.Post("/api/held-stocktakes", "{\"op\":\"delete\",\"uid\":\"hs-t2\"}"))["ok"]);
+            Assert.Equal(true, Stk.Ok(_h.Post("/api/held-stocktakes", "{\"op\":\"delete\",\"uid\":\"hs-t2\"}"))["ok"]);
             Assert.Equal("claimed", _h.Post("/api/held-stocktakes", "{\"op\":\"claim\",\"uid\":\"hs-t2\"}")["error"]);
             Assert.Equal("rows", _h.Post("/api/held-stocktakes", "{\"op\":\"hold\",\"hold\":{\"uid\":\"hs-t3\"}}")["error"]);
             Assert.Equal("uid", _h.Post("/api/held-stocktakes", "{\"op\":\"claim\",\"uid\":\"a b\"}")["error"]);
@@ -116,24 +116,24 @@ namespace SyraLor.Tests
         public void Stocktake_missing_and_extra()
         {
             Assert.Equal(1, _h.Post("/api/stk-miss", "{\"op\":\"add\",\"rows\":[{\"id\":\"m-t1\",\"barcode\":\"8410000000055\",\"po\":\"po-m1\",\"n\":2}]}")["changed"]);
-            Assert.Contains(T.A(_h.Get("/api/stk-miss")["rows"]), o => (string)T.O(o)["id"] == "m-t1");
-            Assert.Single(T.A(_h.Get("/api/stk-miss?po=po-m1")["rows"]));
-            double s0 = T.D(T.Prod(_h, "8410000000055")["stockShop"]);
+            Assert.Contains(Stk.A(_h.Get("/api/stk-miss")["rows"]), o => (string)Stk.O(o)["id"] == "m-t1");
+            Assert.Single(Stk.A(_h.Get("/api/stk-miss?po=po-m1")["rows"]));
+            double s0 = Stk.D(Stk.Prod(_h, "8410000000055")["stockShop"]);
             string back = "{\"op\":\"back\",\"row\":{\"id\":\"m-t2\",\"barcode\":\"8410000000055\",\"productId\":5,\"n\":2},\"qty\":2,\"tok\":\"tk1\"}";
             Reply b = _h.Post("/api/stk-miss", back);
-            Assert.Equal(s0 + 2, T.D(b["after"]));
+            Assert.Equal(s0 + 2, Stk.D(b["after"]));
             Assert.Equal(true, _h.Post("/api/stk-miss", back)["mine"]);
-            Assert.Equal(s0 + 2, T.D(T.Prod(_h, "8410000000055")["stockShop"]));
-            Assert.Equal("clear", T.O(T.A(_h.Post("/api/stk-miss", "{\"op\":\"clear\",\"ids\":[\"m-t1\"]}")["rows"])[0])["st"]);
+            Assert.Equal(s0 + 2, Stk.D(Stk.Prod(_h, "8410000000055")["stockShop"]));
+            Assert.Equal("clear", Stk.O(Stk.A(_h.Post("/api/stk-miss", "{\"op\":\"clear\",\"ids\":[\"m-t1\"]}")["rows"])[0])["st"]);
             Assert.Equal("cleared", _h.Post("/api/stk-miss", back.Replace("m-t2", "m-t1"))["error"]);
             Assert.Equal("qty", _h.Post("/api/stk-miss", "{\"op\":\"back\",\"row\":{\"id\":\"m-t3\",\"barcode\":\"1\",\"n\":1},\"qty\":0}")["error"]);
             Assert.Equal("empty", _h.Post("/api/stk-miss", "{\"op\":\"add\",\"rows\":[]}")["error"]);
 
             Assert.Equal(1, _h.Post("/api/stk-extra", "{\"op\":\"add\",\"rows\":[{\"id\":\"x-t1\",\"hist\":\"st-x\",\"po\":\"po-x1\",\"barcode\":\"8410000009999\",\"n\":1}]}")["added"]);
-            Assert.Contains(T.A(_h.Get("/api/stk-extra")["rows"]), o => (string)T.O(o)["id"] == "x-t1");
+            Assert.Contains(Stk.A(_h.Get("/api/stk-extra")["rows"]), o => (string)Stk.O(o)["id"] == "x-t1");
             Assert.Equal(1, _h.Post("/api/stk-extra", "{\"op\":\"keep\",\"ids\":[\"x-t1\"]}")["changed"]);
             Assert.Equal(true, _h.Post("/api/stk-extra", "{\"op\":\"ret\",\"ids\":[\"x-t1\"]}")["dup"]);
-            Assert.Equal("keep", T.O(Assert.Single(T.A(_h.Get("/api/stk-extra?po=po-x1")["rows"])))["st"]);
+            Assert.Equal("keep", Stk.O(Assert.Single(Stk.A(_h.Get("/api/stk-extra?po=po-x1")["rows"])))["st"]);
             Assert.Equal("bad", _h.Post("/api/stk-extra", "nope")["error"]);
         }
 
@@ -143,7 +143,7 @@ namespace SyraLor.Tests
         [Fact]
         public void Bohao_package_upload_and_signature_refusal()
         {
-            byte[] zip = Bohao.Package("phone");
+            byte[] zip = BohaoPkg.Package("phone");
             string b1 = Convert.ToBase64String(zip, 0, 100), b2 = Convert.ToBase64String(zip, 100, zip.Length - 100);
             Assert.Equal(100, _h.Post("/api/bohao-import/upload", "{\"id\":\"pkg-t0001\",\"off\":0,\"b64\":\"" + b1 + "\"}")["have"]);
             Assert.Equal("off", _h.Post("/api/bohao-import/upload", "{\"id\":\"pkg-t0001\",\"off\":5,\"b64\":\"" + b2 + "\"}")["error"]);
@@ -152,7 +152,7 @@ namespace SyraLor.Tests
 
             Reply open = _h.Post("/api/bohao-import/open", "{\"id\":\"pkg-t0001\"}");
             Assert.Equal("sig", open["error"]);
-            _h.Post("/api/bohao-import/upload", "{\"id\":\"pkg-t0002\",\"off\":0,\"b64\":\"" + Convert.ToBase64String(Bohao.Package("net")) + "\"}");
+            _h.Post("/api/bohao-import/upload", "{\"id\":\"pkg-t0002\",\"off\":0,\"b64\":\"" + Convert.ToBase64String(BohaoPkg.Package("net")) + "\"}");
             Assert.Equal("sig", _h.Post("/api/bohao-import/open", "{\"id\":\"pkg-t0002\"}")["error"]);
             _h.Post("/api/bohao-import/upload", "{\"id\":\"pkg-t0003\",\"off\":0,\"b64\":\"" + Convert.ToBase64String(Encoding.UTF8.GetBytes("not a zip")) + "\"}");
             Assert.Equal("notzip", _h.Post("/api/bohao-import/open", "{\"id\":\"pkg-t0003\"}")["error"]);
@@ -160,14 +160,14 @@ namespace SyraLor.Tests
 
             Assert.Equal("nopkg", _h.Post("/api/bohao-import/start", "{\"pkg\":\"ab12cd34-0123456789\"}")["error"]);
             Assert.Equal(false, _h.Get("/api/bohao-import/status")["running"]);
-            Assert.Empty(T.A(_h.Get("/api/bohao-import/list")["items"]));
+            Assert.Empty(Stk.A(_h.Get("/api/bohao-import/list")["items"]));
             Assert.Equal("noreport", _h.Get("/api/bohao-import/report?pkg=ab12cd34-0123456789")["error"]);
             Assert.Equal(404, _h.Get("/api/bohao-import/open").Code);
         }
     }
 
     /// <summary>An import package as the exporter writes it: listed files, their hashes, and an auth block.</summary>
-    static class Bohao
+    static class BohaoPkg
     {
         public static byte[] Package(string via)
         {
