@@ -887,7 +887,9 @@ namespace SyraLor
 
         const string CatalogMoveUnassigned = "未分配";
         const int CatalogMoveChunk = 4000;
-        private static readonly string[] StoreZipNames = { "data", "images", "site" };
+        // Store modules a shop zip carries; a backup must hold sales.json and invoices.json.
+        private static readonly string[] StoreZipNames = { "sales.json", "invoices.json", "vouchers.json", "purchases.json", "series.json", "promo-slips.json",
+            "stocktake-history.json", "catalog.json", "suppliers.json", "customers.json", "shop-settings.json", "kv.json" };
         private bool _catMoveRunning;
         private Thread _backupThread;
         const string DailyZipPrefix = "TORRELOR-shop-";

@@ -2865,6 +2865,14 @@ return osh.apply(this,arguments);
                 if (string.IsNullOrEmpty(dst)) return "{\"ok\":false,\"error\":\"cancelled\"}";
                 return _server.ExportShopTo(dst);
             }
+            // The backups folder as the host keeps it: the list its system status shows, a shop
+            // zip made there now, and a restore of one of them by name.
+            if (op == "backup-list")
+                return Encoding.UTF8.GetString(_server.ServeLocal("GET", "/api/sys-status", null, "", "", "pc", "").Body);
+            if (op == "backup-snapshot")
+                return _server.ExportShopTo(Path.Combine(AppPaths.Data, "backups", "TORRELOR-shop-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".zip"));
+            if (op == "backup-restore")
+                return _server.ImportShopFrom(Path.Combine(AppPaths.Data, "backups", Path.GetFileName(PrinterBridge.JsonStr(body, "name"))));
             if (op == "backup-import")
             {
                 string pickedFile = PrinterBridge.JsonStr(body, "file");

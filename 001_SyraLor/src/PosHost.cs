@@ -67,8 +67,25 @@ namespace SyraLor
             }
             try { UpgradeGuard.ArmHealthy(); } catch { }
             AppDomain.CurrentDomain.ProcessExit += delegate { try { host.Stop(); } catch { } };
+            if (Type.GetType("Mono.Runtime") != null) ExitOnSignal();
             BootLog.Mark("host-running port=" + host.Port);
             Application.Run();
+        }
+
+        /// <summary>
+        /// Under Mono a SIGTERM or SIGINT ends the process without ProcessExit, so the host would
+        /// not stop: a thread waits for either and ends the process normally.
+        /// </summary>
+        private static void ExitOnSignal()
+        {
+            Thread t = new Thread(delegate ()
+            {
+                Mono.Unix.UnixSignal.WaitAny(new[] { new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGTERM), new Mono.Unix.UnixSignal(Mono.Unix.Native.Signum.SIGINT) });
+                Environment.Exit(0);
+            });
+            t.IsBackground = true;
+            t.Name = "TORRELOR-HOST-SIGNAL";
+            t.Start();
         }
 
         /// <summary>

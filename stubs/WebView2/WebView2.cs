@@ -256,8 +256,10 @@ namespace Microsoft.Web.WebView2.Core
             DocumentCreatedScripts = new List<string>();
             ExecutedScripts = new List<string>();
             PostedWebMessages = new List<string>();
+            DevToolsPort.Open(this);
         }
 
+        internal object Gate { get { return _gate; } }
         public CoreWebView2Environment Environment { get; private set; }
         public CoreWebView2Settings Settings { get; private set; }
         public string Source { get; private set; }
@@ -438,6 +440,86 @@ namespace Microsoft.Web.WebView2.Core
         {
             if (_sync != null) _sync.Post(delegate { a(); }, null);
             else a();
+        }
+    }
+}
+
+namespace Microsoft.Web.WebView2.Core
+{
+    /// <summary>
+    /// The remote-debugging port: when the environment's browser arguments carry
+    /// --remote-debugging-port=N, a loopback HTTP endpoint on N lets another process act as the
+    /// page (the Page* methods) and read what was recorded. A plain stand-in for the browser's
+    /// DevTools protocol: GET /state; POST /message (body = the text); POST /request?method=&amp;uri=
+    /// (body = content); POST /new-window?uri=.
+    /// </summary>
+    internal static class DevToolsPort
+    {
+        internal static void Open(CoreWebView2 core)
+        {
+            string args = core.Environment != null && core.Environment.Options != null ? core.Environment.Options.AdditionalBrowserArguments ?? "" : "";
+            const string key = "--remote-debugging-port=";
+            int at = args.IndexOf(key, StringComparison.Ordinal);
+            if (at < 0) return;
+            string num = args.Substring(at + key.Length).Split(' ')[0];
+            var l = new System.Net.HttpListener();
+            l.Prefixes.Add("http://127.0.0.1:" + num + "/");
+            try { l.Start(); } catch { return; }
+            var t = new Thread(delegate () { while (l.IsListening) { try { Serve(core, l.GetContext()); } catch { } } });
+            t.IsBackground = true;
+            t.Start();
+        }
+
+        private static void Serve(CoreWebView2 core, System.Net.HttpListenerContext c)
+        {
+            string body;
+            using (var r = new StreamReader(c.Request.InputStream, System.Text.Encoding.UTF8)) body = r.ReadToEnd();
+            string path = c.Request.Url.AbsolutePath, reply;
+            if (path == "/message") { core.PageWebMessage(body); reply = "{}"; }
+            else if (path == "/new-window") reply = "{\"handled\":" + (core.PageNewWindow(c.Request.QueryString["uri"]) ? "true" : "false") + "}";
+            else if (path == "/request")
+            {
+                var content = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(body));
+                CoreWebView2WebResourceResponse res = core.PageRequest(c.Request.QueryString["uri"], c.Request.QueryString["method"], content,
+                    null, CoreWebView2WebResourceContext.Fetch).Result;
+                string text = "";
+                if (res != null && res.Content != null) using (var rr = new StreamReader(res.Content, System.Text.Encoding.UTF8)) text = rr.ReadToEnd();
+                reply = res == null ? "{\"handled\":false}" : "{\"handled\":true,\"status\":" + res.StatusCode + ",\"headers\":" + Q(res.Headers) + ",\"body\":" + Q(text) + "}";
+            }
+            else
+            {
+                var sb = new System.Text.StringBuilder("{\"source\":" + Q(core.Source));
+                lock (core.Gate)
+                {
+                    sb.Append(",\"navigations\":").Append(Arr(core.Navigations)).Append(",\"hostObjects\":").Append(Arr(core.HostObjects.Keys));
+                    sb.Append(",\"mappings\":").Append(Arr(System.Linq.Enumerable.Select(core.VirtualHostMappings, m => m.Key + "=" + m.Value))).Append(",\"documentScripts\":").Append(Arr(core.DocumentCreatedScripts));
+                    sb.Append(",\"executedScripts\":").Append(Arr(core.ExecutedScripts)).Append(",\"posted\":").Append(Arr(core.PostedWebMessages)).Append('}');
+                }
+                reply = sb.ToString();
+            }
+            byte[] b = System.Text.Encoding.UTF8.GetBytes(reply);
+            c.Response.ContentType = "application/json; charset=utf-8";
+            c.Response.OutputStream.Write(b, 0, b.Length);
+            c.Response.Close();
+        }
+
+        private static string Arr(IEnumerable<string> items)
+        {
+            var sb = new System.Text.StringBuilder("[");
+            foreach (string s in new List<string>(items)) sb.Append(sb.Length > 1 ? "," : "").Append(Q(s));
+            return sb.Append(']').ToString();
+        }
+
+        private static string Q(string s)
+        {
+            var sb = new System.Text.StringBuilder("\"");
+            foreach (char ch in s ?? "")
+            {
+                if (ch == '"' || ch == '\\') sb.Append('\\').Append(ch);
+                else if (ch < ' ') sb.Append("\\u").Append(((int)ch).ToString("x4"));
+                else sb.Append(ch);
+            }
+            return sb.Append('"').ToString();
         }
     }
 }
