@@ -1187,7 +1187,7 @@ namespace SyraLor
         static readonly string[] UiFonts = { "m", "l", "xl" };
         static readonly string[] UiAccents = { "#2b7a5f", "#2a62b0", "#6b4fbb", "#b86418", "#b83535", "#2a7f9e", "#5f6b7a" };
         static readonly string[] UiDensities = { "std", "cmp", "big", "lite" };
-        static readonly string[] UiFields = { "uiTheme", "uiFont", "uiAccent", "uiDensity" };
+        static readonly string[] UiFields = { "theme", "font", "accent", "density" };
         const string YsTermsVer = "2026-10-23";
         /// <summary>
         /// In order: 30 s, 10 min, 30 min and 7 days. YsRecheckSkip is 6,048,000,000,000 ticks, so
