@@ -139,8 +139,8 @@ namespace SyraLor.Tests
             Assert.Equal(false, _ui.Fetch("GET", "https://example.invalid/x")["handled"]);
         }
 
-        // Web messages: store, users, a chunked shop upload and a boot-log line land through the
-        // host; a store message without a file name is dropped.
+        // Web messages: store, users, a chunked shop upload, ticket layout, held tickets and a
+        // boot-log line land through the host; a store message without a file name is dropped.
         [Fact]
         public void Web_messages_write_through_the_host()
         {
@@ -152,10 +152,14 @@ namespace SyraLor.Tests
             _ui.Page("torrelor-shop-chunk\n{\"id\":2,\"barcode\":\"8400000000024\",\"name\":\"mf-leche\",\"price\":2}],\"sales\":[]}");
             _ui.Page("torrelor-shop-end");
             _ui.Page("boot-log\nmf-mark");
+            _ui.Page("torrelor-ticket-layout\n{\"header\":\"mf-layout\"}");
+            _ui.Page("torrelor-held-tickets\n{\"tickets\":[{\"id\":\"mf-held\",\"items\":[]}]}");
             UiTill.WaitFile(Path.Combine(_ui.P.Data, "store", "starts-note.json"), "mf-1");
             UiTill.WaitFile(Path.Combine(_ui.P.Data, "users.json"), "mf-caja");
             UiTill.WaitFile(Path.Combine(_ui.P.Data, "shop.json"), "mf-leche");
             UiTill.WaitFile(Path.Combine(_ui.P.Data, "boot-log.txt"), "ui js mf-mark");
+            UiTill.WaitFile(Path.Combine(_ui.P.Data, "store", "ticket-layout.json"), "mf-layout");
+            UiTill.WaitFile(Path.Combine(_ui.P.Data, "store", "held-tickets.json"), "mf-held");
             Assert.DoesNotContain(Directory.GetFiles(Path.Combine(_ui.P.Data, "store")), f => File.ReadAllText(f).Contains("mf-dropped"));
         }
 
