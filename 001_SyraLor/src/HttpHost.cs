@@ -887,7 +887,9 @@ namespace SyraLor
 
         const string CatalogMoveUnassigned = "未分配";
         const int CatalogMoveChunk = 4000;
-        private static readonly string[] StoreZipNames = { "data", "images", "site" };
+        // Store modules a shop zip carries; a backup must hold sales.json and invoices.json.
+        private static readonly string[] StoreZipNames = { "sales.json", "invoices.json", "vouchers.json", "purchases.json", "series.json", "promo-slips.json",
+            "stocktake-history.json", "catalog.json", "suppliers.json", "customers.json", "shop-settings.json", "kv.json" };
         private bool _catMoveRunning;
         private Thread _backupThread;
         const string DailyZipPrefix = "TORRELOR-shop-";
@@ -1185,7 +1187,7 @@ namespace SyraLor
         static readonly string[] UiFonts = { "m", "l", "xl" };
         static readonly string[] UiAccents = { "#2b7a5f", "#2a62b0", "#6b4fbb", "#b86418", "#b83535", "#2a7f9e", "#5f6b7a" };
         static readonly string[] UiDensities = { "std", "cmp", "big", "lite" };
-        static readonly string[] UiFields = { "uiTheme", "uiFont", "uiAccent", "uiDensity" };
+        static readonly string[] UiFields = { "theme", "font", "accent", "density" };
         const string YsTermsVer = "2026-10-23";
         /// <summary>
         /// In order: 30 s, 10 min, 30 min and 7 days. YsRecheckSkip is 6,048,000,000,000 ticks, so
