@@ -56,6 +56,20 @@ namespace SyraLor.Tests
 
                 Reply state = InProc.Res(h.Call("FoodStateLocked", ""));
                 Assert.Single((object[])state["tabs"]);
+                Assert.Equal(true, InProc.Res(h.Call("Food5DayLocked", ""))["ok"]);
+
+                // The kitchen's ticket goes to its own network printer, set in the floor's settings.
+                using (var kitchen = new TcpPrinter())
+                {
+                    Op(h, "{\"op\":\"cfg\",\"uid\":\"fd-cfg1\",\"direct\":{\"kitchen\":{\"conn\":\"tcp\",\"ip\":\"127.0.0.1\",\"port\":\"" + kitchen.Port + "\",\"width\":\"58\"}}}");
+                    Reply pr = InProc.Res(h.Call("Food6PrintLocked", h.Req("POST", "/api/food/print"), Body("{\"dest\":\"kitchen\",\"image\":\"" + Png() + "\"}")));
+                    Assert.Equal(true, pr["ok"]);
+                    Assert.Equal(new byte[] { 0x1B, 0x40, 0x1D, 0x76, 0x30, 0x00, 48, 0 }, Sub(kitchen.Job(0), 8));
+                    Assert.Equal("no_direct", InProc.Res(h.Call("Food6PrintLocked", h.Req("POST", "/api/food/print"), Body("{\"dest\":\"bar\",\"image\":\"x\"}")))["error"]);
+                }
+                // The printed menu needs the menu engine, which this install does not have.
+                Assert.Equal("bad_ver", InProc.Res(h.Call("Food7Menu", h.Req("POST", "/api/food/menu"), Body("{\"ver\":\"99\"}")))["error"]);
+                Assert.Equal("no_engine", InProc.Res(h.Call("Food7Menu", h.Req("POST", "/api/food/menu"), Body("{\"ver\":\"01\"}")))["error"]);
             }
         }
 
@@ -85,6 +99,26 @@ namespace SyraLor.Tests
                 Assert.Equal("bad", ((Dictionary<string, object>)st["lic"])["why"]);
                 Assert.Equal(true, st["on"]);
             }
+        }
+
+        static string Png()
+        {
+            using (var bmp = new System.Drawing.Bitmap(200, 60))
+            using (var g = System.Drawing.Graphics.FromImage(bmp))
+            using (var ms = new System.IO.MemoryStream())
+            {
+                g.Clear(System.Drawing.Color.White);
+                g.FillRectangle(System.Drawing.Brushes.Black, 10, 10, 100, 20);
+                bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                return Convert.ToBase64String(ms.ToArray());
+            }
+        }
+
+        static byte[] Sub(byte[] b, int n)
+        {
+            var r = new byte[n];
+            Array.Copy(b, r, n);
+            return r;
         }
 
         static Reply InProcJson(object s)
