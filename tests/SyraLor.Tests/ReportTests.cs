@@ -7,9 +7,10 @@ using Xunit;
 namespace SyraLor.Tests
 {
     /// <summary>
-    /// A till of its own for the reports (J9): an owner and a cashier in users.json, two tickets of
-    /// today and yesterday pushed while the till has no shop file yet (so they stay live tickets),
-    /// then the catalogue saved through /api/db. The AI gate is read before the owner consents.
+    /// A till of its own for the reports (J9): an owner and a cashier in users.json, a catalogue,
+    /// and two tickets of today and yesterday still pending in live-tickets.json (not yet merged
+    /// into the sales store: the reports read them live). The AI gate is read before the owner
+    /// consents.
     /// </summary>
     public sealed class ReportHost : IDisposable
     {
@@ -21,23 +22,27 @@ namespace SyraLor.Tests
 
         public ReportHost()
         {
-            P = new PosProc(seed: d => File.WriteAllText(Path.Combine(d, "users.json"),
-                "{\"users\":[{\"username\":\"jefe\",\"password\":\"pw1\",\"owner\":true},{\"username\":\"caja\",\"password\":\"pw2\"}]}"));
+            string old = DateTime.Now.AddDays(-60).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            P = new PosProc(seed: d =>
+            {
+                File.WriteAllText(Path.Combine(d, "users.json"),
+                    "{\"users\":[{\"username\":\"jefe\",\"password\":\"pw1\",\"owner\":true},{\"username\":\"caja\",\"password\":\"pw2\"}]}");
+                File.WriteAllText(Path.Combine(d, "shop.json"), "{\"products\":["
+                    + "{\"id\":901,\"barcode\":\"8400000000901\",\"name\":\"Agua 1L\",\"price\":1.5,\"cost\":0.5,\"stock\":2,\"supplier\":\"Aguas SL\",\"category\":\"Bebidas\",\"createdAt\":\"" + old + "\"},"
+                    + "{\"id\":902,\"barcode\":\"8400000000902\",\"name\":\"Pan\",\"price\":1,\"cost\":0.4,\"stock\":50,\"supplier\":\"Horno SA\",\"category\":\"Panaderia\",\"createdAt\":\"" + old + "\"},"
+                    + "{\"id\":903,\"barcode\":\"8400000000903\",\"name\":\"Sal gruesa\",\"price\":2,\"cost\":1,\"stock\":40,\"supplier\":\"Horno SA\",\"category\":\"Despensa\",\"createdAt\":\"" + old + "\"}],"
+                    + "\"suppliers\":[{\"id\":1,\"name\":\"Aguas SL\"},{\"id\":2,\"name\":\"Horno SA\"}],"
+                    + "\"customers\":[{\"id\":7,\"name\":\"Ana Cliente\",\"phone\":\"600000007\"}]}");
+                File.WriteAllText(Path.Combine(d, "live-tickets.json"), "{\"sales\":["
+                    + "{\"uid\":\"rp-1\",\"ticket_number\":\"RP1\",\"created_at\":\"" + Today + "T10:15:00\",\"total\":45,\"payment_method\":\"cash\",\"customer_id\":7,"
+                    + "\"items\":[{\"product_id\":901,\"barcode\":\"8400000000901\",\"name\":\"Agua 1L\",\"quantity\":30,\"price\":1.5,\"subtotal\":45}]},"
+                    + "{\"uid\":\"rp-2\",\"ticket_number\":\"RP2\",\"created_at\":\"" + Yesterday + "T18:00:00\",\"total\":3,\"payment_method\":\"card\","
+                    + "\"items\":[{\"product_id\":902,\"barcode\":\"8400000000902\",\"name\":\"Pan\",\"quantity\":1,\"price\":1,\"subtotal\":1},"
+                    + "{\"product_id\":901,\"barcode\":\"8400000000901\",\"name\":\"Agua 1L\",\"quantity\":1,\"price\":2,\"subtotal\":2}]}],"
+                    + "\"stocks\":[]}");
+            });
             Gate = P.Get("/api/report-stats");
             Consent = P.Post("/api/torrelor-ai?kind=consent", new { agree = true, ver = Terms, pass = "pw1" });
-            string old = DateTime.Now.AddDays(-60).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-            P.Post("/api/ingest", "{\"sales\":["
-                + "{\"uid\":\"rp-1\",\"ticket_number\":\"RP1\",\"created_at\":\"" + Today + "T10:15:00\",\"total\":45,\"payment_method\":\"cash\",\"customer_id\":7,"
-                + "\"items\":[{\"product_id\":901,\"barcode\":\"8400000000901\",\"name\":\"Agua 1L\",\"quantity\":30,\"price\":1.5,\"subtotal\":45}]},"
-                + "{\"uid\":\"rp-2\",\"ticket_number\":\"RP2\",\"created_at\":\"" + Yesterday + "T18:00:00\",\"total\":3,\"payment_method\":\"card\","
-                + "\"items\":[{\"product_id\":902,\"barcode\":\"8400000000902\",\"name\":\"Pan\",\"quantity\":1,\"price\":1,\"subtotal\":1},"
-                + "{\"product_id\":901,\"barcode\":\"8400000000901\",\"name\":\"Agua 1L\",\"quantity\":1,\"price\":2,\"subtotal\":2}]}]}");
-            P.Post("/api/db", "{\"products\":["
-                + "{\"id\":901,\"barcode\":\"8400000000901\",\"name\":\"Agua 1L\",\"price\":1.5,\"cost\":0.5,\"stock\":2,\"supplier\":\"Aguas SL\",\"category\":\"Bebidas\",\"createdAt\":\"" + old + "\"},"
-                + "{\"id\":902,\"barcode\":\"8400000000902\",\"name\":\"Pan\",\"price\":1,\"cost\":0.4,\"stock\":50,\"supplier\":\"Horno SA\",\"category\":\"Panaderia\",\"createdAt\":\"" + old + "\"},"
-                + "{\"id\":903,\"barcode\":\"8400000000903\",\"name\":\"Sal gruesa\",\"price\":2,\"cost\":1,\"stock\":40,\"supplier\":\"Horno SA\",\"category\":\"Despensa\",\"createdAt\":\"" + old + "\"}],"
-                + "\"suppliers\":[{\"id\":1,\"name\":\"Aguas SL\"},{\"id\":2,\"name\":\"Horno SA\"}],"
-                + "\"customers\":[{\"id\":7,\"name\":\"Ana Cliente\",\"phone\":\"600000007\"}]}");
         }
 
         public void Dispose() { P.Dispose(); }
@@ -152,7 +157,7 @@ namespace SyraLor.Tests
         public void Query_extra_photo_find_and_status_tools()
         {
             // query-extra reads the catalogue index that the reports build; it does not build it.
-            _h.Get("/api/report-stats");
+            _h.Get("/api/report-insight?kind=slow");
             var item = Obj(Obj(_h.Get("/api/query-extra?ids=901")["items"])["901"]);
             Assert.Equal(true, item["found"]);
             Assert.Equal(31.0, Num(item["s30"]));
