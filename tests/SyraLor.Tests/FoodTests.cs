@@ -62,7 +62,7 @@ namespace SyraLor.Tests
                 using (var kitchen = new TcpPrinter())
                 {
                     Op(h, "{\"op\":\"cfg\",\"uid\":\"fd-cfg1\",\"direct\":{\"kitchen\":{\"conn\":\"tcp\",\"ip\":\"127.0.0.1\",\"port\":\"" + kitchen.Port + "\",\"width\":\"58\"}}}");
-                    Reply pr = InProc.Res(h.Call("Food6PrintLocked", h.Req("POST", "/api/food/print"), Body("{\"dest\":\"kitchen\",\"image\":\"" + Png() + "\"}")));
+                    Reply pr = InProc.Res(h.Call("Food6PrintLocked", h.Req("POST", "/api/food/print"), Body("{\"dest\":\"kitchen\",\"image\":\"" + DirectPrintTests.Png(200, 60) + "\"}")));
                     Assert.Equal(true, pr["ok"]);
                     Assert.Equal(new byte[] { 0x1B, 0x40, 0x1D, 0x76, 0x30, 0x00, 48, 0 }, Sub(kitchen.Job(0), 8));
                     Assert.Equal("no_direct", InProc.Res(h.Call("Food6PrintLocked", h.Req("POST", "/api/food/print"), Body("{\"dest\":\"bar\",\"image\":\"x\"}")))["error"]);
@@ -98,19 +98,6 @@ namespace SyraLor.Tests
                 var st = InProcJson(h.Call("FqStateJson"));
                 Assert.Equal("bad", ((Dictionary<string, object>)st["lic"])["why"]);
                 Assert.Equal(true, st["on"]);
-            }
-        }
-
-        static string Png()
-        {
-            using (var bmp = new System.Drawing.Bitmap(200, 60))
-            using (var g = System.Drawing.Graphics.FromImage(bmp))
-            using (var ms = new System.IO.MemoryStream())
-            {
-                g.Clear(System.Drawing.Color.White);
-                g.FillRectangle(System.Drawing.Brushes.Black, 10, 10, 100, 20);
-                bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-                return Convert.ToBase64String(ms.ToArray());
             }
         }
 

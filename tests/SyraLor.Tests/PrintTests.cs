@@ -144,6 +144,36 @@ namespace SyraLor.Tests
             }
         }
 
+        // A label printer of its own speaking TSPL: the label image goes out as one TSPL job.
+        [Fact]
+        public void Label_image_goes_to_a_tspl_label_printer()
+        {
+            using (var prn = new TcpPrinter())
+            using (var h = new InProc(d => File.WriteAllText(Path.Combine(d, "printer-direct.json"),
+                "{\"lMode\":\"tspl\",\"lConn\":\"tcp\",\"lIp\":\"127.0.0.1\",\"lPort\":\"" + prn.Port + "\",\"lGap\":\"3\"}")))
+            {
+                Assert.Equal("empty", h.Local("POST", "/api/print", "{\"paper\":\"label\"}")["error"]);
+                Assert.Equal(true, h.Local("POST", "/api/print", "{\"paper\":\"label\",\"image\":\"" + Png(160, 80) + "\"}")["ok"]);
+                string job = System.Text.Encoding.ASCII.GetString(prn.Job(0));
+                Assert.StartsWith("SIZE 20.0 mm,10.0 mm\r\nGAP 3.0 mm,0 mm\r\nDIRECTION 1\r\n", job);
+                Assert.Contains("BITMAP 0,0,20,80,0,", job);
+                Assert.EndsWith("\r\nPRINT 1,1\r\n", job);
+            }
+        }
+
+        internal static string Png(int w, int hgt)
+        {
+            using (var bmp = new System.Drawing.Bitmap(w, hgt))
+            using (var g = System.Drawing.Graphics.FromImage(bmp))
+            using (var ms = new MemoryStream())
+            {
+                g.Clear(System.Drawing.Color.White);
+                g.FillRectangle(System.Drawing.Brushes.Black, 10, 10, w / 2, hgt / 4);
+                bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                return Convert.ToBase64String(ms.ToArray());
+            }
+        }
+
         static byte[] Sub(byte[] b, int off, int n)
         {
             var r = new byte[n];
