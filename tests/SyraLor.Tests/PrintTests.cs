@@ -81,7 +81,7 @@ namespace SyraLor.Tests
                     Thread.Sleep(300);
                     Assert.Equal(0, prn.Count);
                 }
-                finally { _h.Post("/api/print-direct", new { tMode = "driver" }); }
+                finally { _h.Post("/api/print-direct", new { tMode = "driver", tConn = "queue", tIp = "", tPort = "9100", tWidth = "80" }); }
             }
         }
 
