@@ -88,8 +88,13 @@ namespace SyraLor.Tests
 
         public CloudHost()
         {
-            P = new PosProc("--host --test", d => File.WriteAllText(Path.Combine(d, "users.json"),
-                "{\"users\":[{\"username\":\"owner\",\"password\":\"" + OwnerPass + "\",\"owner\":true}]}"),
+            P = new PosProc("--host --test", d =>
+                {
+                    File.WriteAllText(Path.Combine(d, "users.json"),
+                        "{\"users\":[{\"username\":\"owner\",\"password\":\"" + OwnerPass + "\",\"owner\":true}]}");
+                    File.WriteAllText(Path.Combine(d, "shop.json"),
+                        "{\"products\":[{\"id\":1,\"barcode\":\"8400000009001\",\"name\":\"Cloud test\",\"price\":1}],\"sales\":[]}");
+                },
                 new Dictionary<string, string>
                 {
                     { "TORRELOR_TEST_RELAY_URL", Sink.Url + "/relay/" },
@@ -184,7 +189,7 @@ namespace SyraLor.Tests
             Assert.False(_sink.Saw("POST /relay/h/register"));
         }
 
-        // J17: yun images need a real yun code; the submit agent goes to its cloud only once an owner agrees.
+        // J17: yun images need a real yun code; the submit agent needs an owner's consent, then the licence.
         [Fact]
         public void Yun_images_and_submit()
         {
@@ -202,8 +207,12 @@ namespace SyraLor.Tests
             Assert.Equal("auth", Err(_h.Post("/api/yun-submit?action=set", new { on = true, agree = true, pass = "nope" })));
             Reply on = _h.Post("/api/yun-submit?action=set", new { on = true, agree = true, pass = CloudHost.OwnerPass });
             Assert.Equal(true, on["on"]);
-            Reply run = _h.Post("/api/yun-submit?action=run", new { });
-            Assert.True(_sink.Saw("", 0) || run.Code == 200, run.ToString());
+            // A run waits for the product index, then stops at the missing licence before the cloud.
+            string run = "";
+            for (int i = 0; i < 50 && (run == "" || run == "index"); i++, Thread.Sleep(100))
+                run = Convert.ToString(_h.Post("/api/yun-submit?action=run", new { })["run"]);
+            Assert.Equal("lic", run);
+            Assert.False(_sink.Saw("POST /yun"));
             Assert.Equal(true, _h.Post("/api/yun-submit?action=set", new { on = false })["ok"]);
         }
 
