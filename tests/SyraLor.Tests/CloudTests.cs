@@ -187,6 +187,17 @@ namespace SyraLor.Tests
             Assert.Equal("nolic", s["state"]);
             Assert.Equal("machine", s["error"]);
             Assert.False(_sink.Saw("POST /relay/h/register"));
+
+            // A web join arriving through the relay needs ECDH P-256, which Mono lacks: the envelope
+            // is refused as "bad", the way the code answers an envelope it cannot open.
+            using (var ip = new InProc())
+            {
+                byte[] env = new byte[4 + 65 + 16 + 32 + 32];
+                env[4] = 4;
+                object[] a = { env, null };
+                Assert.Null(typeof(HttpHost).GetMethod("RelayWebJoin", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(ip.Host, a));
+                Assert.Equal("bad", a[1]);
+            }
         }
 
         // J17: yun images need a real yun code; the submit agent needs an owner's consent, then the licence.
