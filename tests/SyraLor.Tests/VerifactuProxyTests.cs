@@ -71,8 +71,8 @@ namespace SyraLor.Tests
 
         static string Err(Reply r) { return Convert.ToString(r["error"]); }
 
-        // J19: the start page chooses sandbox and starts; the gateway reads the start.json the host
-        // wrote. The host's proxy and probe stop at the OS check (Windows 10/11); behind it the bridge
+        // J19: the start page chooses sandbox and starts (a test till never writes production); the
+        // gateway reads the start.json the host wrote. The host's proxy and probe stop at the OS check (Windows 10/11); behind it the bridge
         // reaches the gateway.
         [Fact]
         public void Verifactu_start_status_and_proxy_to_the_gateway()
@@ -87,6 +87,7 @@ namespace SyraLor.Tests
             var started = (Dictionary<string, object>)_h.Post("/api/vf-start", new { op = "start", user = "ana" })["state"];
             Assert.Equal(true, started["started"]);
             Assert.Equal("manual", started["startedBy"]);
+            Assert.Equal("SANDBOX", started["env"]);
             Reply again = _h.Post("/api/vf-start", new { op = "sandbox", on = false });
             Assert.Equal(409, again.Code);
             Assert.Equal("started", Err(again));
