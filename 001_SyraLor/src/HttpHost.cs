@@ -168,24 +168,25 @@ namespace SyraLor
         private Thread _kbThread;
         private int _kbFixN, _kbOutboxN, _kbDelN;
         private KbConfig _kbCfg;
+        // The event kinds KbCleanEvent keeps, and the AI notes' k/act values that KbNoteAi sends.
         private static readonly string[] KbKinds =
         {
-            "coo","en","ortografia_catalana","traduccion_castellano","xarop_direccio_viaXarop","qualitat_def"
+            "cat","uncat","zh","unzh","brand","fix","ai","mm","colmap"
         };
         private static readonly string[] KbAiK =
         {
-            "nova_categoria","categoria_asignada","atribut","historia_producte","estil_titol"
+            "loose","zerosold","minmax","minmax-spike","restock","purchase-gap"
         };
         private static readonly string[] KbAiAct =
         {
-            "accepta_nova_categoria","accepta_categoria","converteix_atribut_en_atribut",
-            "genera_historia_producte","percentatge_canvi_mides","visions"
+            "set","ignore","undo","ok","no","order","right","wrong"
         };
 
         private List<KbRow> _kbFixView;
+        // The lists KbRowsOf serves.
         private static readonly string[] KbViewTypes =
         {
-            "coo","en","ortografia_catalana_corregit","traduccion_castellano","xarop_direccio_viaXarop"
+            "cat","zh","brand","fix","colmap"
         };
         /// <summary>
         /// Static readonly without an initializer, so a static constructor is the only place it can

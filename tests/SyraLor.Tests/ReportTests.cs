@@ -182,6 +182,8 @@ namespace SyraLor.Tests
             Assert.Equal("empty", _h.Post("/api/kb?action=record", "")["error"]);
             Assert.Equal("ev", _h.Post("/api/kb?action=record", new { x = 1 })["error"]);
             Assert.Equal("action", _h.Get("/api/kb?action=nope")["error"]);
+            // The kinds the host itself notes are kept; any other is dropped.
+            Assert.Equal(1, _h.Post("/api/kb?action=record", "{\"ev\":[{\"t\":\"cat\",\"bc\":\"8400000000990\",\"name\":\"Agua\",\"c1\":\"Bebidas\"},{\"t\":\"coo\"}]}")["n"]);
 
             Assert.Equal("b", _h.Get("/api/yun-lookup")["error"]);
             Assert.Equal("lic", _h.Get("/api/yun-lookup?b=8400000000901")["error"]);
