@@ -567,8 +567,7 @@ namespace SyraLor
             var s = new LoySettings();
             if (string.IsNullOrEmpty(raw)) return s;
             string flat = LoyStripTiers(raw);
-            // On is forced off here, whatever the file says.
-            s.On = false;
+            s.On = LoyBool(flat, "on");
             s.EurPerPt = LoyDbl(flat, "eurPerPt", 1);
             if (s.EurPerPt < 0.01 || s.EurPerPt > BhStockMax) s.EurPerPt = 1;
             s.RedeemPts = LoyInt(flat, "redeemPts", 100);

@@ -300,12 +300,10 @@ namespace SyraLor
         const int HeldStkKeepDays = 7, HeldStkKeepMax = 200;
         const long HeldStkKeepMaxBytes = 60L * 1024 * 1024;
         /// <summary>
-        /// The first character must be a letter or a combining mark. It is followed by 3 to 80
-        /// letters, marks, spaces, dots, hyphens or apostrophes, so the total length is 4 to 81. A
-        /// three-letter name fails, and a digit anywhere fails. \p{M} lets names with decomposed
-        /// accents through.
+        /// The names HandleCostTaxUndo writes: a yyyyMMdd-HHmmss-fff stamp, an optional "-n"
+        /// counter, "-do" or "-undo", an optional "-ref" tail (CtuRef) and ".json".
         /// </summary>
-        private static readonly Regex CtuName = new Regex(@"^[\p{L}\p{M}][\p{L}\p{M} \.\-']{3,80}$", RegexOptions.Compiled);
+        private static readonly Regex CtuName = new Regex(@"^\d{8}-\d{6}-\d{3}(-\d{1,3})?-(do|undo)(-[A-Za-z0-9][A-Za-z0-9 \._\-]{3,60})?\.json$", RegexOptions.Compiled);
         /// <summary>
         /// 4 to 61 characters. The first must be an ASCII letter or digit; later ones may also be a
         /// space, dot, underscore or hyphen. Accented letters are rejected anywhere.
