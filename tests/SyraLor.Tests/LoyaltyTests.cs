@@ -1,0 +1,115 @@
+using System.Linq;
+using Xunit;
+
+namespace SyraLor.Tests
+{
+    // J23: loyalty points, member balance, credit and reservations, member codes, memos, layout.
+    [Collection("shop")]
+    public class LoyaltyTests
+    {
+        readonly PosProc _h;
+        public LoyaltyTests(ShopHost h) { _h = h.P; }
+
+        void Sell(string uid, int cid, double total, string pay)
+        {
+            _h.Post("/api/ingest", new { sales = new[] { new { uid, ticket_number = uid.ToUpperInvariant(), created_at = J.Now(), total, payment_method = pay, customer_id = cid,
+                items = new[] { new { product_id = 30, barcode = "8440000000030", quantity = 1, price = total, subtotal = total } } } } });
+        }
+
+        static object Cust(Reply state, int cid)
+        {
+            return J.A(state["customers"]).Select(J.D).FirstOrDefault(c => (int)c["id"] == cid);
+        }
+
+        [Fact]
+        public void Points_earned_by_a_customer_sale_are_redeemed_once_per_request()
+        {
+            Reply on = _h.Post("/api/loyalty", new { op = "settings", settings = new { on = true, eurPerPt = 1, redeemPts = 10, redeemEur = 1, minPts = 10 } });
+            Assert.Equal(true, J.D(on["settings"])["on"]);
+            Sell("loy-u1", 501, 25, "Efectivo");
+            Reply st = J.Until(() => _h.Get("/api/loyalty"), r => Cust(r, 501) != null);
+            Assert.Equal(25, J.D(Cust(st, 501))["points"]);
+
+            Reply red = _h.Post("/api/loyalty", new { op = "redeem", cid = 501, units = 2, req = "loy-req-01" });
+            Assert.Equal(20, red["pts"]);
+            Assert.Equal(5, red["bal"]);
+            Assert.Equal(red.Text, _h.Post("/api/loyalty", new { op = "redeem", cid = 501, units = 2, req = "loy-req-01" }).Text);
+            Assert.Equal("points", _h.Post("/api/loyalty", new { op = "redeem", cid = 501, units = 1 })["error"]);
+            Assert.Contains(J.A(_h.Get("/api/loyalty?op=log&cid=501")["log"]), l => (string)J.D(l)["kind"] == "redeem");
+            Assert.Equal("op", _h.Post("/api/loyalty", new { op = "nope" })["error"]);
+            Assert.Equal("args", _h.Post("/api/loyalty", new { op = "redeem", cid = 0, units = 1 })["error"]);
+        }
+
+        [Fact]
+        public void Member_balance_needs_the_owner_and_grows_with_sales()
+        {
+            var set = new { balOn = true, rate = 5, agree = true, rsvDays = 3 };
+            Assert.Equal("owner", _h.Post("/api/memweb", new { op = "settings", user = "dueno", pass = "bad", set })["error"]);
+            Assert.Equal(true, J.D(_h.Post("/api/memweb", new { op = "settings", user = "dueno", pass = "1234", set })["set"])["balOn"]);
+            Sell("mw-u1", 502, 40, "Efectivo");
+            Reply c = J.Until(() => _h.Get("/api/memweb?op=cust&cid=502"), r => J.N(r["bal"]) > 0);
+            Assert.Equal(2.0, J.N(c["bal"]));
+            Assert.Equal("json", _h.Post("/api/memweb", "not json")["error"]);
+            Assert.Equal("op", _h.Post("/api/memweb", new { op = "nope" })["error"]);
+        }
+
+        [Fact]
+        public void Credit_debt_is_paid_without_overpaying_and_a_reservation_closes_once()
+        {
+            Assert.Equal(true, _h.Post("/api/rsv-credit", new { op = "sw", on = true })["on"]);
+            Sell("cr-u1", 503, 30, "Credito");
+            J.Until(() => _h.Get("/api/rsv-credit"), r => J.A(r["crs"]).Any(x => (string)J.D(x)["uid"] == "cr-u1"));
+            Assert.Equal(20.0, J.N(_h.Post("/api/rsv-credit", new { op = "pay", uid = "cr-pay-01", cid = 503, amt = 10, method = "Efectivo" })["debt"]));
+            Reply over = _h.Post("/api/rsv-credit", new { op = "pay", uid = "cr-pay-02", cid = 503, amt = 50, method = "Efectivo" });
+            Assert.Equal("over", over["error"]);
+            Assert.Equal("method", _h.Post("/api/rsv-credit", new { op = "pay", uid = "cr-pay-03", cid = 503, amt = 1, method = "Bitcoin" })["error"]);
+
+            var items = new[] { new { pid = 30, bc = "8440000000030", nm = "Cafe Socio", q = 2, pr = 3.0 } };
+            Assert.Equal("open", J.D(_h.Post("/api/rsv-credit", new { op = "rsvAdd", uid = "cr-rsv-01", cid = 503, items })["rsv"])["st"]);
+            Assert.Equal("cancel", J.D(_h.Post("/api/rsv-credit", new { op = "rsvCancel", uid = "cr-rsv-01" })["rsv"])["st"]);
+            Assert.Equal("cancel", _h.Post("/api/rsv-credit", new { op = "rsvTake", uid = "cr-rsv-01" })["error"]);
+            Assert.Equal("items", _h.Post("/api/rsv-credit", new { op = "rsvAdd", uid = "cr-rsv-02", cid = 503, items = new object[0] })["error"]);
+        }
+
+        // The member-code cloud is not reachable here: codes are checked for form and age, a
+        // number that is a product's barcode is refused, and a join is kept locally, unlinked.
+        [Fact]
+        public void Member_codes_are_checked_locally_and_a_join_waits_for_the_cloud()
+        {
+            Assert.Equal(true, _h.Get("/api/ycode")["ok"]);
+            Assert.Equal("format", _h.Post("/api/ycode", new { op = "who", code = "YC2SHORT" })["error"]);
+            Assert.Equal("expired", _h.Post("/api/ycode", new { op = "who", code = "YC2" + new string('A', 26) + "000001" + new string('A', 103) })["error"]);
+            Assert.Equal("nformat", _h.Post("/api/ycode", new { op = "num", num = "12a456" })["error"]);
+            Assert.Equal("product", _h.Post("/api/ycode", new { op = "num", num = "654 321" })["error"]);
+            Assert.Equal("net", _h.Post("/api/ycode", new { op = "num", num = "111222" })["error"]);
+            Reply join = _h.Post("/api/ycode", new { op = "join", yid = new string('B', 26), jt = "jt-1", name = "Socia Nueva" });
+            Assert.Equal(false, join["linked"]);
+            Assert.Equal("net", join["error"]);
+            Assert.True((int)join["cid"] > 0);
+            Assert.Equal("yid", _h.Post("/api/ycode", new { op = "join", yid = "short", jt = "x" })["error"]);
+        }
+
+        [Fact]
+        public void Memos_merge_by_time_and_a_deletion_outlives_an_older_copy()
+        {
+            var n = J.D(J.A(_h.Post("/api/memos", new { notes = new[] { new { id = "memo-1", text = "Pedir pan" } } })["notes"]).Single(x => (string)J.D(x)["id"] == "memo-1"));
+            Assert.Equal("Pedir pan", n["text"]);
+            _h.Post("/api/memos", new { gone = new[] { new { id = "memo-1" } } });
+            Reply back = _h.Post("/api/memos", new { notes = new[] { new { id = "memo-1", text = "copia vieja", ts = 1000 } } });
+            Assert.DoesNotContain(J.A(back["notes"]), x => (string)J.D(x)["id"] == "memo-1");
+            Assert.Equal(true, _h.Get("/api/memos?rev=" + back["rev"])["unchanged"]);
+            Assert.Equal("bad json", _h.Post("/api/memos", "[1,")["error"]);
+        }
+
+        [Fact]
+        public void Yigo_layout_is_stored_and_answered_by_revision()
+        {
+            string rev = (string)_h.Post("/api/yigo-layout", new { layout = new { cols = 3, items = new[] { 30, 31 } } })["rev"];
+            Reply got = _h.Get("/api/yigo-layout");
+            Assert.Equal(rev, got["rev"]);
+            Assert.Equal(3, J.D(got["layout"])["cols"]);
+            Assert.Equal(true, _h.Get("/api/yigo-layout?rev=" + rev)["same"]);
+            Assert.Equal("empty", _h.Post("/api/yigo-layout", new byte[0])["error"]);
+        }
+    }
+}
