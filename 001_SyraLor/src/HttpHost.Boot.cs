@@ -34,6 +34,7 @@ namespace SyraLor
             // served while the new one builds.
             ImgListTtl = TimeSpan.FromMinutes(1).Ticks;
             ImgListDrop = TimeSpan.FromMinutes(10).Ticks;
+            _codeBootNotes = new List<string[]>();
         }
 
         /// <summary>The listening port, set by Start (0 before).</summary>

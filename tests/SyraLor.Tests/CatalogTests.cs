@@ -120,12 +120,16 @@ namespace SyraLor.Tests
         }
 
         [Fact]
-        public void Codestock_options_are_set_and_read()
+        public void Per_code_stock_starts_on_a_fresh_till_and_its_migration_report_is_marked_seen()
         {
             Assert.Equal(true, _h.Get("/api/codestock-opts")["ok"]);
             Assert.Equal(true, _h.Get("/api/codestock")["ok"]);
             Assert.StartsWith("PED-", (string)_h.Get("/api/codestock-order-no")["no"]);
-            Assert.Equal(true, _h.Get("/api/codestock-migrate")["none"]);
+            // The first index build moves the till to per-code stock once and leaves its report
+            // for the till to show, until it is marked seen.
+            Assert.Equal(false, _h.Get("/api/codestock-migrate")["seen"]);
+            Assert.Equal(true, _h.Post("/api/codestock-migrate", new { })["ok"]);
+            Assert.Equal(true, _h.Get("/api/codestock-migrate")["seen"]);
             Assert.Equal(405, _h.Post("/api/codestock", new { }).Code);
             Assert.Equal("args", _h.Post("/api/codestock-ok", new { id = 0 })["error"]);
         }
