@@ -103,6 +103,7 @@ namespace SyraLor.Tests
             Assert.Equal("not_found", _h.Get("/api/product?barcode=8420000000012")["error"]);
             string batch = (string)del["batch"];
             Assert.Contains(J.A(_h.Get("/api/prod-clean/bin")["batches"]), b => (string)J.D(b)["b"] == batch);
+            Assert.Equal(12, J.D(J.A(_h.Get("/api/prod-clean/bin-items?b=" + batch)["rows"]).Single())["id"]);
             Assert.Equal(1, _h.Post("/api/prod-clean/restore", new { b = batch, all = true })["n"]);
             Assert.Equal(12, _h.Get("/api/product?barcode=8420000000012")["id"]);
             Assert.Equal("batch", _h.Post("/api/prod-clean/restore", new { b = "no-such-batch" })["error"]);

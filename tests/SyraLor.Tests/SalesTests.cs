@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -100,6 +101,37 @@ namespace SyraLor.Tests
             Assert.Equal("ticket", noTicket["error"]);
             Assert.Equal("not_found", _h.Get("/api/sale?ticket=S3NOPE99")["error"]);
             Assert.Equal("k", _h.Get("/api/products-sold")["error"]);
+        }
+
+        [Fact]
+        public void Ingested_customers_and_counted_stock_are_kept()
+        {
+            Reply r = _h.Post("/api/ingest", new
+            {
+                customers = new[] { new { id = 601, name = "Cliente Ingesta", nif = "12345678Z" } },
+                stocks = new[] { new { id = 1, barcode = "8410000000011", stock = 7, stockSet = true } }
+            });
+            Assert.Equal(1, r["stocks"]);
+            Assert.Contains(J.A(_h.Get("/api/store?f=customers.json")["customers"]), c => (int)J.D(c)["id"] == 601 && (string)J.D(c)["code"] != "");
+            Assert.Equal(7.0, J.N(_h.Get("/api/product?barcode=8410000000011")["stock"]));
+        }
+
+        // POST /api/db is the page's whole-shop save: a post much thinner than a large catalogue
+        // on disk keeps the disk's catalogue, so a till holding a partial one cannot shrink it.
+        [Fact]
+        public void A_thin_shop_save_does_not_shrink_a_large_catalogue()
+        {
+            var sb = new StringBuilder("{\"products\":[");
+            for (int i = 1; i <= 500; i++)
+                sb.Append(i > 1 ? "," : "").Append("{\"id\":" + i + ",\"barcode\":\"845" + i.ToString("D10") + "\",\"name\":\"Producto de prueba " + i + "\",\"price\":1.5,\"stock\":3}");
+            sb.Append("],\"nextId\":501}");
+            using (var ip = new InProc(d => File.WriteAllText(Path.Combine(d, "shop.json"), sb.ToString())))
+            {
+                var one = new StringBuilder("{\"products\":[{\"id\":1,\"barcode\":\"8450000000001\",\"name\":\"Producto de prueba 1\"}],\"pad\":\"").Append('x', 4000).Append("\"}");
+                Assert.Equal(true, ip.Local("POST", "/api/db", one.ToString())["ok"]);
+                Assert.Equal(500, J.A(ip.Local("GET", "/api/db")["products"]).Length);
+                Assert.Equal("empty", ip.Local("POST", "/api/db", "")["error"]);
+            }
         }
 
         [Fact]
