@@ -124,15 +124,35 @@ namespace SyraLor.Tests
         public void Per_code_stock_starts_on_a_fresh_till_and_its_migration_report_is_marked_seen()
         {
             Assert.Equal(true, _h.Get("/api/codestock-opts")["ok"]);
-            Assert.Equal(true, _h.Get("/api/codestock")["ok"]);
-            Assert.StartsWith("PED-", (string)_h.Get("/api/codestock-order-no")["no"]);
-            // The first index build moves the till to per-code stock once and leaves its report
-            // for the till to show, until it is marked seen.
+            // Per-code stock starts once the product index is there (built for the first lookup).
+            _h.Get("/api/product?barcode=8420000000010");
+            J.Until(() => _h.Get("/api/codestock"), r => true.Equals(r["ok"]));
+            // That first build moves the till to per-code stock once and leaves its report for the
+            // till to show, until it is marked seen.
             Assert.Equal(false, _h.Get("/api/codestock-migrate")["seen"]);
             Assert.Equal(true, _h.Post("/api/codestock-migrate", new { })["ok"]);
             Assert.Equal(true, _h.Get("/api/codestock-migrate")["seen"]);
             Assert.Equal(405, _h.Post("/api/codestock", new { }).Code);
             Assert.Equal("args", _h.Post("/api/codestock-ok", new { id = 0 })["error"]);
+            Assert.StartsWith("PED-", (string)_h.Get("/api/codestock-order-no")["no"]);
+        }
+
+        // A purchase order is numbered once per uid and listed; mailing it goes to the shop's
+        // SMTP server, here one on this machine that does not answer.
+        [Fact]
+        public void Purchase_order_is_numbered_once_and_its_mail_fails_at_an_unreachable_server()
+        {
+            var order = new { uid = "cat-po-1", supplier = new { code = "CAT-SUP-9", name = "Proveedor Nueve" }, lines = new[] { new { id = 10, qty = 6 } } };
+            string no = (string)_h.Post("/api/codestock-order", order)["no"];
+            Assert.Equal(no, _h.Post("/api/codestock-order", order)["no"]);
+            Assert.Contains(J.A(_h.Get("/api/codestock-orders?supplier=CAT-SUP-9")["orders"]), o => (string)J.D(o)["no"] == no);
+            Assert.Equal("empty", _h.Post("/api/codestock-order", new { uid = "cat-po-2", lines = new object[0] })["error"]);
+
+            var mail = new { to = "compras@proveedor.example", no, pdf = Convert.ToBase64String(Encoding.ASCII.GetBytes("%PDF-1.4 pedido")) };
+            Assert.Equal("no_mail", _h.Post("/api/codestock-order-mail", mail)["error"]);
+            _h.Post("/api/store?f=mail.json", new { host = "127.0.0.1", port = 1, from = "tienda@tienda.example", ssl = false });
+            Assert.Equal("send", _h.Post("/api/codestock-order-mail", mail)["error"]);
+            Assert.Equal("to", _h.Post("/api/codestock-order-mail", new { to = "nadie" })["error"]);
         }
 
         // The phone seed: this PC itself gets only the sales parts; a phone paired with the join
