@@ -11,13 +11,13 @@ using Xunit;
 namespace SyraLor.Tests
 {
     // J4: products and catalogue.
-    [Collection("shop")]
+    [Collection("sales-shop")]
     public class CatalogTests
     {
         readonly PosProc _h;
-        public CatalogTests(ShopHost h) { _h = h.P; }
+        public CatalogTests(SalesShopHost h) { _h = h.P; }
 
-        static int Id(Reply r) { return (int)J.D(r["product"])["id"]; }
+        static int Id(Reply r) { return (int)Sj.D(r["product"])["id"]; }
 
         [Fact]
         public void Added_product_is_found_by_code_name_category_and_discount()
@@ -28,15 +28,15 @@ namespace SyraLor.Tests
             Assert.Equal(id, Id(_h.Post("/api/product-add", new { barcode = "8420000000099", name = "Yogur otra vez", price = 9 })));
 
             Assert.Equal("Yogur Catalogo", _h.Get("/api/product?barcode=8420000000099")["name"]);
-            Assert.Contains(J.A(_h.Get("/api/products?q=yogur")["products"]), p => (int)J.D(p)["id"] == id);
-            Assert.Contains(J.A(_h.Get("/api/catalog-find?q=yogur")["products"]), p => (int)J.D(p)["id"] == id);
-            Assert.Contains(J.A(_h.Get("/api/catalog-counts")["rows"]), row => (string)J.A(row)[0] == "Lacteos");
-            Assert.Contains(J.A(_h.Get("/api/catalog-products?cat=Lacteos")["products"]), p => (int)J.D(p)["id"] == id);
-            Assert.Equal("barcode", J.D(J.A(_h.Get("/api/code-check?barcode=8420000000099")["clash"]).Single())["field"]);
-            Assert.Empty(J.A(_h.Get("/api/code-check?barcode=8420000000099&id=" + id)["clash"]));
+            Assert.Contains(Sj.A(_h.Get("/api/products?q=yogur")["products"]), p => (int)Sj.D(p)["id"] == id);
+            Assert.Contains(Sj.A(_h.Get("/api/catalog-find?q=yogur")["products"]), p => (int)Sj.D(p)["id"] == id);
+            Assert.Contains(Sj.A(_h.Get("/api/catalog-counts")["rows"]), row => (string)Sj.A(row)[0] == "Lacteos");
+            Assert.Contains(Sj.A(_h.Get("/api/catalog-products?cat=Lacteos")["products"]), p => (int)Sj.D(p)["id"] == id);
+            Assert.Equal("barcode", Sj.D(Sj.A(_h.Get("/api/code-check?barcode=8420000000099")["clash"]).Single())["field"]);
+            Assert.Empty(Sj.A(_h.Get("/api/code-check?barcode=8420000000099&id=" + id)["clash"]));
 
             Assert.Equal(15, _h.Post("/api/product-discount", new { barcode = "8420000000099", discount = 15 })["discount"]);
-            Assert.Contains(J.A(_h.Get("/api/discount-products")["products"]), p => (int)J.D(p)["id"] == id);
+            Assert.Contains(Sj.A(_h.Get("/api/discount-products")["products"]), p => (int)Sj.D(p)["id"] == id);
             Assert.True((int)_h.Get("/api/prod-digest")["total"] >= 10);
             Assert.Equal(true, _h.Get("/api/prod-snap")["ok"]);
             Assert.Equal("hub", _h.Get("/api/prod-rebuild")["role"]);
@@ -56,22 +56,22 @@ namespace SyraLor.Tests
         public void Merge_joins_stock_and_codes_and_a_code_can_be_split_off_again()
         {
             Reply codes = _h.Post("/api/product-codes", new { id = 10, barcode = "8420000000010", add = new[] { "LECHECAT1" } });
-            Assert.Equal(new object[] { "LECHECAT1" }, J.A(codes["added"]));
-            Assert.Equal("LECHECAT1", J.D(J.A(_h.Post("/api/product-codes", new { id = 11, add = new[] { "LECHECAT1" } })["refused"]).Single())["code"]);
+            Assert.Equal(new object[] { "LECHECAT1" }, Sj.A(codes["added"]));
+            Assert.Equal("LECHECAT1", Sj.D(Sj.A(_h.Post("/api/product-codes", new { id = 11, add = new[] { "LECHECAT1" } })["refused"]).Single())["code"]);
 
             Reply m = _h.Post("/api/product-merge", new { into = 10, from = 11, uid = "cat-merge-1" });
-            Assert.Equal(15.0, J.N(J.D(m["into"])["stock"]));
-            Assert.Contains("8420000000011", J.A(m["codes"]).Cast<string>());
+            Assert.Equal(15.0, Sj.N(Sj.D(m["into"])["stock"]));
+            Assert.Contains("8420000000011", Sj.A(m["codes"]).Cast<string>());
             Assert.Equal(10, _h.Get("/api/product?barcode=8420000000011")["id"]);
-            Assert.Contains(J.A(_h.Get("/api/product-merge")["rows"]), r => (string)J.D(r)["uid"] == "cat-merge-1");
+            Assert.Contains(Sj.A(_h.Get("/api/product-merge")["rows"]), r => (string)Sj.D(r)["uid"] == "cat-merge-1");
             Assert.Equal("from_gone", _h.Post("/api/product-merge", new { into = 10, from = 11 })["error"]);
-            Reply gone = J.Until(() => _h.Get("/api/sync-gone"), r => J.A(r["deletedProducts"]).Any(p => (int)J.D(p)["id"] == 11));
-            Assert.Contains(J.A(gone["deletedProducts"]), p => (int)J.D(p)["id"] == 11);
+            Reply gone = Sj.Until(() => _h.Get("/api/sync-gone"), r => Sj.A(r["deletedProducts"]).Any(p => (int)Sj.D(p)["id"] == 11));
+            Assert.Contains(Sj.A(gone["deletedProducts"]), p => (int)Sj.D(p)["id"] == 11);
 
             Reply split = _h.Post("/api/codestock-split", new { id = 10, code = "LECHECAT1", name = "Leche Catalogo Sin Lactosa", uid = "cat-split-1" });
             Assert.Equal(true, split["ok"]);
             Assert.Equal("LECHECAT1", _h.Get("/api/product?barcode=LECHECAT1")["barcode"]);
-            Assert.Contains(J.A(_h.Get("/api/codestock-splits")["items"]), r => (string)J.D(r)["uid"] == "cat-split-1");
+            Assert.Contains(Sj.A(_h.Get("/api/codestock-splits")["items"]), r => (string)Sj.D(r)["uid"] == "cat-split-1");
             Assert.Equal("code", _h.Post("/api/codestock-split", new { id = 10, code = "NOTHERE1" })["error"]);
             Assert.Equal("args", _h.Post("/api/codestock-split", new { id = 10 })["error"]);
         }
@@ -95,15 +95,15 @@ namespace SyraLor.Tests
         public void Cleanup_moves_unsold_products_to_the_bin_with_the_owner_password_and_restores_them()
         {
             var crit = new { days = 30, stock = 1, q = "limpia cristales" };
-            Reply scan = J.Until(() => _h.Get("/api/prod-clean/scan?days=30&stock=1&q=limpia%20cristales"), r => true.Equals(r["ready"]));
-            Assert.Contains(J.A(scan["rows"]), r => (int)J.D(r)["id"] == 12);
+            Reply scan = Sj.Until(() => _h.Get("/api/prod-clean/scan?days=30&stock=1&q=limpia%20cristales"), r => true.Equals(r["ready"]));
+            Assert.Contains(Sj.A(scan["rows"]), r => (int)Sj.D(r)["id"] == 12);
             Assert.Equal("auth", _h.Post("/api/prod-clean/delete", new { pass = "0000", ids = new[] { 12 }, crit })["error"]);
             Reply del = _h.Post("/api/prod-clean/delete", new { pass = "1234", ids = new[] { 12 }, crit });
             Assert.Equal(1, del["n"]);
             Assert.Equal("not_found", _h.Get("/api/product?barcode=8420000000012")["error"]);
             string batch = (string)del["batch"];
-            Assert.Contains(J.A(_h.Get("/api/prod-clean/bin")["batches"]), b => (string)J.D(b)["b"] == batch);
-            Assert.Equal(12, J.D(J.A(_h.Get("/api/prod-clean/bin-items?b=" + batch)["rows"]).Single())["id"]);
+            Assert.Contains(Sj.A(_h.Get("/api/prod-clean/bin")["batches"]), b => (string)Sj.D(b)["b"] == batch);
+            Assert.Equal(12, Sj.D(Sj.A(_h.Get("/api/prod-clean/bin-items?b=" + batch)["rows"]).Single())["id"]);
             Assert.Equal(1, _h.Post("/api/prod-clean/restore", new { b = batch, all = true })["n"]);
             Assert.Equal(12, _h.Get("/api/product?barcode=8420000000012")["id"]);
             Assert.Equal("batch", _h.Post("/api/prod-clean/restore", new { b = "no-such-batch" })["error"]);
@@ -116,7 +116,7 @@ namespace SyraLor.Tests
             Assert.Equal("sup", _h.Get("/api/excel-colmap?sup=Proveedor%20A")["error"]);
             Assert.Null(_h.Get("/api/excel-colmap?sup=CAT-SUP-1")["entry"]);
             Assert.Equal(true, _h.Post("/api/excel-colmap?sup=CAT-SUP-1", new { map = new { barcode = "B", name = "C" }, header = 2 })["ok"]);
-            Assert.Equal("C", J.D(J.D(_h.Get("/api/excel-colmap?sup=CAT-SUP-1")["entry"])["map"])["name"]);
+            Assert.Equal("C", Sj.D(Sj.D(_h.Get("/api/excel-colmap?sup=CAT-SUP-1")["entry"])["map"])["name"]);
             Assert.Equal("body", _h.Post("/api/excel-colmap?sup=CAT-SUP-1", new { x = 1 })["error"]);
         }
 
@@ -126,7 +126,7 @@ namespace SyraLor.Tests
             Assert.Equal(true, _h.Get("/api/codestock-opts")["ok"]);
             // Per-code stock starts once the product index is there (built for the first lookup).
             _h.Get("/api/product?barcode=8420000000010");
-            J.Until(() => _h.Get("/api/codestock"), r => true.Equals(r["ok"]));
+            Sj.Until(() => _h.Get("/api/codestock"), r => true.Equals(r["ok"]));
             // That first build moves the till to per-code stock once and leaves its report for the
             // till to show, until it is marked seen.
             Assert.Equal(false, _h.Get("/api/codestock-migrate")["seen"]);
@@ -145,7 +145,7 @@ namespace SyraLor.Tests
             var order = new { uid = "cat-po-1", supplier = new { code = "CAT-SUP-9", name = "Proveedor Nueve" }, lines = new[] { new { id = 10, qty = 6 } } };
             string no = (string)_h.Post("/api/codestock-order", order)["no"];
             Assert.Equal(no, _h.Post("/api/codestock-order", order)["no"]);
-            Assert.Contains(J.A(_h.Get("/api/codestock-orders?supplier=CAT-SUP-9")["orders"]), o => (string)J.D(o)["no"] == no);
+            Assert.Contains(Sj.A(_h.Get("/api/codestock-orders?supplier=CAT-SUP-9")["orders"]), o => (string)Sj.D(o)["no"] == no);
             Assert.Equal("empty", _h.Post("/api/codestock-order", new { uid = "cat-po-2", lines = new object[0] })["error"]);
 
             var mail = new { to = "compras@proveedor.example", no, pdf = Convert.ToBase64String(Encoding.ASCII.GetBytes("%PDF-1.4 pedido")) };
@@ -200,7 +200,7 @@ namespace SyraLor.Tests
             {
                 string reply = (string)rpc.Invoke(form, new object[] { "torrelor-rpc\n7\nxlsx\n{\"b64\":\"" + Convert.ToBase64String(file) + "\"}" });
                 Assert.StartsWith("torrelor-rpc\n7\n", reply);
-                var o = J.D(PosProc.Json.DeserializeObject(reply.Substring("torrelor-rpc\n7\n".Length)));
+                var o = Sj.D(PosProc.Json.DeserializeObject(reply.Substring("torrelor-rpc\n7\n".Length)));
                 return o.ContainsKey("csv") ? (string)o["csv"] : "error:" + o["error"];
             };
             string want = "Codigo,Nombre,Precio\r\n8420000000077,Agua Hoja,0.5\r\n";

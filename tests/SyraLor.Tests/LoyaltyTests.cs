@@ -4,38 +4,38 @@ using Xunit;
 namespace SyraLor.Tests
 {
     // J23: loyalty points, member balance, credit and reservations, member codes, memos, layout.
-    [Collection("shop")]
+    [Collection("sales-shop")]
     public class LoyaltyTests
     {
         readonly PosProc _h;
-        public LoyaltyTests(ShopHost h) { _h = h.P; }
+        public LoyaltyTests(SalesShopHost h) { _h = h.P; }
 
         void Sell(string uid, int cid, double total, string pay)
         {
-            _h.Post("/api/ingest", new { sales = new[] { new { uid, ticket_number = uid.ToUpperInvariant(), created_at = J.Now(), total, payment_method = pay, customer_id = cid,
+            _h.Post("/api/ingest", new { sales = new[] { new { uid, ticket_number = uid.ToUpperInvariant(), created_at = Sj.Now(), total, payment_method = pay, customer_id = cid,
                 items = new[] { new { product_id = 30, barcode = "8440000000030", quantity = 1, price = total, subtotal = total } } } } });
         }
 
         static object Cust(Reply state, int cid)
         {
-            return J.A(state["customers"]).Select(J.D).FirstOrDefault(c => (int)c["id"] == cid);
+            return Sj.A(state["customers"]).Select(Sj.D).FirstOrDefault(c => (int)c["id"] == cid);
         }
 
         [Fact]
         public void Points_earned_by_a_customer_sale_are_redeemed_once_per_request()
         {
             Reply on = _h.Post("/api/loyalty", new { op = "settings", settings = new { on = true, eurPerPt = 1, redeemPts = 10, redeemEur = 1, minPts = 10 } });
-            Assert.Equal(true, J.D(on["settings"])["on"]);
+            Assert.Equal(true, Sj.D(on["settings"])["on"]);
             Sell("loy-u1", 501, 25, "Efectivo");
-            Reply st = J.Until(() => _h.Get("/api/loyalty"), r => Cust(r, 501) != null);
-            Assert.Equal(25, J.D(Cust(st, 501))["points"]);
+            Reply st = Sj.Until(() => _h.Get("/api/loyalty"), r => Cust(r, 501) != null);
+            Assert.Equal(25, Sj.D(Cust(st, 501))["points"]);
 
             Reply red = _h.Post("/api/loyalty", new { op = "redeem", cid = 501, units = 2, req = "loy-req-01" });
             Assert.Equal(20, red["pts"]);
             Assert.Equal(5, red["bal"]);
             Assert.Equal(red.Text, _h.Post("/api/loyalty", new { op = "redeem", cid = 501, units = 2, req = "loy-req-01" }).Text);
             Assert.Equal("points", _h.Post("/api/loyalty", new { op = "redeem", cid = 501, units = 1 })["error"]);
-            Assert.Contains(J.A(_h.Get("/api/loyalty?op=log&cid=501")["log"]), l => (string)J.D(l)["kind"] == "redeem");
+            Assert.Contains(Sj.A(_h.Get("/api/loyalty?op=log&cid=501")["log"]), l => (string)Sj.D(l)["kind"] == "redeem");
             Assert.Equal("op", _h.Post("/api/loyalty", new { op = "nope" })["error"]);
             Assert.Equal("args", _h.Post("/api/loyalty", new { op = "redeem", cid = 0, units = 1 })["error"]);
         }
@@ -45,10 +45,10 @@ namespace SyraLor.Tests
         {
             var set = new { balOn = true, rate = 5, agree = true, rsvDays = 3 };
             Assert.Equal("owner", _h.Post("/api/memweb", new { op = "settings", user = "dueno", pass = "bad", set })["error"]);
-            Assert.Equal(true, J.D(_h.Post("/api/memweb", new { op = "settings", user = "dueno", pass = "1234", set })["set"])["balOn"]);
+            Assert.Equal(true, Sj.D(_h.Post("/api/memweb", new { op = "settings", user = "dueno", pass = "1234", set })["set"])["balOn"]);
             Sell("mw-u1", 502, 40, "Efectivo");
-            Reply c = J.Until(() => _h.Get("/api/memweb?op=cust&cid=502"), r => J.N(r["bal"]) > 0);
-            Assert.Equal(2.0, J.N(c["bal"]));
+            Reply c = Sj.Until(() => _h.Get("/api/memweb?op=cust&cid=502"), r => Sj.N(r["bal"]) > 0);
+            Assert.Equal(2.0, Sj.N(c["bal"]));
             Assert.Equal("json", _h.Post("/api/memweb", "not json")["error"]);
             Assert.Equal("op", _h.Post("/api/memweb", new { op = "nope" })["error"]);
         }
@@ -58,15 +58,15 @@ namespace SyraLor.Tests
         {
             Assert.Equal(true, _h.Post("/api/rsv-credit", new { op = "sw", on = true })["on"]);
             Sell("cr-u1", 503, 30, "Credito");
-            J.Until(() => _h.Get("/api/rsv-credit"), r => J.A(r["crs"]).Any(x => (string)J.D(x)["uid"] == "cr-u1"));
-            Assert.Equal(20.0, J.N(_h.Post("/api/rsv-credit", new { op = "pay", uid = "cr-pay-01", cid = 503, amt = 10, method = "Efectivo" })["debt"]));
+            Sj.Until(() => _h.Get("/api/rsv-credit"), r => Sj.A(r["crs"]).Any(x => (string)Sj.D(x)["uid"] == "cr-u1"));
+            Assert.Equal(20.0, Sj.N(_h.Post("/api/rsv-credit", new { op = "pay", uid = "cr-pay-01", cid = 503, amt = 10, method = "Efectivo" })["debt"]));
             Reply over = _h.Post("/api/rsv-credit", new { op = "pay", uid = "cr-pay-02", cid = 503, amt = 50, method = "Efectivo" });
             Assert.Equal("over", over["error"]);
             Assert.Equal("method", _h.Post("/api/rsv-credit", new { op = "pay", uid = "cr-pay-03", cid = 503, amt = 1, method = "Bitcoin" })["error"]);
 
             var items = new[] { new { pid = 30, bc = "8440000000030", nm = "Cafe Socio", q = 2, pr = 3.0 } };
-            Assert.Equal("open", J.D(_h.Post("/api/rsv-credit", new { op = "rsvAdd", uid = "cr-rsv-01", cid = 503, items })["rsv"])["st"]);
-            Assert.Equal("cancel", J.D(_h.Post("/api/rsv-credit", new { op = "rsvCancel", uid = "cr-rsv-01" })["rsv"])["st"]);
+            Assert.Equal("open", Sj.D(_h.Post("/api/rsv-credit", new { op = "rsvAdd", uid = "cr-rsv-01", cid = 503, items })["rsv"])["st"]);
+            Assert.Equal("cancel", Sj.D(_h.Post("/api/rsv-credit", new { op = "rsvCancel", uid = "cr-rsv-01" })["rsv"])["st"]);
             Assert.Equal("cancel", _h.Post("/api/rsv-credit", new { op = "rsvTake", uid = "cr-rsv-01" })["error"]);
             Assert.Equal("items", _h.Post("/api/rsv-credit", new { op = "rsvAdd", uid = "cr-rsv-02", cid = 503, items = new object[0] })["error"]);
         }
@@ -92,11 +92,11 @@ namespace SyraLor.Tests
         [Fact]
         public void Memos_merge_by_time_and_a_deletion_outlives_an_older_copy()
         {
-            var n = J.D(J.A(_h.Post("/api/memos", new { notes = new[] { new { id = "memo-1", text = "Pedir pan" } } })["notes"]).Single(x => (string)J.D(x)["id"] == "memo-1"));
+            var n = Sj.D(Sj.A(_h.Post("/api/memos", new { notes = new[] { new { id = "memo-1", text = "Pedir pan" } } })["notes"]).Single(x => (string)Sj.D(x)["id"] == "memo-1"));
             Assert.Equal("Pedir pan", n["text"]);
             _h.Post("/api/memos", new { gone = new[] { new { id = "memo-1" } } });
             Reply back = _h.Post("/api/memos", new { notes = new[] { new { id = "memo-1", text = "copia vieja", ts = 1000 } } });
-            Assert.DoesNotContain(J.A(back["notes"]), x => (string)J.D(x)["id"] == "memo-1");
+            Assert.DoesNotContain(Sj.A(back["notes"]), x => (string)Sj.D(x)["id"] == "memo-1");
             Assert.Equal(true, _h.Get("/api/memos?rev=" + back["rev"])["unchanged"]);
             Assert.Equal("bad json", _h.Post("/api/memos", "[1,")["error"]);
         }
@@ -107,7 +107,7 @@ namespace SyraLor.Tests
             string rev = (string)_h.Post("/api/yigo-layout", new { layout = new { cols = 3, items = new[] { 30, 31 } } })["rev"];
             Reply got = _h.Get("/api/yigo-layout");
             Assert.Equal(rev, got["rev"]);
-            Assert.Equal(3, J.D(got["layout"])["cols"]);
+            Assert.Equal(3, Sj.D(got["layout"])["cols"]);
             Assert.Equal(true, _h.Get("/api/yigo-layout?rev=" + rev)["same"]);
             Assert.Equal("empty", _h.Post("/api/yigo-layout", new byte[0])["error"]);
         }

@@ -4,33 +4,33 @@ using Xunit;
 namespace SyraLor.Tests
 {
     // J5: promotions, coupons, gift vouchers and price alerts.
-    [Collection("shop")]
+    [Collection("sales-shop")]
     public class PromoTests
     {
         readonly PosProc _h;
-        public PromoTests(ShopHost h) { _h = h.P; }
+        public PromoTests(SalesShopHost h) { _h = h.P; }
 
         [Fact]
         public void Promo_sheet_prices_its_items_and_its_coupon_is_used_once()
         {
             Reply made = _h.Post("/api/promo-prices", new { @new = true, items = new[] { new { barcode = "8430000000020", price = 0.45 } } });
-            var sheet = J.A(made["sheets"]).Select(J.D).Last();
+            var sheet = Sj.A(made["sheets"]).Select(Sj.D).Last();
             string code = (string)sheet["code"];
-            var item = J.D(J.A(sheet["items"]).Single());
+            var item = Sj.D(Sj.A(sheet["items"]).Single());
             Assert.Equal("Agua Promo", item["name"]);
-            Assert.Equal(0.6, J.N(item["retail"]));
+            Assert.Equal(0.6, Sj.N(item["retail"]));
 
             Reply upd = _h.Post("/api/promo-prices", new { code, on = true, items = new[] { new { barcode = "8430000000020", price = 0.4 }, new { barcode = "8430000000021", price = 1.0 } } });
-            var after = J.A(upd["sheets"]).Select(J.D).Single(s => (string)s["code"] == code);
+            var after = Sj.A(upd["sheets"]).Select(Sj.D).Single(s => (string)s["code"] == code);
             Assert.Equal(true, after["on"]);
             Assert.Equal(2, after["n"]);
 
-            var slip = J.D(_h.Post("/api/promo-slips", new { issue = true, sheet = code, sale = "PR-T0001" })["slip"]);
+            var slip = Sj.D(_h.Post("/api/promo-slips", new { issue = true, sheet = code, sale = "PR-T0001" })["slip"]);
             string sc = (string)slip["code"];
             Assert.Equal(false, slip["used"]);
-            Assert.Equal(true, J.D(_h.Post("/api/promo-slips", new { use = true, code = sc })["slip"])["used"]);
-            Assert.Equal(true, J.D(_h.Post("/api/promo-slips", new { use = true, code = sc })["slip"])["used"]);
-            Assert.Equal(sc, J.D(J.A(_h.Get("/api/promo-slips?sale=PR-T0001")["slips"]).Single())["code"]);
+            Assert.Equal(true, Sj.D(_h.Post("/api/promo-slips", new { use = true, code = sc })["slip"])["used"]);
+            Assert.Equal(true, Sj.D(_h.Post("/api/promo-slips", new { use = true, code = sc })["slip"])["used"]);
+            Assert.Equal(sc, Sj.D(Sj.A(_h.Get("/api/promo-slips?sale=PR-T0001")["slips"]).Single())["code"]);
         }
 
         [Fact]
@@ -49,10 +49,10 @@ namespace SyraLor.Tests
         public void Gift_voucher_tiers_are_kept_in_order_and_a_post_without_on_changes_nothing()
         {
             Reply set = _h.Post("/api/vale-gift", new { on = true, tiers = new[] { new { min = 100, amount = 12 }, new { min = 50, amount = 5 } } });
-            Assert.Equal(new[] { 50.0, 100.0 }, J.A(set["tiers"]).Select(t => J.N(J.D(t)["min"])).ToArray());
-            Assert.Equal(5.0, J.N(set["amount"]));
+            Assert.Equal(new[] { 50.0, 100.0 }, Sj.A(set["tiers"]).Select(t => Sj.N(Sj.D(t)["min"])).ToArray());
+            Assert.Equal(5.0, Sj.N(set["amount"]));
             Assert.Equal(true, _h.Post("/api/vale-gift", new { min = 1 })["on"]);
-            Assert.Equal(50.0, J.N(_h.Get("/api/vale-gift")["min"]));
+            Assert.Equal(50.0, Sj.N(_h.Get("/api/vale-gift")["min"]));
             Assert.Equal("empty", _h.Post("/api/vale-gift", new byte[0])["error"]);
         }
 
@@ -62,13 +62,13 @@ namespace SyraLor.Tests
             Assert.Equal(true, _h.Post("/api/price-alerts", new { op = "palon", on = true })["palOn"]);
             Assert.Equal("markup", _h.Post("/api/price-alerts", new { op = "markup", id = "21", markup = 50 })["error"]);
             _h.Post("/api/price-alerts", new { op = "markup", id = "21", markup = 1.5 });
-            Assert.Equal(1.5, J.N(_h.Get("/api/price-alerts?mk=21")["markup"]));
+            Assert.Equal(1.5, Sj.N(_h.Get("/api/price-alerts?mk=21")["markup"]));
 
             Reply ing = _h.Post("/api/ingest", new { products = new[] { new { id = 21, barcode = "8430000000021", name = "Pan Promo", cost = 1.2 } } });
-            Assert.Equal(1.85, J.N(J.D(J.A(ing["markupRows"]).Single())["price"]));
-            var alert = J.D(J.A(_h.Get("/api/price-alerts")["items"]).Single(i => (string)J.D(i)["key"] == "L:21"));
+            Assert.Equal(1.85, Sj.N(Sj.D(Sj.A(ing["markupRows"]).Single())["price"]));
+            var alert = Sj.D(Sj.A(_h.Get("/api/price-alerts")["items"]).Single(i => (string)Sj.D(i)["key"] == "L:21"));
             Assert.Equal("up", alert["kind"]);
-            Assert.Equal(1.85, J.N(_h.Get("/api/product?barcode=8430000000021")["price"]));
+            Assert.Equal(1.85, Sj.N(_h.Get("/api/product?barcode=8430000000021")["price"]));
             Assert.Equal("tail", _h.Post("/api/price-alerts", new { op = "tail", tail = 7 })["error"]);
         }
     }

@@ -13,7 +13,7 @@ namespace SyraLor.Tests
     /// One --host till for the sales, catalogue, promotion and loyalty jobs: seeded with a shop
     /// (products with their own barcodes per area) and an owner in users.json.
     /// </summary>
-    public sealed class ShopHost : IDisposable
+    public sealed class SalesShopHost : IDisposable
     {
         public readonly PosProc P = new PosProc(seed: Seed);
 
@@ -38,11 +38,11 @@ namespace SyraLor.Tests
         public void Dispose() { P.Dispose(); }
     }
 
-    [CollectionDefinition("shop")]
-    public sealed class ShopCollection : ICollectionFixture<ShopHost> { }
+    [CollectionDefinition("sales-shop")]
+    public sealed class SalesShopCollection : ICollectionFixture<SalesShopHost> { }
 
     /// <summary>Small readers for the JSON replies.</summary>
-    static class J
+    static class Sj
     {
         public static Dictionary<string, object> D(object o) { return (Dictionary<string, object>)o; }
         public static object[] A(object o) { return (object[])o; }
@@ -59,34 +59,34 @@ namespace SyraLor.Tests
     }
 
     // J3: sales/checkout record and tickets.
-    [Collection("shop")]
+    [Collection("sales-shop")]
     public class SalesTests
     {
         readonly PosProc _h;
-        public SalesTests(ShopHost h) { _h = h.P; }
+        public SalesTests(SalesShopHost h) { _h = h.P; }
 
         static object Sale(string uid, string ticket, int id, string bc, int qty, double price, string pay)
         {
-            return new { uid, ticket_number = ticket, created_at = J.Now(), total = qty * price, payment_method = pay,
+            return new { uid, ticket_number = ticket, created_at = Sj.Now(), total = qty * price, payment_method = pay,
                 items = new[] { new { product_id = id, barcode = bc, quantity = qty, price, subtotal = qty * price } } };
         }
 
         [Fact]
         public void Ingested_sale_is_found_by_ticket_counted_in_the_day_and_moves_stock()
         {
-            double card0 = J.N(_h.Get("/api/day-cash")["card"]);
+            double card0 = Sj.N(_h.Get("/api/day-cash")["card"]);
             Reply r = _h.Post("/api/ingest", new { sales = new[] { Sale("s3-u1", "S3T0001", 2, "8410000000028", 2, 1.2, "Tarjeta") } });
             Assert.Equal(200, r.Code);
             Assert.Equal(1, r["sales"]);
 
-            Assert.Equal("s3-u1", J.D(_h.Get("/api/sale?ticket=S3T0001")["sale"])["uid"]);
-            Assert.Contains(J.A(_h.Get("/api/recent-sales")["sales"]), s => (string)J.D(s)["uid"] == "s3-u1");
-            Assert.Equal(card0 + 2.4, J.N(_h.Get("/api/day-cash")["card"]), 2);
-            Assert.Equal(2.0, J.N(_h.Get("/api/product-sales?id=2")["sold"]));
-            Assert.Equal(2.0, J.N(J.D(J.A(_h.Get("/api/products-sold?k=2")["rows"])[0])["sold"]));
-            Reply last = J.Until(() => _h.Get("/api/product-last?k=2"), x => x["ready"] is bool && (bool)x["ready"]);
-            Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd"), (string)J.D(J.A(last["rows"])[0])["at"]);
-            Assert.Equal(8.0, J.N(J.D(_h.Get("/api/product?barcode=8410000000028")["product"])["stock"]));
+            Assert.Equal("s3-u1", Sj.D(_h.Get("/api/sale?ticket=S3T0001")["sale"])["uid"]);
+            Assert.Contains(Sj.A(_h.Get("/api/recent-sales")["sales"]), s => (string)Sj.D(s)["uid"] == "s3-u1");
+            Assert.Equal(card0 + 2.4, Sj.N(_h.Get("/api/day-cash")["card"]), 2);
+            Assert.Equal(2.0, Sj.N(_h.Get("/api/product-sales?id=2")["sold"]));
+            Assert.Equal(2.0, Sj.N(Sj.D(Sj.A(_h.Get("/api/products-sold?k=2")["rows"])[0])["sold"]));
+            Reply last = Sj.Until(() => _h.Get("/api/product-last?k=2"), x => x["ready"] is bool && (bool)x["ready"]);
+            Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd"), (string)Sj.D(Sj.A(last["rows"])[0])["at"]);
+            Assert.Equal(8.0, Sj.N(Sj.D(_h.Get("/api/product?barcode=8410000000028")["product"])["stock"]));
             Assert.Contains("\"s3-u1\"", _h.Get("/api/db").Text);
             Assert.Equal(0, _h.Get("/api/pending-sales")["pending"]);
         }
@@ -112,8 +112,8 @@ namespace SyraLor.Tests
                 stocks = new[] { new { id = 1, barcode = "8410000000011", stock = 7, stockSet = true } }
             });
             Assert.Equal(1, r["stocks"]);
-            Assert.Contains(J.A(_h.Get("/api/store?f=customers.json")["customers"]), c => (int)J.D(c)["id"] == 601 && (string)J.D(c)["code"] != "");
-            Assert.Equal(7.0, J.N(_h.Get("/api/product?barcode=8410000000011")["stock"]));
+            Assert.Contains(Sj.A(_h.Get("/api/store?f=customers.json")["customers"]), c => (int)Sj.D(c)["id"] == 601 && (string)Sj.D(c)["code"] != "");
+            Assert.Equal(7.0, Sj.N(_h.Get("/api/product?barcode=8410000000011")["stock"]));
         }
 
         // POST /api/db is the page's whole-shop save: a post much thinner than a large catalogue
@@ -129,7 +129,7 @@ namespace SyraLor.Tests
             {
                 var one = new StringBuilder("{\"products\":[{\"id\":1,\"barcode\":\"8450000000001\",\"name\":\"Producto de prueba 1\"}],\"pad\":\"").Append('x', 4000).Append("\"}");
                 Assert.Equal(true, ip.Local("POST", "/api/db", one.ToString())["ok"]);
-                Assert.Equal(500, J.A(ip.Local("GET", "/api/db")["products"]).Length);
+                Assert.Equal(500, Sj.A(ip.Local("GET", "/api/db")["products"]).Length);
                 Assert.Equal("empty", ip.Local("POST", "/api/db", "")["error"]);
             }
         }
@@ -138,7 +138,7 @@ namespace SyraLor.Tests
         public void Held_tickets_are_kept_as_posted()
         {
             Assert.Equal(true, _h.Post("/api/held-tickets", new { tickets = new[] { new { id = "s3-held-1", items = new object[0] } }, byUser = new { } })["ok"]);
-            Assert.Equal("s3-held-1", J.D(J.A(_h.Get("/api/held-tickets")["tickets"])[0])["id"]);
+            Assert.Equal("s3-held-1", Sj.D(Sj.A(_h.Get("/api/held-tickets")["tickets"])[0])["id"]);
         }
 
         [Fact]
@@ -149,7 +149,7 @@ namespace SyraLor.Tests
             string b = (string)_h.Post("/api/next-series", new { prefix = "FR", uid = "s3-doc-b" })["number"];
             Assert.NotEqual(a, b);
             Assert.Equal(b, _h.Post("/api/next-series?drop=1", new { prefix = "FR", uid = "s3-doc-b" })["dropped"]);
-            Assert.Contains(J.A(_h.Get("/api/next-series?gaps=1")["gaps"]), g => (string)J.D(g)["no"] == b);
+            Assert.Contains(Sj.A(_h.Get("/api/next-series?gaps=1")["gaps"]), g => (string)Sj.D(g)["no"] == b);
             Assert.Equal(400, _h.Get("/api/next-series?prefix=ZZ").Code);
 
             // An official invoice number already stored raises the month counter past it.
@@ -163,7 +163,7 @@ namespace SyraLor.Tests
         public void Costtax_undo_records_are_listed_and_read_back()
         {
             string name = (string)_h.Post("/api/costtax-undo?k=do", new { rows = new[] { new { id = 1, cost = 0.3 } } })["name"];
-            Assert.Contains(name, J.A(_h.Get("/api/costtax-undo")["files"]).Cast<string>());
+            Assert.Contains(name, Sj.A(_h.Get("/api/costtax-undo")["files"]).Cast<string>());
             Assert.Contains("\"cost\":0.3", _h.Get("/api/costtax-undo?f=" + name).Text);
             Assert.Equal("bad kind", _h.Post("/api/costtax-undo?k=zz", new { a = 1 })["error"]);
             Assert.Equal("bad ref", _h.Post("/api/costtax-undo?k=undo&ref=..", new { a = 1 })["error"]);
@@ -182,7 +182,7 @@ namespace SyraLor.Tests
         {
             _h.Post("/api/ingest", new { sales = new[] { Sale("s3-u2", "S3T0002", 1, "8410000000011", 1, 0.5, "Efectivo") } });
             Reply r = _h.Post("/api/sales-missing", new { uids = new[] { "s3-u2", "s3-never" } });
-            Assert.Equal(new object[] { "s3-never" }, J.A(r["missing"]));
+            Assert.Equal(new object[] { "s3-never" }, Sj.A(r["missing"]));
             Assert.Equal("bad_uids", _h.Post("/api/sales-missing", "{\"uids\":5}")["error"]);
             Assert.Equal(405, _h.Get("/api/sales-missing").Code);
         }
@@ -193,12 +193,12 @@ namespace SyraLor.Tests
             _h.Post("/api/ingest", new
             {
                 sales = new[] { Sale("s3-u3", "S3T0003", 1, "8410000000011", 2, 0.5, "Efectivo") },
-                vouchers = new[] { new { code = "S3V-0001", amount = 5, balance = 5, created_at = J.Now(), origin = "spend", origin_sale_id = "s3-u3" } }
+                vouchers = new[] { new { code = "S3V-0001", amount = 5, balance = 5, created_at = Sj.Now(), origin = "spend", origin_sale_id = "s3-u3" } }
             });
-            Assert.Equal("S3V-0001", J.D(J.A(_h.Get("/api/vouchers?origin=s3-u3")["vouchers"]).Single())["code"]);
+            Assert.Equal("S3V-0001", Sj.D(Sj.A(_h.Get("/api/vouchers?origin=s3-u3")["vouchers"]).Single())["code"]);
             Reply f = _h.Get("/api/doc-find?q=S3T0003");
-            Assert.Equal("s3-u3", J.D(J.D(J.A(f["sales"])[0])["d"])["uid"]);
-            Assert.Single(J.A(_h.Get("/api/doc-find?q=S3V-0001")["vouchers"]));
+            Assert.Equal("s3-u3", Sj.D(Sj.D(Sj.A(f["sales"])[0])["d"])["uid"]);
+            Assert.Single(Sj.A(_h.Get("/api/doc-find?q=S3V-0001")["vouchers"]));
             Assert.Equal(405, _h.Post("/api/doc-find", new { q = "x" }).Code);
         }
     }
