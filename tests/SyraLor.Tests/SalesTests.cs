@@ -83,9 +83,8 @@ namespace SyraLor.Tests
             Assert.Contains(Sj.A(_h.Get("/api/recent-sales")["sales"]), s => (string)Sj.D(s)["uid"] == "s3-u1");
             Assert.Equal(card0 + 2.4, Sj.N(_h.Get("/api/day-cash")["card"]), 2);
             Assert.Equal(2.0, Sj.N(_h.Get("/api/product-sales?id=2")["sold"]));
-            Assert.Equal(2.0, Sj.N(Sj.D(Sj.A(_h.Get("/api/products-sold?k=2")["rows"])[0])["sold"]));
             // products-sold keys are "id~barcode"; id 0 asks by the barcode alone.
-            Assert.Equal(2.0, Sj.N(Sj.D(Sj.A(_h.Get("/api/products-sold?k=2,0~8410000000028")["rows"])[1])["sold"]));
+            Assert.Equal(new[] { 2.0, 2.0 }, Sj.A(_h.Get("/api/products-sold?k=2,0~8410000000028")["rows"]).Select(x => Sj.N(Sj.D(x)["sold"])).ToArray());
             Reply last = Sj.Until(() => _h.Get("/api/product-last?k=2"), x => x["ready"] is bool && (bool)x["ready"]);
             Assert.StartsWith(DateTime.Now.ToString("yyyy-MM-dd"), (string)Sj.D(Sj.A(last["rows"])[0])["at"]);
             Assert.Equal(8.0, Sj.N(Sj.D(_h.Get("/api/product?barcode=8410000000028")["product"])["stock"]));
