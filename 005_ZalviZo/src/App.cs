@@ -309,9 +309,9 @@ internal interface IVideoEncoder : IDisposable
     string Name { get; }
     byte[]? Encode(byte[] nv12);
     /// <summary>让编码器的下一帧强制关键帧（IDR）。</summary>
-    bool RequestKeyFrame() => false;
+    bool RequestKeyFrame();
     /// <summary>运行时调整目标码率。返回 true 表示该后端支持并尝试了调整。</summary>
-    bool SetBitrate(int bps) => false;
+    bool SetBitrate(int bps);
 }
 internal static class EncoderFactory
 {

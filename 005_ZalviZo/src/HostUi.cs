@@ -45,7 +45,7 @@ internal sealed class HostUi : Form
             // 0xA1 with 2 sends WM_NCLBUTTONDOWN on HTCAPTION, so Windows moves the borderless
             // window as if its caption had been dragged. Mouse capture is released first so the
             // move loop can take over.
-            if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(Handle, 0xA1, 2, 0); }
+            if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero); }
         };
         bar.MouseDown += drag; lblTitle.MouseDown += drag;
         bar.Controls.AddRange(new Control[] { lblTitle, xMin, xClose });
@@ -91,7 +91,7 @@ internal sealed class HostUi : Form
             using var dot = new SolidBrush(busy ? Theme.Green : Color.FromArgb(176, 181, 190));
             // The dot is painted in raw pixels, so its offsets are scaled from 96 DPI. At 144 DPI,
             // for example, s = 1.5 and the dot is 21 px wide at (33, 30).
-            float s = statusBox.DeviceDpi / 96F;
+            float s = g.DpiX / 96F;
             g.FillEllipse(dot, 22 * s, 20 * s, 14 * s, 14 * s);
         };
         lblStatus = new Label { Location = new Point(48, 13), AutoSize = true, Font = Theme.F(13F, FontStyle.Bold), BackColor = Color.Transparent };
@@ -168,7 +168,14 @@ internal sealed class HostUi : Form
     /// Registering the handle makes Windows post WM_CLIPBOARDUPDATE, which WndProc handles, after
     /// every clipboard change.
     /// </summary>
-    protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); AddClipboardFormatListener(Handle); }
+    protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); try { AddClipboardFormatListener(Handle); } catch { PollClipboard(); } }
+    /// <summary>Mono has no clipboard listener: a timer feeds WndProc a WM_CLIPBOARDUPDATE whenever the clipboard text changes.</summary>
+    void PollClipboard()
+    {
+        string? seen = null; var t = new System.Windows.Forms.Timer { Interval = 500 };
+        t.Tick += (_, _) => { try { var s = Clipboard.ContainsText() ? Clipboard.GetText() : ""; if (seen != null && s != seen) { var m = Message.Create(Handle, WM_CLIP, IntPtr.Zero, IntPtr.Zero); WndProc(ref m); } seen = s; } catch { } };
+        t.Start();
+    }
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);

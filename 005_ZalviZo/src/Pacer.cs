@@ -30,7 +30,7 @@ internal sealed class Pacer : IDisposable
     private readonly Thread th;
     private readonly Stopwatch sw = Stopwatch.StartNew();
     private volatile bool run = true;
-    private uint ts = (uint)Random.Shared.Next();
+    private uint ts = (uint)new Random().Next();
     private double tokens = BucketBytes;
     private double lastRefill;
     private long queuedBytes;
@@ -42,7 +42,7 @@ internal sealed class Pacer : IDisposable
     {
         this.pc = pc;
         this.payloadType = payloadType;
-        timeBeginPeriod(1);
+        try { timeBeginPeriod(1); } catch (DllNotFoundException) { } // no winmm under Mono
         th = new Thread(Loop) { IsBackground = true, Name = "pacer", Priority = ThreadPriority.AboveNormal };
         th.Start();
     }
@@ -162,6 +162,6 @@ internal sealed class Pacer : IDisposable
     {
         run = false;
         lock (lk) Monitor.PulseAll(lk);
-        timeEndPeriod(1);
+        try { timeEndPeriod(1); } catch (DllNotFoundException) { }
     }
 }

@@ -22,7 +22,7 @@ internal sealed class PlayoutDelayExtension : RTPHeaderExtension
     {
         // Division truncates, so 15 ms becomes one unit. Negative input becomes 0, and anything
         // above 40950 ms caps at 0xFFF.
-        maxUnits = Math.Clamp(maxMs / 10, 0, 0xFFF); // restricted to the 12-bit field
+        maxUnits = Math.Min(Math.Max(maxMs / 10, 0), 0xFFF); // restricted to the 12-bit field
     }
 
     // The actual values live in fields, so there is nothing to set here.
@@ -37,7 +37,7 @@ internal sealed class PlayoutDelayExtension : RTPHeaderExtension
         // Min delay takes 12 bits: the zero byte plus the high nibble of the next byte. maxUnits
         // >> 8 is at most 0xF, so it fills only the low nibble. For example, 250 ms gives 25
         // units, written as 00 00 19.
-        return new[]
+        return new byte[]
         {
             (byte)((Id << 4) | (ExtensionSize - 1)),
             0x00,                               // min delay 0

@@ -18,7 +18,7 @@ internal static class Trust { public const int Days = 90; private const int Max 
     /// <summary>查找有效令牌（哈希须为 64 位）。</summary>
     public static TrustEntry? Find(string hash) => hash.Length == 64 ? Valid().FirstOrDefault(e => e.Hash == hash) : null;
     /// <summary>生成令牌（码仅此刻返回一次），存哈希并限制数量（超出时删最久未使用）。</summary>
-    public static (string code, DateTime exp) Issue(string name, string dev, string ip) { var code = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    public static (string code, DateTime exp) Issue(string name, string dev, string ip) { var rb = new byte[32]; using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(rb); var code = Convert.ToBase64String(rb).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         // Only the hash of DeviceId plus the code is stored. The code is 32 random bytes as
         // unpadded base64url, 43 characters, and is returned only this once.
         var e = new TrustEntry { Hash = HostSettings.Hash(Program.DeviceId, code), Name = name, Dev = dev, Ip = ip, Created = DateTime.Now, LastUsed = DateTime.Now, Exp = DateTime.Now.AddDays(Days), FixedRef = FixedRef };
