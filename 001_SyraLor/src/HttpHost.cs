@@ -864,8 +864,9 @@ namespace SyraLor
         private long _rptStampTicks;
         private bool _rptDiskTried;
         private int _rptSaveBusy;
-        private static readonly byte[] RptPatCreated = { 0x22, 0x63, 0x72, 0x65, 0x61, 0x74, 0x65, 0x64, 0x22, 0x3a, 0x20, 0x22, 0x32, 0x30, 0x32, 0x36, 0x2d, 0x30, 0x37 };
-        private static readonly byte[] RptPatCreated2 = { 0x22, 0x63, 0x72, 0x65, 0x61, 0x74, 0x65, 0x64, 0x22, 0x3a, 0x22, 0x32, 0x30, 0x32, 0x36, 0x2d, 0x30, 0x37 };
+        // The sale date keys, as ShopTicketSync.SaleYmd reads them: created_at, else createdAt.
+        private static readonly byte[] RptPatCreated = { 0x22, 0x63, 0x72, 0x65, 0x61, 0x74, 0x65, 0x64, 0x5f, 0x61, 0x74, 0x22 };
+        private static readonly byte[] RptPatCreated2 = { 0x22, 0x63, 0x72, 0x65, 0x61, 0x74, 0x65, 0x64, 0x41, 0x74, 0x22 };
 
         private const int RptGroupMax = 500;
         const string RptCacheMagic = "HRPT3";
@@ -980,8 +981,8 @@ namespace SyraLor
         /// from it.
         /// </summary>
         static readonly byte[] OfficePosCodeEntropy = Encoding.UTF8.GetBytes("huasopos-officepos-v1");
-        static readonly byte[] OffPatCreated = Encoding.UTF8.GetBytes("\"created\": \"2026-07");
-        static readonly byte[] OffPatCreated2 = Encoding.UTF8.GetBytes("\"created\":\"2026-07");
+        static readonly byte[] OffPatCreated = Encoding.UTF8.GetBytes("\"created_at\"");
+        static readonly byte[] OffPatCreated2 = Encoding.UTF8.GetBytes("\"createdAt\"");
         static int OffIvaShop = 21;
         private long _office15At;
         private long _officeLogLastAt;

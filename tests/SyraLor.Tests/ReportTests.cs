@@ -8,9 +8,8 @@ namespace SyraLor.Tests
 {
     /// <summary>
     /// A till of its own for the reports (J9): an owner and a cashier in users.json, a catalogue,
-    /// and two tickets of today and yesterday still pending in live-tickets.json (not yet merged
-    /// into the sales store: the reports read them live). The AI gate is read before the owner
-    /// consents.
+    /// yesterday's ticket stored in store/sales.json and today's still pending in live-tickets.json:
+    /// the reports count both. The AI gate is read before the owner consents.
     /// </summary>
     public sealed class ReportHost : IDisposable
     {
@@ -35,11 +34,12 @@ namespace SyraLor.Tests
                     + "\"customers\":[{\"id\":7,\"name\":\"Ana Cliente\",\"phone\":\"600000007\"}]}");
                 File.WriteAllText(Path.Combine(d, "live-tickets.json"), "{\"sales\":["
                     + "{\"uid\":\"rp-1\",\"ticket_number\":\"RP1\",\"created_at\":\"" + Today + "T10:15:00\",\"total\":45,\"payment_method\":\"cash\",\"customer_id\":7,"
-                    + "\"items\":[{\"product_id\":901,\"barcode\":\"8400000000901\",\"name\":\"Agua 1L\",\"quantity\":30,\"price\":1.5,\"subtotal\":45}]},"
+                    + "\"items\":[{\"product_id\":901,\"barcode\":\"8400000000901\",\"name\":\"Agua 1L\",\"quantity\":30,\"price\":1.5,\"subtotal\":45}]}],\"stocks\":[]}");
+                Directory.CreateDirectory(Path.Combine(d, "store"));
+                File.WriteAllText(Path.Combine(d, "store", "sales.json"), "{\"sales\":["
                     + "{\"uid\":\"rp-2\",\"ticket_number\":\"RP2\",\"created_at\":\"" + Yesterday + "T18:00:00\",\"total\":3,\"payment_method\":\"card\","
                     + "\"items\":[{\"product_id\":902,\"barcode\":\"8400000000902\",\"name\":\"Pan\",\"quantity\":1,\"price\":1,\"subtotal\":1},"
-                    + "{\"product_id\":901,\"barcode\":\"8400000000901\",\"name\":\"Agua 1L\",\"quantity\":1,\"price\":2,\"subtotal\":2}]}],"
-                    + "\"stocks\":[]}");
+                    + "{\"product_id\":901,\"barcode\":\"8400000000901\",\"name\":\"Agua 1L\",\"quantity\":1,\"price\":2,\"subtotal\":2}]}]}");
             });
             Gate = P.Get("/api/report-stats");
             Consent = P.Post("/api/torrelor-ai?kind=consent", new { agree = true, ver = Terms, pass = "pw1" });
