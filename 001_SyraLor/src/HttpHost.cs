@@ -343,7 +343,7 @@ namespace SyraLor
         private const int InvCompactMaxWaitMs = 60000;
         private const int InvPendTickMs = 30000;
 
-        private static readonly string[] IndFreezeKeys = { "1-", "2-", "3-", "vm", "daily", "expenses", "arqueo" };
+        private static readonly string[] IndFreezeKeys = { "mcsPick", "useWarehouse", "autoClsEnabled", "restockOn", "credit", "palOn", "priceTail" };
         private const int CustCodeMinDigits = 4;
         private List<string> _custFilled;
 

@@ -152,6 +152,28 @@ namespace SyraLor.Tests
             }
         }
 
+        // J13 industry settings: the industry on record (supermarket) is no longer the licence's
+        // (it does not verify: retail), so the settings the supermarket gave are frozen and the
+        // state shows the values in force.
+        [Fact]
+        public void Industry_change_freezes_the_settings_it_gave()
+        {
+            using (var ip = new InProc(d =>
+            {
+                File.WriteAllText(Path.Combine(d, "hub_license.json"), "{\"code\":\"NOT-A-LICENCE\"}");
+                Directory.CreateDirectory(Path.Combine(d, "store"));
+                File.WriteAllText(Path.Combine(d, "store", "ind-defaults.json"), "{\"v\":1,\"mode\":\"new\",\"ind\":\"supermarket\",\"wizardDone\":true}");
+            }))
+            {
+                Reply st = ip.Local("GET", "/api/ind-defaults");
+                Assert.Equal("retail", st["ind"]);
+                Assert.Equal(9, Stk.O(st["fixed"])["priceTail"]);
+                Assert.Equal(true, Stk.O(st["fixed"])["palOn"]);
+                Assert.Equal(9, Stk.O(st["eff"])["priceTail"]);
+                Assert.Equal(true, Stk.O(st["eff"])["palOn"]);
+            }
+        }
+
         // Before any user is set up, a paired till (not this machine) may use the outbound and
         // merma screens as owner.
         [Fact]
