@@ -218,15 +218,23 @@ namespace SyraLor.Tests
                 Assert.Contains("users.json", names);
                 Assert.Contains("device-id.txt", names);
             }
+            // The Verifactu settings the gateway and the host write go with the zip.
+            string vf = Path.Combine(_h.Data, "verifactu");
+            string[] vfNames = { "config.json", "cert.pfx", "start.json" };
+            Directory.CreateDirectory(vf);
+            foreach (string f in vfNames) File.WriteAllText(Path.Combine(vf, f), "{}");
             string dest = Path.Combine(_h.Root, "out", "export.zip");
             Reply ex = _h.Post("/api/ui-rpc?op=export-shop", dest);
             Assert.Equal(true, ex["ok"]);
-            Assert.True(File.Exists(dest));
+            using (ZipArchive z = ZipFile.OpenRead(dest))
+                foreach (string f in vfNames) Assert.Contains("verifactu/" + f, z.Entries.Select(e => e.FullName));
+            Directory.Delete(vf, true);
             Assert.Equal("zip only", _h.Post("/api/ui-rpc?op=export-shop", Path.Combine(_h.Root, "out", "x.json"))["error"]);
             Assert.Equal("missing", _h.Post("/api/ui-rpc?op=import-shop", Path.Combine(_h.Root, "out", "none.zip"))["error"]);
             Assert.Equal(true, _h.Post("/api/ui-rpc?op=import-shop-zipdev", dest)["ok"]);
             Assert.Contains(Directory.GetFiles(Path.Combine(_h.Data, "backups")), f => Path.GetFileName(f).StartsWith("TORRELOR-before-restore-"));
             Assert.True(File.Exists(Path.Combine(_h.Data, "restore-mark.json")));
+            foreach (string f in vfNames) Assert.True(File.Exists(Path.Combine(vf, f)), f);
         }
     }
 }
