@@ -135,6 +135,18 @@ namespace SyraLor
             lock (_airLock)
             {
                 AirInLoadLocked();
+                // The receipts noted live so far: AirNoteIntake dates each one the day its
+                // purchase was posted, on or after the purchase's own date.
+                Dictionary<string, AirIn> live = new Dictionary<string, AirIn>(StringComparer.Ordinal);
+                foreach (KeyValuePair<string, AirIn> kv in _airIn)
+                {
+                    AirIn c = new AirIn();
+                    c.Day.AddRange(kv.Value.Day);
+                    c.Qty.AddRange(kv.Value.Qty);
+                    live[kv.Key] = c;
+                }
+                // Newest purchases first, so each takes the receipt posted closest after it.
+                rows.Sort(delegate(string[] a, string[] b) { return string.CompareOrdinal(b[0], a[0]); });
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < rows.Count; i++)
                 {
@@ -143,8 +155,15 @@ namespace SyraLor
                     if (bc.Length > 64 || bc.IndexOf('\t') >= 0 || bc.IndexOf('\n') >= 0) continue;
                     double q = double.Parse(rows[i][2], CultureInfo.InvariantCulture);
                     double cost = rows[i][3].Length > 0 ? double.Parse(rows[i][3], CultureInfo.InvariantCulture) : double.NaN;
-                    // Receipts already noted live are refused here, so nothing is counted twice.
-                    if (!AirInAddLocked(bc, AirDnOf(rows[i][0]), q, cost)) continue;
+                    int dn = AirDnOf(rows[i][0]), k = -1;
+                    // Receipts already noted live are refused here, so nothing is counted twice: a
+                    // purchase uses up the first live receipt of its barcode and quantity on or
+                    // after its date instead of being added again.
+                    AirIn lv;
+                    if (live.TryGetValue(bc, out lv))
+                        for (int j = 0; j < lv.Day.Count && k < 0; j++) if (lv.Day[j] >= dn && Math.Abs(lv.Qty[j] - q) < 1e-6) k = j;
+                    if (k >= 0) { lv.Day.RemoveAt(k); lv.Qty.RemoveAt(k); continue; }
+                    if (!AirInAddLocked(bc, dn, q, cost)) continue;
                     sb.Append(rows[i][0]).Append('\t').Append(bc).Append('\t').Append(q.ToString("0.###", CultureInfo.InvariantCulture)).Append('\t')
                       .Append(double.IsNaN(cost) ? "" : cost.ToString("0.####", CultureInfo.InvariantCulture)).Append('\n');
                 }

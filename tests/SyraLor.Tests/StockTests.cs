@@ -265,7 +265,8 @@ namespace SyraLor.Tests
             Assert.Equal(true, cyc["ok"]);
             Assert.NotEqual("", cyc["at"]);
             Reply one = _h.Get("/api/buy-cycle?b=8410000000048");
-            Assert.Contains(Stk.A(Stk.O(one["p"])["arr"]), a => (string)Stk.O(a)["d"] == "2026-03-01" && Stk.D(Stk.O(a)["q"]) == 6);
+            // Dated 03-01 and posted today, the delivery is listed once.
+            Assert.Single(Stk.A(Stk.O(one["p"])["arr"]), a => Stk.D(Stk.O(a)["q"]) == 6);
             Assert.Equal("sup", _h.Get("/api/buy-cycle")["error"]);
             Assert.Equal(405, _h.Post("/api/buy-cycle", "{}").Code);
         }
