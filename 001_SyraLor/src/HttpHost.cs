@@ -343,7 +343,7 @@ namespace SyraLor
         private const int InvCompactMaxWaitMs = 60000;
         private const int InvPendTickMs = 30000;
 
-        private static readonly string[] IndFreezeKeys = { "1-", "2-", "3-", "vm", "daily", "expenses", "arqueo" };
+        private static readonly string[] IndFreezeKeys = { "mcsPick", "useWarehouse", "autoClsEnabled", "restockOn", "credit", "palOn", "priceTail" };
         private const int CustCodeMinDigits = 4;
         private List<string> _custFilled;
 
@@ -895,7 +895,8 @@ namespace SyraLor
         const string DailyZipPrefix = "TORRELOR-shop-";
         const string BeforeRestorePrefix = "TORRELOR-before-restore-";
         const int BackupKeepMax = 30, BackupKeepMin = 3;
-        private static readonly string[] VerifactuZipNames = { "data", "images", "site" };
+        private static readonly string[] VerifactuZipNames = { "config.json", "cert.pfx", "start.json", "vf-start-state.json", "legal-dates.json", "legal-dates.sig",
+            "production-started.json", "last-aeat.txt", "port.txt", "gateway.log", "gateway.log.1" };
         const string ZipDeviceIdName = "device-id.txt";
 
         /// <summary>
