@@ -107,19 +107,7 @@ namespace SyraLor
                     return Json(200, DigestHead(rev) + _digestSumJson);
             }
             var b = new SortedDictionary<int, long[]>();
-            for (int i = 0; i < outp.Count; i++)
-            {
-                ProdLite x = outp[i];
-                // Bucket = id / 1000. For example, id 12345 falls in bucket 12 together with ids
-                // 12000..12999.
-                int idx = x.Id / 1000;
-                long[] bv;
-                if (!b.TryGetValue(idx, out bv)) { bv = new long[2]; b[idx] = bv; }
-                // Only the low 32 bits of the running sum matter: the cast folds it back to uint
-                // before each add, so the bucket sum always stays in 0..4294967295 and wraps
-                // instead of growing. Example: 4294967000 plus a hash of 500 stores 204.
-                bv[0]++; unchecked { bv[1] = (uint)bv[1] + DigestHashLite(x); }
-            }
+            for (int i = 0; i < outp.Count; i++) DigestBucketAdd(b, outp[i]);
             var sb = new StringBuilder();
             sb.Append(",\"total\":").Append(outp.Count);
             sb.Append(",\"b\":[");
@@ -136,6 +124,21 @@ namespace SyraLor
             // is needed here.
             lock (_digestSumLock) { _digestSumRev = rev; _digestSumJson = sumStr; }
             return Json(200, DigestHead(rev) + sumStr);
+        }
+
+        // Adds one product to its bucket as [count, folded sum of DigestHashLite]. The slave's
+        // check of a downloaded snapshot (DigestBucketsOfShop) builds its buckets here too.
+        private static void DigestBucketAdd(IDictionary<int, long[]> b, ProdLite x)
+        {
+            // Bucket = id / 1000. For example, id 12345 falls in bucket 12 together with ids
+            // 12000..12999.
+            int idx = x.Id / 1000;
+            long[] bv;
+            if (!b.TryGetValue(idx, out bv)) { bv = new long[2]; b[idx] = bv; }
+            // Only the low 32 bits of the running sum matter: the cast folds it back to uint
+            // before each add, so the bucket sum always stays in 0..4294967295 and wraps
+            // instead of growing. Example: 4294967000 plus a hash of 500 stores 204.
+            bv[0]++; unchecked { bv[1] = (uint)bv[1] + DigestHashLite(x); }
         }
 
         // 小桶模式：只返回【被请求的桶】里的 (id,hash,条码,商品号)。

@@ -139,8 +139,8 @@ namespace SyraLor
                 foreach (var kv in hostB)
                 {
                     long[] sv;
-                    // A bucket differs when it is missing from the snapshot or when its XOR hash
-                    // ([0]) or rev sum ([1]) differs. The id sum ([2]) is not compared.
+                    // A bucket differs when it is missing from the snapshot or when its count
+                    // ([0]) or hash sum ([1]) differs.
                     if (!snapB.TryGetValue(kv.Key, out sv) || sv[0] != kv.Value[0] || sv[1] != kv.Value[1])
                         diffN++;
                 }
@@ -196,27 +196,14 @@ namespace SyraLor
             {
                 ShopTicketSync.ForEachProduct(shop, (s, e) =>
                 {
-                    string js = Encoding.UTF8.GetString(shop, s, e - s + 1);
-                    int id = 0;
-                    int.TryParse(ShopTicketSync.JsonBare(js, "id") ?? "", out id);
+                    // Each product is read as the index reads it and bucketed as the host's
+                    // summary does, so the two digests agree.
+                    ProdLite p = ParseProdSpan(shop, s, e);
                     // Ids of zero or below are skipped. A repeated id is counted only the first
                     // time, so duplicates in the file neither change the digest nor inflate the
                     // count.
-                    if (id <= 0 || !seen.Add(id)) return;
-                    int upd = 0;
-                    int.TryParse(ShopTicketSync.JsonBare(js, "updatedAt") ?? "0", out upd);
-                    int del = SJsonBareBool(js, "deleted") ? 1 : 0;
-                    int r = 0;
-                    int.TryParse(ShopTicketSync.JsonBare(js, "rev") ?? "0", out r);
-                    long h;
-                    if (!ProdDigest.TryHex(ShopTicketSync.JsonStr(js, "digest"), out h))
-                        h = ProdDigest.FallbackID(id, upd, del);
-                    int b = ProdDigest.Bucket(id);
-                    long[] a;
-                    if (!buckets.TryGetValue(b, out a)) { a = new long[3]; buckets[b] = a; }
-                    // Slot [0] is an XOR of the product hashes, so the order of products does not
-                    // matter. Slots [1] and [2] are running sums of rev and id.
-                    a[0] ^= h; a[1] += r; a[2] += (long)id;
+                    if (p == null || p.Id <= 0 || !seen.Add(p.Id)) return;
+                    DigestBucketAdd(buckets, p);
                     n++;
                 });
             }
@@ -683,7 +670,7 @@ namespace SyraLor
             return sb.ToString();
         }
 
-        // 主机有、本机没有或前两项（散列、rev）对不上的桶号，按号排好
+        // 主机有、本机没有或前两项（个数、散列和）对不上的桶号，按号排好
         internal static List<int> SlvAlignDiffBuckets(Dictionary<int, long[]> hostB, Dictionary<int, long[]> localB)
         {
             var outL = new List<int>();
@@ -691,8 +678,8 @@ namespace SyraLor
             foreach (var kv in hostB)
             {
                 long[] lv;
-                // Only [0] (hash) and [1] (rev) are compared. Buckets that exist locally but not
-                // on the host are never listed.
+                // Only [0] (count) and [1] (hash sum) are compared. Buckets that exist locally but
+                // not on the host are never listed.
                 if (!localB.TryGetValue(kv.Key, out lv) || lv == null || kv.Value == null
                     || lv.Length < 2 || kv.Value.Length < 2
                     || lv[0] != kv.Value[0] || lv[1] != kv.Value[1])
