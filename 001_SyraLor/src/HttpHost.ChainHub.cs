@@ -42,6 +42,7 @@ namespace SyraLor
             string role; bool on;
             lock (_chainLock) { role = _chainRole; on = _chainOn; }
             if (!on || role != "hq") return Json(200, "{\"ok\":false,\"error\":\"not_hq\"}");
+            if (!ChainLicOk()) return Json(200, "{\"ok\":false,\"error\":\"chain_license\"}");
             HttpRes res;
             if (op == "" || op == "state") res = Json(200, ChainHubStateJson());
             else if (op == "transfer") res = Json(200, ChainHubTransferJson());

@@ -165,6 +165,22 @@ namespace SyraLor.Tests
             Assert.True(_sink.Saw("POST /relay/g/create"));
         }
 
+        // J15: a chain.json set to on/hq by hand does not open the head-office board or its
+        // refresh: without the chain licence the hub refuses, as the other chain routes do.
+        [Fact]
+        public void Chain_hub_needs_the_chain_licence()
+        {
+            using (var p = new PosProc(seed: d =>
+                {
+                    Directory.CreateDirectory(Path.Combine(d, "store"));
+                    File.WriteAllText(Path.Combine(d, "store", "chain.json"), "{\"on\":true,\"role\":\"hq\"}");
+                }))
+            {
+                Assert.Equal("chain_license", Err(p.Get("/api/chain-hub")));
+                Assert.Equal("chain_license", Err(p.Post("/api/chain-hub", new { op = "refresh" })));
+            }
+        }
+
         // J16: relay status and the web-join window; the relay agent stops at the missing licence.
         [Fact]
         public void Relay_status_and_web_join_window()
