@@ -45,10 +45,12 @@ namespace SyraLor.Tests
             Directory.CreateDirectory(root);
             foreach (string f in new[] { "SyraLor.exe", "SyraLor.exe.config", "Microsoft.Web.WebView2.WinForms.dll", "ExcelDataReader.dll" })
                 if (File.Exists(Path.Combine(bin, f))) File.Copy(Path.Combine(bin, f), Path.Combine(root, f));
-            string www = Path.Combine(root, "www");
-            Directory.CreateDirectory(www);
-            foreach (string f in Directory.GetFiles(Path.Combine(bin, "www")))
-                File.Copy(f, Path.Combine(www, Path.GetFileName(f)));
+            foreach (string sub in new[] { "www", "remote" })
+            {
+                Directory.CreateDirectory(Path.Combine(root, sub));
+                foreach (string f in Directory.GetFiles(Path.Combine(bin, sub)))
+                    File.Copy(f, Path.Combine(root, sub, Path.GetFileName(f)));
+            }
         }
 
         public static Process Start(string root, string args, IDictionary<string, string> env, StringBuilder output)

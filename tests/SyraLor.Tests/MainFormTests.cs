@@ -230,21 +230,13 @@ namespace SyraLor.Tests
             Assert.Contains(Directory.GetFiles(Path.Combine(_ui.P.Data, "backups")), f => Path.GetFileName(f).StartsWith("TORRELOR-before-restore-"));
         }
 
-        // J26 from the window: no helper in remote/ gives no_exe; a helper that is not in the
-        // signed program list is refused by the tamper gate before anything starts.
+        // J26 from the window: the build puts the helper in remote/; it is not in the signed
+        // program list, so the tamper gate refuses it before anything starts.
         [Fact]
-        public void Remote_assist_stops_at_the_missing_helper_then_at_the_tamper_gate()
+        public void Remote_assist_finds_the_helper_and_stops_at_the_tamper_gate()
         {
             Assert.Equal(false, _ui.Rpc("ra-state")["on"]);
-            Assert.Equal("no_exe", _ui.Rpc("ra-start", "{\"user\":\"jefe\",\"lang\":\"es\"}")["error"]);
-            string dir = Path.Combine(_ui.P.Root, "remote");
-            Directory.CreateDirectory(dir);
-            try
-            {
-                File.WriteAllText(Path.Combine(dir, "ZalviZoHost.exe"), "not signed");
-                Assert.Equal("tamper", _ui.Rpc("ra-start", "{\"user\":\"jefe\",\"lang\":\"es\"}")["error"]);
-            }
-            finally { Directory.Delete(dir, true); }
+            Assert.Equal("tamper", _ui.Rpc("ra-start", "{\"user\":\"jefe\",\"lang\":\"es\"}")["error"]);
             Assert.Equal("cmd", _ui.Rpc("ra-cmd", "{\"cmd\":\"format\"}")["error"]);
         }
 
