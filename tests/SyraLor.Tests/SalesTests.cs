@@ -203,31 +203,4 @@ namespace SyraLor.Tests
             Assert.Equal(405, _h.Post("/api/doc-find", new { q = "x" }).Code);
         }
     }
-
-    // The licence serve gate: a till whose licence record does not verify refuses the POS routes
-    // (HttpHost.Handle, as the host serves them), still reports itself, and keeps the routes the
-    // gate leaves open. Behind the gate, the handler it protects answers on the same data.
-    public class ServeGateTests
-    {
-        [Fact]
-        public void A_till_with_a_licence_that_does_not_verify_refuses_the_pos_routes()
-        {
-            using (var ip = new InProc(d => File.WriteAllText(Path.Combine(d, "hub_license.json"), "{\"code\":\"SYR-NOT-A-LICENCE\"}")))
-            {
-                foreach (string path in new[] { "/api/day-cash", "/api/products?q=a", "/api/loyalty", "/api/ycode" })
-                {
-                    Reply r = ip.Local("GET", path);
-                    Assert.Equal(403, r.Code);
-                    Assert.Equal("license_bad", r["error"]);
-                }
-                Assert.Equal("license_bad", ip.Local("POST", "/api/product-codes", "{\"id\":1}")["error"]);
-                Assert.Equal(200, ip.Local("GET", "/api/info").Code);
-                Assert.Equal(200, ip.Local("GET", "/api/vouchers").Code);
-
-                Reply day = InProc.Res(ip.Call("HandleDayCash", ip.Req("GET", "/api/day-cash")));
-                Assert.Equal(200, day.Code);
-                Assert.Equal(0, day["n"]);
-            }
-        }
-    }
 }

@@ -140,6 +140,9 @@ namespace SyraLor.Tests
                 Assert.Equal("license_bad", p.Post("/api/print-ticket", PrintTests.Ticket)["error"]);
                 Assert.Equal("license_bad", p.Get("/api/report-stats")["error"]);
                 Assert.Equal("license_bad", p.Get("/api/food/state")["error"]);
+                // Routes that check the gate themselves: member codes and product codes.
+                Assert.Equal("license_bad", p.Get("/api/ycode")["error"]);
+                Assert.Equal("license_bad", p.Post("/api/product-codes", new { id = 1 })["error"]);
                 Assert.Equal(403, p.Get("/api/recent-sales").Code);
                 // Outside the licensed routes: printers list and the AI settings.
                 Assert.Equal(200, p.Get("/api/printers").Code);
