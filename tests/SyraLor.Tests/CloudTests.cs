@@ -165,22 +165,6 @@ namespace SyraLor.Tests
             Assert.True(_sink.Saw("POST /relay/g/create"));
         }
 
-        // J15: a chain.json set to on/hq by hand does not open the head-office board or its
-        // refresh: without the chain licence the hub refuses, as the other chain routes do.
-        [Fact]
-        public void Chain_hub_needs_the_chain_licence()
-        {
-            using (var p = new PosProc(seed: d =>
-                {
-                    Directory.CreateDirectory(Path.Combine(d, "store"));
-                    File.WriteAllText(Path.Combine(d, "store", "chain.json"), "{\"on\":true,\"role\":\"hq\"}");
-                }))
-            {
-                Assert.Equal("chain_license", Err(p.Get("/api/chain-hub")));
-                Assert.Equal("chain_license", Err(p.Post("/api/chain-hub", new { op = "refresh" })));
-            }
-        }
-
         // J16: relay status and the web-join window; the relay agent stops at the missing licence.
         [Fact]
         public void Relay_status_and_web_join_window()
@@ -283,6 +267,26 @@ namespace SyraLor.Tests
             Assert.Empty((object[])inbox["items"]);
             Assert.Equal("bad", Err(_h.Post("/api/office-inbox/claim", "")));
             Assert.Equal(405, _h.Get("/api/office-inbox/claim").Code);
+        }
+    }
+
+    // J15 on a till of its own (a second host beside the shared ones waits for its port): a
+    // chain.json set to on/hq by hand does not open the head-office board or its refresh; without
+    // the chain licence the hub refuses, as the other chain routes do.
+    public class ChainHubTests
+    {
+        [Fact]
+        public void Chain_hub_needs_the_chain_licence()
+        {
+            using (var p = new PosProc(seed: d =>
+                {
+                    Directory.CreateDirectory(Path.Combine(d, "store"));
+                    File.WriteAllText(Path.Combine(d, "store", "chain.json"), "{\"on\":true,\"role\":\"hq\"}");
+                }))
+            {
+                Assert.Equal("chain_license", p.Get("/api/chain-hub")["error"]);
+                Assert.Equal("chain_license", p.Post("/api/chain-hub", new { op = "refresh" })["error"]);
+            }
         }
     }
 }
