@@ -269,4 +269,24 @@ namespace SyraLor.Tests
             Assert.Equal(405, _h.Get("/api/office-inbox/claim").Code);
         }
     }
+
+    // J15 on a till of its own (a second host beside the shared ones waits for its port): a
+    // chain.json set to on/hq by hand does not open the head-office board or its refresh; without
+    // the chain licence the hub refuses, as the other chain routes do.
+    public class ChainHubTests
+    {
+        [Fact]
+        public void Chain_hub_needs_the_chain_licence()
+        {
+            using (var p = new PosProc(seed: d =>
+                {
+                    Directory.CreateDirectory(Path.Combine(d, "store"));
+                    File.WriteAllText(Path.Combine(d, "store", "chain.json"), "{\"on\":true,\"role\":\"hq\"}");
+                }))
+            {
+                Assert.Equal("chain_license", p.Get("/api/chain-hub")["error"]);
+                Assert.Equal("chain_license", p.Post("/api/chain-hub", new { op = "refresh" })["error"]);
+            }
+        }
+    }
 }
