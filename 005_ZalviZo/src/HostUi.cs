@@ -120,9 +120,11 @@ internal sealed class HostUi : Form
         {
             // Unattended access cannot be turned on without a fixed password. If none is stored
             // and the dialog is cancelled, the toggle is set back, and the setting is neither
-            // changed nor saved.
-            if (tgUnatt.On && Program.Cfg.FixedHash.Length == 0 && !AskFixed()) { tgUnatt.On = false; return; }
-            Program.Cfg.Unattended = tgUnatt.On; Program.OnSettingsChanged(); RefreshAll();
+            // changed nor saved. The click's value is kept, as the once-a-second refresh resets
+            // the toggle from the settings while the dialog is open.
+            bool on = tgUnatt.On;
+            if (on && Program.Cfg.FixedHash.Length == 0 && !AskFixed()) { tgUnatt.On = false; return; }
+            Program.Cfg.Unattended = on; Program.OnSettingsChanged(); RefreshAll();
         };
         lnkFixed.Click += (_, _) => { if (AskFixed()) Program.OnSettingsChanged(); RefreshAll(); };
         lnkTrust.Click += (_, _) => { using var f = new TrustForm(); f.ShowDialog(this); RefreshAll(); };

@@ -64,8 +64,10 @@ public class WindowTests
         });
         Assert.Equal(L.T("tooShort"), Try("short12", "short12"));
         Assert.Equal("≠", Try("password1", "password2"));
+        Thread.Sleep(1200);   // the once-a-second refresh runs while the dialog is open
         Try("password1", "password1");
         Host.Until(() => Program.Cfg.Unattended);
+        Assert.True(Host.Do(() => tg.On));
         Assert.Equal(HostSettings.Hash("123456789", "password1"), Program.Cfg.FixedHash);
         Assert.Empty(Program.Cfg.Trusted);
         Assert.Equal(Program.Cfg.FixedHash, HostSettings.Load().FixedHash);
