@@ -112,6 +112,21 @@ public class SessionTests : IClassFixture<Relay>, IDisposable
     }
 
     [Fact]
+    public void WhileTheOwnerIsAsked_ASecondRequestIsBusy_AndAViewerThatLeftIsNotConnected()
+    {
+        using var v = Viewer();
+        v.Send(Req(Program.Password));
+        v.Send("{\"t\":\"bye\"}");   // the relay's word for a viewer that leaves
+        v.Send(Req(Program.Password));
+        Assert.Equal("busy", v.Out.Next("t", "deny").GetProperty("why").GetString());
+        Consent("yes");
+        Host.Until(() => Program.State == "waiting");
+        v.Send(Req(""));
+        Assert.Equal("badpass", v.Out.Next("t", "deny").GetProperty("why").GetString());
+        Assert.Equal(new[] { "busy", "badpass" }, Recorded().Select(h => h.Result));
+    }
+
+    [Fact]
     public void StandInFrame_ReachesTheViewer_AsPacedRtpWithPlayoutDelay()
     {
         using var v = Connect();
