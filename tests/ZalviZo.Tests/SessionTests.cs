@@ -204,5 +204,8 @@ public class SessionTests : IClassFixture<Relay>, IDisposable
         Host.Events.Next("ev", "signal-lost");
         relay.P = relay.Start();
         Host.Events.Next("ev", "signal-ok");
+        using var v = Viewer();
+        v.Send(Req(""));
+        Assert.Equal("badpass", v.Out.Next("t", "deny").GetProperty("why").GetString());
     }
 }
