@@ -896,7 +896,7 @@ namespace SyraLor
         const string BeforeRestorePrefix = "TORRELOR-before-restore-";
         const int BackupKeepMax = 30, BackupKeepMin = 3;
         private static readonly string[] VerifactuZipNames = { "config.json", "cert.pfx", "start.json", "vf-start-state.json", "legal-dates.json", "legal-dates.sig",
-            "production-started.json", "last-aeat.txt", "port.txt", "gateway.log", "gateway.log.1" };
+            "production-started.json", "last-aeat.txt" };
         const string ZipDeviceIdName = "device-id.txt";
 
         /// <summary>
