@@ -613,7 +613,8 @@ namespace SyraLor
                         catch { body = null; }
                     }
                     string user = !string.IsNullOrEmpty(req.UserName) ? req.UserName
-                        : (body != null ? MiniJson.Str(body, "user") : QueryVal(path, "user"));
+                        : (!IsLoopbackIp(req.RemoteIp) || req.Relay ? ""
+                        : (body != null ? MiniJson.Str(body, "user") : QueryVal(path, "user")));
                     if (!KbOwnerOk(user)) return Json(403, "{\"ok\":false,\"error\":\"owner\"}");
                     KbEnsureLoaded();
                     if (action == "summary") return Json(200, KbSummaryJson());
