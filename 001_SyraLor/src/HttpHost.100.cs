@@ -168,6 +168,11 @@ namespace SyraLor
                     if (barcode.Length == 0) continue;
                     string product = FindProductObjectAnyCode(shop, barcode);
                     if (string.IsNullOrEmpty(product)) continue;
+                    // A product already changed by an earlier row of this request continues from
+                    // that changed copy, so repeated barcodes accumulate.
+                    string prevId = JsonNumber(product, "id");
+                    for (int u = updated.Count - 1; prevId.Length > 0 && u >= 0; u--)
+                        if (JsonNumber(updated[u], "id") == prevId) { product = updated[u]; break; }
                     // The quantity is read from "qty", then "quantity", then "add". A missing,
                     // unparsable, zero or negative quantity skips the row.
                     string qtyS = JsonNumber(row, "qty");
