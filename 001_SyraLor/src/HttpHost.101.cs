@@ -226,7 +226,7 @@ public sealed partial class HttpHost {
                     // stats and the product index untouched.
                     if (ShopTicketSync.IncomingProductsTooThin(data, disk)) return;
                     if (ShopProtectError(data, disk) != null) return;
-                } catch { }
+                } catch { return; }
             } else if (ShopBackupHasWeight()) {
                 return;
             }
