@@ -615,8 +615,14 @@ namespace SyraLor {
                     cur[kv.Key] = kv.Value;
                 else {
                     int oldN, newN;
-                    if (int.TryParse(disk.Trim(), out oldN) && int.TryParse(kv.Value.Trim(), out newN))
+                    string dt = disk.Trim(), it = kv.Value.Trim();
+                    if (int.TryParse(dt, out oldN) && int.TryParse(it, out newN))
                         cur[kv.Key] = (newN > oldN ? newN : oldN).ToString();
+                    else if (dt.StartsWith("{") && it.StartsWith("{"))
+                        // A section is merged member by member, so its counters only move forward too.
+                        cur[kv.Key] = "{" + MergeSeriesExtra(dt.Substring(1, dt.Length - 2), it.Substring(1, it.Length - 2)) + "}";
+                    else
+                        cur[kv.Key] = kv.Value;
                 }
             }
             return ExtraPairsJson(cur);

@@ -158,6 +158,13 @@ namespace SyraLor.Tests
             _h.Post("/api/ingest", new { invoices = new[] { new { uid = "s3-inv-1", invoice_number = "F-" + month + "041", total = 10 } } });
             Assert.Equal("F-" + month + "042", _h.Post("/api/next-official", new { })["number"]);
             Assert.Equal("F-" + month + "043", _h.Get("/api/next-official")["number"]);
+
+            // A section pushed in series.json takes new members, and its counters do not go back.
+            _h.Post("/api/store?f=series.json", "{\"nextOfficialByDate\":{\"20260501\":3}}");
+            _h.Post("/api/store?f=series.json", "{\"nextOfficialByDate\":{\"20260501\":2,\"20260502\":1}}");
+            var byDate = Sj.D(_h.Get("/api/store?f=series.json")["nextOfficialByDate"]);
+            Assert.Equal(3.0, Sj.N(byDate["20260501"]));
+            Assert.Equal(1.0, Sj.N(byDate["20260502"]));
         }
 
         [Fact]
