@@ -118,11 +118,11 @@ namespace SyraLor
         Dictionary<string,object> doc=ClawNewDoc("TR",body);doc["from"]=from;doc["to"]=to;
         // A product received by a machine is added to its item list, so a later closing expects a
         // count for it.
-        List<object> tl=new List<object>();double tq=0;foreach(string pid in order){double q=cnt[pid];if(from!="WH")ClawLocSet(pid,from,ClawLocQty(pid,from)-q);if(to!="WH"){ClawLocSet(pid,to,ClawLocQty(pid,to)+q);Dictionary<string,object> tm=ClawMachine(to);List<object> ti=MiniJson.Get(tm,"items") as List<object>;if(ti==null){ti=new List<object>();tm["items"]=ti;}if(!ti.Contains(pid))ti.Add(pid);}tl.Add(ClawLine(byId[pid],q));tq+=q;}doc["lines"]=tl;doc["qty"]=tq;
+        List<object> tl=new List<object>();double tq=0;Dictionary<string,Dictionary<string,object>> undo=new Dictionary<string,Dictionary<string,object>>(StringComparer.Ordinal);List<string> addedIt=new List<string>();foreach(string pid in order){Dictionary<string,object> lo=ClawLocOf(pid);undo[pid]=lo!=null?new Dictionary<string,object>(lo):null;double q=cnt[pid];if(from!="WH")ClawLocSet(pid,from,ClawLocQty(pid,from)-q);if(to!="WH"){ClawLocSet(pid,to,ClawLocQty(pid,to)+q);Dictionary<string,object> tm=ClawMachine(to);List<object> ti=MiniJson.Get(tm,"items") as List<object>;if(ti==null){ti=new List<object>();tm["items"]=ti;}if(!ti.Contains(pid)){ti.Add(pid);addedIt.Add(pid);}}tl.Add(ClawLine(byId[pid],q));tq+=q;}doc["lines"]=tl;doc["qty"]=tq;
         if(orig!=null)doc["rev"]=CS(orig,"uid");
         // A failed location write stops before any document is written. The result of the
         // machines.json write is not checked.
-        if(!ClawSaveLocLocked())return Json(503,"{\"ok\":false,\"error\":\"write\"}");Dictionary<string,object> o2=new Dictionary<string,object>();o2["list"]=_clawMachines;ClawWriteObj("machines.json",o2);ClawAddDocLocked(doc);
+        if(!ClawSaveLocLocked()){foreach(KeyValuePair<string,Dictionary<string,object>> kv in undo){if(kv.Value!=null)_clawLoc[kv.Key]=kv.Value;else _clawLoc.Remove(kv.Key);}if(addedIt.Count>0){List<object> ti2=MiniJson.Get(ClawMachine(to),"items") as List<object>;if(ti2!=null)foreach(string pid in addedIt)ti2.Remove(pid);}return Json(503,"{\"ok\":false,\"error\":\"write\"}");}Dictionary<string,object> o2=new Dictionary<string,object>();o2["list"]=_clawMachines;ClawWriteObj("machines.json",o2);ClawAddDocLocked(doc);
         return Json(200,"{\"ok\":true,\"doc\":"+ClawJ(doc)+"}");}
         // Anular un TR = el reverso exacto: from/to cambiados, .rev al original. El original queda marcado (void, voidNo, voidBy).
         // Un TR ya anulado o que es a su vez un reverso no se puede anular otra vez.
