@@ -104,7 +104,7 @@ namespace SyraLor
             string info = OfficeHttp("GET", OfficeCloud + "/info?code=" + Uri.EscapeDataString(code), null, null, out infoStatus);
             string company = "";
             if (infoStatus == 200 && OfficeBodyOk(info))
-                company = ClipOfficeText(ShopTicketSync.JsonStr(info, "name"), StkExtraDays);
+                company = ClipOfficeText(ShopTicketSync.JsonStr(info, "name"), 120);
             if (company.Length == 0)
             {
                 string infoErr = ShopTicketSync.JsonStr(info ?? "", "error");
