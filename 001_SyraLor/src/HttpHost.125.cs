@@ -313,7 +313,7 @@ public sealed partial class HttpHost
                     // Column 14 holds the 24 comma-separated hourly amounts written by
                     // AiSaveCache; fewer than 24 values leave the remaining hours at their
                     // default, and extra values are ignored.
-                    string[] hs = f[AmKeepReps].Split(',');
+                    string[] hs = f[14].Split(',');
                     for (int i = 0; i < 24 && i < hs.Length; i++) cur.HourAmt[i] = AiPd(hs[i]);
                     days[cur.Ymd] = cur;
                 }
