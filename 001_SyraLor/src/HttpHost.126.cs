@@ -337,10 +337,10 @@ namespace SyraLor
         /// <summary>把 now 里的 margin 信号和带成本的项去掉（不显示的成本数不能经这里流出去）。</summary>
         private static string AiDropCost(string nowJ)
         {
-            // A quick text scan skips parsing when no margin item is present. Items flagged
-            // costShown are then kept only if a margin kind also appears somewhere.
+            // A quick text scan skips parsing when neither a margin item nor a costShown item is
+            // present.
             int i = nowJ.IndexOf("\"kind\":\"margin", StringComparison.Ordinal);
-            if (i < 0) return nowJ;
+            if (i < 0 && nowJ.IndexOf("\"costShown\":true", StringComparison.Ordinal) < 0) return nowJ;
             try
             {
                 // The parse only checks that the root has an items array. The rebuild works on the
