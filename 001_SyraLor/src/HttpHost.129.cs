@@ -329,7 +329,7 @@ namespace SyraLor {
 				for (int pass = 0; pass < 2; pass++) {
 					Dictionary<string, double[]> m = pass == 0 ? bySp : byCat;
 					string k = pass == 0 ? spk : ck;
-					if (pass == 1 && k.Length == 0) continue;
+					if (k.Length == 0) continue;
 					double[] t;
 					// Totals per group: [0] all sales, [1] sales of items with a usable cost, [2]
 					// quantity times current cost.
