@@ -349,7 +349,7 @@ namespace SyraLor {
         // an explicit price change is noted.
         if (!(markup > 0)) {
             if (x != null) { PaDropLocked(key); PaTouchLocked(); }
-            if (hasPrice) PaNotePriceLocked(id, uid, bc, name, oldPrice, p, oldCost, effCost, 0, reason, src, false);
+            if (hasPrice && !noPal) PaNotePriceLocked(id, uid, bc, name, oldPrice, p, oldCost, effCost, 0, reason, src, false);
             return p;
         }
         // A row price that differs from the stored price counts as a manual price, and it always
@@ -359,7 +359,7 @@ namespace SyraLor {
         bool costDown = effCostSet && newCost < oldCost - 1e-5;
         double what = effCost;
         if (!(what > 0)) {
-            if (hasPrice) PaNotePriceLocked(id, uid, bc, name, oldPrice, p, oldCost, effCost, markup, reason, src, false);
+            if (hasPrice && !noPal) PaNotePriceLocked(id, uid, bc, name, oldPrice, p, oldCost, effCost, markup, reason, src, false);
             return p;
         }
         // The target is cost times markup, rounded up to the tail. For example, cost 2.00 and
@@ -373,14 +373,14 @@ namespace SyraLor {
             p = want; priceAuto = true; up++;
         }
         if (Math.Abs(p - oldPrice) >= 0.004) {
-            PaNotePriceLocked(id, uid, bc, name, oldPrice, p, oldCost, effCost, markup, priceAuto ? "auto" : reason, src, priceAuto);
+            if (!noPal) PaNotePriceLocked(id, uid, bc, name, oldPrice, p, oldCost, effCost, markup, priceAuto ? "auto" : reason, src, priceAuto);
             // Once the price has risen, an old drop suggestion no longer applies, so it is
             // removed.
             if (p > oldPrice + 0.004 && x != null) { PaDropLocked(key); x = null; PaTouchLocked(); }
         }
         // A drop is only suggested, never applied. It is queued when cost fell and the target is
         // more than half a cent below the current price.
-        if (costDown && want < p - 0.004) {
+        if (costDown && want < p - 0.004 && !noPal) {
             if (x == null) { x = new PaItem(); x.Key = key; x.OldCost = oldCost; PaAddLocked(x); }
             x.Kind = "down"; x.Id = id; x.Uid = uid ?? ""; x.Barcode = bc ?? "";
             if (!string.IsNullOrEmpty(name)) x.Name = name;
@@ -500,7 +500,7 @@ namespace SyraLor {
                 // Without a markup and with no pending drop, only the price change is noted, and
                 // no target is computed.
                 if (!(effMarkup > 0) && PaFindLocked("D:" + fid) == null) {
-                    if (hasPriceM) PaNotePriceLocked(fid, fuid, bc, fnameIdx, oldPrice, PaParse(priceRaw), oldCost, hasCostM ? PaParse(costRaw) : oldCost, 0, PaReasonOf(src, importRow), src, false);
+                    if (hasPriceM && !noPal) PaNotePriceLocked(fid, fuid, bc, fnameIdx, oldPrice, PaParse(priceRaw), oldCost, hasCostM ? PaParse(costRaw) : oldCost, 0, PaReasonOf(src, importRow), src, false);
                     continue;
                 }
                 if (!hasCostM && !hasPriceM && !markupChanged) continue;

@@ -71,5 +71,14 @@ namespace SyraLor.Tests
             Assert.Equal(1.85, Sj.N(_h.Get("/api/product?barcode=8430000000021")["price"]));
             Assert.Equal("tail", _h.Post("/api/price-alerts", new { op = "tail", tail = 7 })["error"]);
         }
+
+        [Fact]
+        public void A_price_change_on_a_row_that_asks_for_no_alert_raises_none()
+        {
+            Assert.Equal(true, _h.Post("/api/price-alerts", new { op = "palon", on = true })["palOn"]);
+            _h.Post("/api/ingest", new { products = new[] { new { id = 31, barcode = "654321", name = "Chicle Suelto", price = 0.25, priceHand = true, noPal = true } } });
+            Assert.Equal(0.25, Sj.N(_h.Get("/api/product?barcode=654321")["price"]));
+            Assert.DoesNotContain(Sj.A(_h.Get("/api/price-alerts")["items"]), i => (string)Sj.D(i)["key"] == "L:31");
+        }
     }
 }
