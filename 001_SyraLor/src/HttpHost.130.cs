@@ -371,7 +371,7 @@ namespace SyraLor {
             if (HubKind() == "slave") { return Json(200, "{\"ok\":false,\"error\":\"slave\"}"); }
             byte[] b = req != null ? req.Body : null; if (b == null || b.Length < 2 || b.Length > 4096) { return Json(400, "{\"ok\":false,\"error\":\"body\"}"); }
             string t = Encoding.UTF8.GetString(b);
-            if (string.IsNullOrEmpty(user)) { user = ShopTicketSync.JsonStr(t, "user") ?? ""; }
+            if (local && string.IsNullOrEmpty(user)) { user = ShopTicketSync.JsonStr(t, "user") ?? ""; }
             // A remote consent needs an owner user. An agreement also needs an owner password
             // further down, even when local.
             if (!local && !KbOwnerOk(user)) { return Json(200, "{\"ok\":false,\"error\":\"owner\"}"); }
@@ -462,9 +462,10 @@ namespace SyraLor {
                 object o = WsParse(System.IO.File.ReadAllText(fi.FullName, Encoding.UTF8));
                 Dictionary<string, object> r = o as Dictionary<string, object>;
                 List<object> us = r != null ? (WsGet(r, "users") as List<object>) : (o as List<object>);
-                // On a parse error an empty list is returned and not cached, so everyone except
-                // the matched owner is blocked until the file is readable again.
-                _haiUsers = new HaiUsers { Len = fi.Length, Ticks = tk, Users = us ?? new List<object>() }; return us; } catch { return new List<object>(); }
+                // On a parse error a list that matches no user is returned and not cached, so every
+                // gated user is blocked until the file is readable again.
+                if (us == null) { return new List<object> { null }; }
+                _haiUsers = new HaiUsers { Len = fi.Length, Ticks = tk, Users = us }; return us; } catch { return new List<object> { null }; }
         }
         // all=true: 店主/无用户档/无 perms → 全放行; 返回 null 且 all=false → 不放行; 否则返回该机种的权限表
         private Dictionary<string, object> HaiUserPack(string user, string devKind, out bool all) {
