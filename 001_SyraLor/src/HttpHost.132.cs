@@ -28,7 +28,7 @@ namespace SyraLor
                 // This takes each product's latest restock day from _airIn under the same lock as
                 // the note copy. The later loop then reads a consistent snapshot without holding
                 // the lock.
-                if (_airIn != null) for (int ri = 0; ri < res.Rows.Count; ri++) { string ek0 = (res.Rows[ri].P.Barcode ?? "").Trim().ToLowerInvariant(); AirIn di; if (ek0.Length > 0 && _airIn.TryGetValue(ek0, out di) && di.Day.Count > 0) noteDay[ek0] = di.Day[di.Day.Count - 1]; }
+                if (_airIn != null) for (int ri = 0; ri < res.Rows.Count; ri++) { if (res.Rows[ri].P == null) continue; string ek0 = (res.Rows[ri].P.Barcode ?? "").Trim().ToLowerInvariant(); AirIn di; if (ek0.Length > 0 && _airIn.TryGetValue(ek0, out di) && di.Day.Count > 0) noteDay[ek0] = di.Day[di.Day.Count - 1]; }
             }
             for (int k = 0; k < res.Rows.Count; k++) {
                 AirRow r = res.Rows[k];
