@@ -376,6 +376,7 @@ namespace SyraLor
         // ---- STOCKTAKE: cola de filas YA importadas del Excel ----
         // Archivo + diccionario en memoria, sin tocar el JSON del stock activo.
         private string StkExcelDoneFile() { return Path.Combine(StoreDir(), "stocktake-excel-done.txt"); }
+        private bool _stkExcelLoadBad;
         // sanea para una línea-clave: sin separadores de campo/línea.
         private static string StkExcelClean(string s)
         {
@@ -430,12 +431,16 @@ namespace SyraLor
         // Carga perezosa: solo guarda lo que sigue vigente (400 días).
         private void StkExcelLoadLocked()
         {
-            // Any failure while reading leaves a partly filled dictionary, and the load is not
-            // attempted again during this run.
-            if (_stkExcelDone != null) return;
-            _stkExcelDone = new Dictionary<string, long>(StringComparer.Ordinal);
-            _stkExcelIdBc = new HashSet<string>(StringComparer.Ordinal);
-            _stkExcelAppended = 0;
+            // A failure while reading marks the load as incomplete, so it is attempted again on
+            // the next call and merged into the keys already held.
+            if (_stkExcelDone != null && !_stkExcelLoadBad) return;
+            if (_stkExcelDone == null)
+            {
+                _stkExcelDone = new Dictionary<string, long>(StringComparer.Ordinal);
+                _stkExcelIdBc = new HashSet<string>(StringComparer.Ordinal);
+                _stkExcelAppended = 0;
+            }
+            _stkExcelLoadBad = false;
             try
             {
                 string path = StkExcelDoneFile();
@@ -460,7 +465,7 @@ namespace SyraLor
                     StkExcelNoteIdLocked(key);
                 }
             }
-            catch { }
+            catch { _stkExcelLoadBad = true; }
         }
 
         private bool StkExcelDoneLocked(string key)
@@ -491,9 +496,10 @@ namespace SyraLor
                 Directory.CreateDirectory(StoreDir());
                 string path = StkExcelDoneFile();
                 _stkExcelAppended++;
-                // Compaction runs after 2000 appends, or when more than 300000 keys are held.
+                // Compaction runs after 2000 appends, or when more than 300000 keys are held,
+                // and only once the file has been fully loaded.
                 // Example: 300500 keys drops the 500 oldest and keeps 300000.
-                if (_stkExcelAppended >= 2000 || _stkExcelDone.Count > 300000)
+                if (!_stkExcelLoadBad && (_stkExcelAppended >= 2000 || _stkExcelDone.Count > 300000))
                 {
                     // Compactación defensiva: reescribe solo lo vigente.
                     List<KeyValuePair<string, long>> vivas = new List<KeyValuePair<string, long>>(_stkExcelDone);
