@@ -369,7 +369,7 @@ namespace SyraLor
                         // 也不能因为顺手打了平算而删掉 —— 那样成本原因永远刷不出来（client-172）。
                         // 判据看备案原价：成本没变（!costRose）且改价率是 0 或没有原因备案（!changed）
                         // 才是“完全确认”，该删的留给前端每次打印调用的 op=done 来办。
-                        if (mk2 > 0 && dsNew > dsOld + 0.004 && (costRose || changed))
+                        if (mk2 > 0 && dsNew > dsOld + 0.004 && !costRose && !changed)
                         {
                             if (PaDropLocked("D:" + id)) PaTouchLocked();
                         }

@@ -70,6 +70,12 @@ namespace SyraLor.Tests
             Assert.Equal("up", alert["kind"]);
             Assert.Equal(1.85, Sj.N(_h.Get("/api/product?barcode=8430000000021")["price"]));
             Assert.Equal("tail", _h.Post("/api/price-alerts", new { op = "tail", tail = 7 })["error"]);
+
+            // A cost fall queues a drop suggestion; a price edit with a cost rise keeps it.
+            _h.Post("/api/ingest", new { products = new[] { new { id = 21, barcode = "8430000000021", name = "Pan Promo", cost = 1.0 } } });
+            Assert.Contains(Sj.A(_h.Get("/api/price-alerts")["items"]), i => (string)Sj.D(i)["key"] == "D:21");
+            _h.Post("/api/price-alerts", new { op = "markup", id = "21", markup = 1.5, oldPrice = 1.85, newPrice = 1.95, oldCost = 1.0, newCost = 1.3 });
+            Assert.Contains(Sj.A(_h.Get("/api/price-alerts")["items"]), i => (string)Sj.D(i)["key"] == "D:21");
         }
 
         [Fact]
