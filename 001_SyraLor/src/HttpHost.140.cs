@@ -44,11 +44,13 @@ namespace SyraLor
 
         /// <summary>
         /// Loads the PO check records once. After that _stkPoDone is non-null and this returns at
-        /// once. The caller must hold _stkImportLock.
+        /// once, unless a record file could not be read, in which case the next call loads again.
+        /// The caller must hold _stkImportLock.
         /// </summary>
         void StkPoLoadLocked()
         {
-            if (_stkPoDone != null) return;
+            if (_stkPoDone != null && !_stkPoStale) return;
+            bool readOk = true;
             Dictionary<string, StkPoRec> m = new Dictionary<string, StkPoRec>(StringComparer.Ordinal);
             // 超过 400 天的记录不再载入。
             long cutoff = DateTime.UtcNow.AddDays(-400).Ticks;
@@ -76,11 +78,12 @@ namespace SyraLor
                         m[po] = r;
                     }
             }
-            catch { }
+            catch { readOk = false; }
             // 老档：Excel 核对集合里有但核对记录缺失的 PO。
             try
             {
                 StkExcelLoadLocked();
+                if (_stkExcelLoadBad) readOk = false;
                 foreach (KeyValuePair<string, long> de in _stkExcelDone)
                 {
                     int tab = de.Key.IndexOf('\t');
@@ -107,10 +110,17 @@ namespace SyraLor
                 }
             }
             catch { }
+            // Records already held in memory from an earlier load are kept.
+            if (_stkPoDone != null)
+                foreach (KeyValuePair<string, StkPoRec> kv in _stkPoDone)
+                    if (!m.ContainsKey(kv.Key)) m[kv.Key] = kv.Value;
+            _stkPoStale = !readOk;
             // The cache is assigned only after both merges, so a partly built map is never
             // published.
             _stkPoDone = m;
         }
+
+        bool _stkPoStale;
 
         StkPoRec StkPoGetLocked(string po)
         {
