@@ -57,7 +57,7 @@ public sealed partial class HttpHost {
             YunImg.ReadAuth(_dataDir, out rc, out rm, out re);
             // A stored code that fails IsRealCode is reported as empty, together with its machine
             // and expiry, so the page never shows a half-valid login.
-            if (!YunImg.IsRealCode(rc)) { rc = ""; rm = ""; re = ""; }
+            if (!YunImg.IsRealCode(rc) || !IsLoopbackIp(ip)) { rc = ""; rm = ""; re = ""; }
             bool on = YunImg.IsOn(_dataDir);
             StringBuilder sb = new StringBuilder();
             sb.Append("{\"ok\":true,\"code\":").Append(PrinterBridge.JsonQuote(rc ?? ""));
