@@ -31,9 +31,9 @@ namespace SyraLor {
                     // A saved max below min is raised to min so the loaded config always has max
                     // >= min.
                     if (c.MaxW < c.MinW) c.MaxW = c.MinW;
-                    c.OnAt = ShopTicketSync.JsonStr(b, "onAt");
-                    c.LastRunAt = ShopTicketSync.JsonStr(b, "lastRunAt");
-                    c.LastTryAt = ShopTicketSync.JsonStr(b, "lastTryAt");
+                    c.OnAt = ShopTicketSync.JsonStr(b, "onAt") ?? "";
+                    c.LastRunAt = ShopTicketSync.JsonStr(b, "lastRunAt") ?? "";
+                    c.LastTryAt = ShopTicketSync.JsonStr(b, "lastTryAt") ?? "";
                     _amCfg = c;
                 }
             } catch { }
@@ -211,7 +211,7 @@ namespace SyraLor {
             string b = BodyText(req == null ? null : req.Body);
             if (b.Length < 2 || b.Length > 65536) return Json(400, "{\"ok\":false,\"error\":\"body\"}");
             string o = (ShopTicketSync.JsonStr(b, "op") ?? "").Trim().ToLowerInvariant();
-            if (o == "set" || o == "undo") { if (!AmPermOk(req, true)) return Json(403, "{\"ok\":false,\"error\":\"owner\"}"); }
+            if (o == "set" || o == "undo" || o == "run") { if (!AmPermOk(req, true)) return Json(403, "{\"ok\":false,\"error\":\"owner\"}"); }
             if (o == "spike-ok" || o == "spike-no" || o == "spike-run") {
                 if (!AmPermOk(req, true)) return Json(403, "{\"ok\":false,\"error\":\"owner\"}");
                 if (o == "spike-run") {
