@@ -328,8 +328,13 @@ namespace SyraLor {
             // Uid is checked before the numeric id, so when both are mapped to different brands,
             // the uid row decides. The returned index points into _acBrandNames, which is replaced
             // together with the cache under the same lock.
-            if ((p.Uid ?? "").Length > 0 && map.TryGetValue("1:" + p.Uid, out int i)) return _acBrandNames[i];
-            if (            map.TryGetValue("0:" + p.Id.ToString(CultureInfo.InvariantCulture), out i)) return _acBrandNames[i];
+            lock (_acBrandLock) {
+                // Map and name list are read as one pair, so an index always matches its list.
+                if (_acBrandCache != null) map = _acBrandCache;
+                var names = _acBrandNames;
+                if ((p.Uid ?? "").Length > 0 && map.TryGetValue("1:" + p.Uid, out int i)) return names[i];
+                if (            map.TryGetValue("0:" + p.Id.ToString(CultureInfo.InvariantCulture), out i)) return names[i];
+            }
             return "";
         }
         private HttpRes AcBrandSet(byte[] body) {
