@@ -152,7 +152,7 @@ namespace SyraLor
             // Only a strictly newer staged package wins here. An equal version falls through to
             // the size and sha check below.
             if (ReadPendingLine(pendFile, out pv, out pf, out ps)
-                && UpdatePkg.CompareVersion(pv, pVer) > 0
+                && UpdatePkg.CompareVersion(pv, pVer) > 0 && !UpgradeGuard.WasRolledBack(pv)
                 && File.Exists(pf) && new FileInfo(pf).Length == ps)
             {
                 _updAgentState = "ready"; _updAgentNote = pv;
