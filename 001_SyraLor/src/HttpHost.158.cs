@@ -480,7 +480,7 @@ public sealed partial class HttpHost {
         // For a stamp such as "2020-01-01T00:00:00+03:00", character 19 is the '+', so "+03:00" is
         // kept as text. Fractional seconds are dropped before parsing.
         if (s.EndsWith("Z", StringComparison.OrdinalIgnoreCase)) { tz = s.Substring(s.Length - 1); s = s.Substring(0, s.Length - 1); }
-        else if (s.Length > 19 && (s[19] == '+' || s[19] == '-')) { tz = s.Substring(19); s = s.Substring(0, 19); }
+        else if (s.Length > 19 && s.IndexOfAny(new char[] { '+', '-' }, 19) >= 0) { int zi = s.IndexOfAny(new char[] { '+', '-' }, 19); tz = s.Substring(zi); s = s.Substring(0, zi); }
         int dot = s.IndexOf('.', 10);
         if (dot > 0) s = s.Substring(0, dot);
         string[] fmts = new string[] { "yyyy-MM-dd'T'HH:mm:ss", "yyyy-MM-dd HH:mm:ss" };
