@@ -447,7 +447,7 @@ namespace SyraLor
                     string[] lines = File.ReadAllLines(f, Encoding.UTF8);
                     for (int i = 0; i < lines.Length; i++)
                     {
-                        string ln = lines[i] == null ? "" : lines[i].Trim();
+                        string ln = lines[i] == null ? "" : lines[i].TrimEnd();
                         if (ln.Length == 0) continue;
                         // File columns are device, ip, kind, user, seen. Short lines fill missing
                         // columns with "".
@@ -499,7 +499,7 @@ namespace SyraLor
                     string[] lines = File.ReadAllLines(f, Encoding.UTF8);
                     for (int i = 0; i < lines.Length; i++)
                     {
-                        string ln = lines[i] == null ? "" : lines[i].Trim();
+                        string ln = lines[i] == null ? "" : lines[i].TrimEnd();
                         if (ln.Length == 0) continue;
                         string[] parts = ln.Split('\t');
                         string[] row = new string[3];
