@@ -398,7 +398,7 @@ namespace SyraLor {
       }
       System.Collections.Generic.List<object> L = PrestaList(r.Body, "order_slips");
       // The list may come back under either the plural or the singular key.
-      if (L == null) L = PrestaList(r.Body, "order_slip");
+      if (L == null || L.Count == 0) L = PrestaList(r.Body, "order_slip");
       if (L == null){
         err = "format";
         return null;
