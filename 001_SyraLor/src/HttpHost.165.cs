@@ -358,7 +358,7 @@ namespace SyraLor
                 long ms;
                 if (at.Length < 10 && long.TryParse(ShopTicketSync.JsonBare(head, "id").Trim(),
                     System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out ms)
-                    && ms > 1000000000000L)
+                    && ms > 1000000000000L && ms < 9000000000000L)
                 {
                     DateTime utc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(ms);
                     at = RptYmd(utc.ToLocalTime());
