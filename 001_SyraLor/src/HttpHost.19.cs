@@ -56,9 +56,9 @@ namespace SyraLor {
       if (!File.Exists(shop)) { MarkRecentSalesReady(); return; }
       try {
         var big=new FileInfo(shop);
-        // A shop file over 2,000,000 bytes is not scanned at all. The cache is marked ready using
-        // only what is already in memory.
-        if (big.Length>2000000L) { MarkRecentSalesReady(); return; }
+        // Once the shop is split its sales live in the sales file, so a split shop file over
+        // 2,000,000 bytes is not scanned. The cache is marked ready using only what is in memory.
+        if (big.Length>2000000L && ShopSplitMarked() && !ShopStillBundledPeek()) { MarkRecentSalesReady(); return; }
       } catch { return; }
       FileInfo info;
       try { info=new FileInfo(shop); } catch { return; }
@@ -147,6 +147,7 @@ namespace SyraLor {
         var vouchers = ShopTicketSync.ObjectsInArray(b,"vouchers");
         var products = ShopTicketSync.ObjectsInArray(b,"products");
         var catalog = ShopTicketSync.ObjectsInArray(b,"catalog");
+        var suppliers = ShopTicketSync.ObjectsInArray(b,"suppliers");
         var stocks = ShopTicketSync.ObjectsInArray(b,"stocks");
         var vendorReturns = ShopTicketSync.ObjectsInArray(b,"vendorReturns");
         // The supplierReturns key is read only when vendorReturns yields no rows.
@@ -159,6 +160,7 @@ namespace SyraLor {
             AdoptLiveSalesLocked(sales, vouchers);
             AdoptLiveProductsLocked(products);
             AdoptLiveCatalogLocked(catalog);
+            AdoptLiveSuppliersLocked(suppliers);
             AdoptLiveStocksLocked(stocks);
             AdoptLiveVendorReturnsLocked(vendorReturns);
             RebuildRecentSalesCacheLocked();
