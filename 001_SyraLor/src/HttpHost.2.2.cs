@@ -318,15 +318,15 @@ namespace SyraLor
                 string number = FormatOfficialMonthlyNumber(month, seq);
                 if (alloc && sawStore)
                 {
-                    // The month counter is saved as seq+1. A failed write still returns the
-                    // number, so it may be handed out again.
+                    // The month counter is saved as seq+1. A failed write returns no number.
                     officialByMonth[month] = seq + 1;
                     try
                     {
                         Directory.CreateDirectory(Path.Combine(_dataDir, "store"));
-                        WriteAtomic(invPath, BuildInvoicesStoreBytes(guids, globalNext, officialByDate, officialByMonth));
+                        if (!WriteAtomicOk(invPath, BuildInvoicesStoreBytes(guids, globalNext, officialByDate, officialByMonth)))
+                            return Json(500, "{\"ok\":false}");
                     }
-                    catch { /* 号仍返回给客户端 */ }
+                    catch { return Json(500, "{\"ok\":false}"); }
                 }
                 return Json(200, "{\"ok\":true,\"number\":" + JsonQuote(number) + ",\"month\":"
                     + JsonQuote(month) + ",\"seq\":" + seq + ",\"next\":" + (seq + (alloc ? 1 : 0)) + "}");
