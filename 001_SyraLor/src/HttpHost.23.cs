@@ -64,7 +64,7 @@ HttpRes HandleDb(string method, HttpReq req) {
           if (ShopTicketSync.IncomingProductsTooThin(incoming, ShopTicketSync.UnwrapShopEnvelope(existing))) return Json(409, "{\"ok\":false,\"error\":\"keep_products\"}");
           string shopBad = ShopProtectError(incoming, ShopTicketSync.UnwrapShopEnvelope(existing));
           if (shopBad != null) return Json(409, "{\"ok\":false,\"error\":\"" + shopBad + "\"}");
-        } catch {}
+        } catch { return Json(500, "{\"ok\":false,\"error\":\"merge\"}"); }
       } else if (ShopBackupHasWeight()) return Json(200, "{\"ok\":true,\"kept\":true}");
       incoming = ShopBytesWithIndexStock(incoming);
       WriteAtomic(dbPath, incoming);
@@ -272,11 +272,18 @@ HttpRes HandleCostTaxUndo(string method, HttpReq req) {
     int open = json.LastIndexOf('{', ki);
     if (open < 0) return json;
     int depth = 0, close = -1;
-    // This brace count does not skip strings, so a brace inside a text value shifts where the
+    bool inStr = false;
+    // This brace count skips strings, so a brace inside a text value does not shift where the
     // object is taken to end.
     for (int i = open; i < json.Length; i++) {
       char ch = json[i];
-      if (ch == '{') depth++;
+      if (inStr) {
+        if (ch == '\\' && i + 1 < json.Length) { i++; continue; }
+        if (ch == '"') inStr = false;
+        continue;
+      }
+      if (ch == '"') inStr = true;
+      else if (ch == '{') depth++;
       else if (ch == '}') { depth--; if (depth == 0) { close = i; break; } }
     }
     if (close < 0) return json;
@@ -514,6 +521,7 @@ HttpRes HandleHeldTickets(string method, HttpReq req) {
       // A refused write with a file present is reported as success with kept, so clients do not
       // retry.
       if (!okHeld && File.Exists(HeldTicketsFile())) return Json(200, "{\"ok\":true,\"kept\":true}");
+      if (!okHeld) return Json(500, "{\"ok\":false,\"error\":\"write\"}");
       return Json(200, "{\"ok\":true}");
     }
     return Json(405, "{\"ok\":false}");

@@ -142,6 +142,21 @@ namespace SyraLor.Tests
             Assert.Equal("s3-held-1", Sj.D(Sj.A(_h.Get("/api/held-tickets")["tickets"])[0])["id"]);
         }
 
+        // A ticket deleted on this till stays deleted when another till posts it again, even when
+        // one of its texts holds a brace; the rest of that post is saved.
+        [Fact]
+        public void A_deleted_held_ticket_posted_again_is_cut_whole()
+        {
+            var t1 = new { id = 3101, created_at = Sj.Now(), name = "Mesa }3", items = new object[0] };
+            var t2 = new { id = 3102, created_at = Sj.Now(), name = "Barra", items = new object[0] };
+            var t2b = new { id = 3102, created_at = t2.created_at, name = "Barra 2", items = new object[0] };
+            Assert.Equal(true, _h.Post("/api/held-tickets", new { tickets = new object[] { t1, t2 }, byUser = new { } })["ok"]);
+            Assert.Equal(true, _h.Post("/api/held-tickets", new { tickets = new object[] { t2 }, byUser = new { } })["ok"]);
+            Assert.Equal(true, _h.Post("/api/held-tickets", new { tickets = new object[] { t1, t2b }, byUser = new { } })["ok"]);
+            object[] held = Sj.A(_h.Get("/api/held-tickets")["tickets"]);
+            Assert.Equal(new[] { "Barra 2" }, held.Select(t => (string)Sj.D(t)["name"]).ToArray());
+        }
+
         [Fact]
         public void Series_numbers_are_given_once_per_document_and_dropped_ones_are_listed()
         {
