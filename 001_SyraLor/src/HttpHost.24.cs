@@ -21,7 +21,11 @@ public sealed partial class HttpHost {
         lock (_heldVrLock) { return WriteHeldVendorReturnsRawLocked(json); }
     }
 
+    // Set when the last locked write threw; read under _heldVrLock.
+    bool _heldVrWriteFailed;
+
     bool WriteHeldVendorReturnsRawLocked(string json) {
+        _heldVrWriteFailed = false;
         if (string.IsNullOrEmpty(json)) return false;
         string raw = json.Trim().TrimStart('\uFEFF');
         string cand = ExtractHeldVendorReturnsJson(raw);
@@ -92,7 +96,7 @@ public sealed partial class HttpHost {
                 });
             }
             return true;
-        } catch { return false; }
+        } catch { _heldVrWriteFailed = true; return false; }
     }
 
     // Pull the "heldVendorReturns" value out of a wrapped JSON document.
@@ -157,7 +161,12 @@ public sealed partial class HttpHost {
                     return Json(200, "{\"ok\":true,\"kept\":true}");
                 return Json(400, "{\"ok\":false,\"error\":\"empty\"}");
             }
-            bool written = WriteHeldVendorReturnsRaw(text);
+            bool written, failed;
+            lock (_heldVrLock) {
+                written = WriteHeldVendorReturnsRawLocked(text);
+                failed = _heldVrWriteFailed;
+            }
+            if (failed) return Json(500, "{\"ok\":false,\"error\":\"write\"}");
             if (!written && File.Exists(HeldVendorReturnsFile()))
                 return Json(200, "{\"ok\":true,\"kept\":true}");
             return Json(200, "{\"ok\":true}");
