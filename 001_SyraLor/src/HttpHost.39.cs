@@ -56,6 +56,7 @@ namespace SyraLor
         /// "3.46".
         /// </summary>
         private static string ChainMoney(double v) { return Math.Round(v, 2).ToString("0.00", CultureInfo.InvariantCulture); }
+        private bool _chainKeysLoadFailed;
         private void ChainEnsureLoaded()
         {
             lock (_chainLock)
@@ -102,7 +103,7 @@ namespace SyraLor
                         if (dm != null) foreach (ChainMember cm in _chainMembers) cm.Key = ChainB64(WsStr(dm, cm.Shop));
                     }
                 }
-                catch { }
+                catch { _chainKeysLoadFailed = true; }
                 Dictionary<string, object> prices = WsReadJsonFile(ChainPricesFile());
                 foreach (KeyValuePair<string, object> kv in prices)
                 {
@@ -182,6 +183,13 @@ namespace SyraLor
                     keys["pending"] = _chainPendingKey != null ? Convert.ToBase64String(_chainPendingKey) : "";
                     keys["members"] = keysMembers;
                     StringBuilder ks = new StringBuilder(); WsWrite(ks, keys); keysJson = ks.ToString();
+                    // After a failed read the keys file is left as it is until this till holds a
+                    // key of its own to store (a new group, join or member).
+                    if (_chainKeysLoadFailed)
+                    {
+                        if (_chainJoinKey == null && _chainMyKey == null && _chainPendingKey == null && keysMembers.Count == 0) keysJson = null;
+                        else _chainKeysLoadFailed = false;
+                    }
                 }
                 if (_chainDirtyPrices)
                 {
@@ -229,11 +237,12 @@ namespace SyraLor
             {
                 if (cfgText != null)
                 {
-                    // The config and keys files are always written together, so member entries and
-                    // their keys stay matched. The keys are protected with machine-scope DPAPI, so
-                    // any account on this machine can read them back, but another machine cannot.
+                    // The config and keys files are written together, so member entries and
+                    // their keys stay matched, except while an unreadable keys file is kept. The
+                    // keys are protected with machine-scope DPAPI, so any account on this machine
+                    // can read them back, but another machine cannot.
                     WriteAtomic(ChainCfgFile(), Encoding.UTF8.GetBytes(cfgText));
-                    WriteAtomic(ChainKeysFile(), ProtectedData.Protect(Encoding.UTF8.GetBytes(keysJson), ChainEntropy, DataProtectionScope.LocalMachine));
+                    if (keysJson != null) WriteAtomic(ChainKeysFile(), ProtectedData.Protect(Encoding.UTF8.GetBytes(keysJson), ChainEntropy, DataProtectionScope.LocalMachine));
                 }
                 if (priceText != null) WriteAtomic(ChainPricesFile(), Encoding.UTF8.GetBytes(priceText));
                 if (outText != null) WriteAtomic(ChainOutFile(), Encoding.UTF8.GetBytes(outText));
