@@ -474,10 +474,10 @@ namespace SyraLor {
             lock (_chainLock) {
                 for (int m = 0; m < mem.Count; m++) {
                     ChainMember member = mem[m];
-                    // The next sequence number is only reserved here. OutSeq is advanced after a
-                    // 200 reply, so a failed push resends with the same seq and the branch does
-                    // not see a jump.
+                    // The next sequence number is taken and OutSeq advanced here, so every send
+                    // carries a fresh seq, even a resend after a reply that never arrived.
                     long seq = member.OutSeq + 1L;
+                    member.OutSeq = seq;
                     seqs.Add(seq);
                     string env = "{\"v\":1,\"kind\":" + JsonQuote(kind)
                         + ",\"gid\":" + JsonQuote(gid)
@@ -491,6 +491,7 @@ namespace SyraLor {
                         .Append(",\"env\":").Append(JsonQuote(ChainSeal('P', member.Key, env)))
                         .Append('}');
                 }
+                ChainMarkLocked(true, false, false);
             }
             body.Append("]}");
 
