@@ -127,14 +127,22 @@ namespace SyraLor
         private string CsInbFile() { return Path.Combine(StoreDir(), "chain-inb.json"); }
         private void CsInbEnsureLoadedLocked()
         {
-            // The flag is set before reading, so a failed or empty read is not retried on later
-            // calls. Callers must hold _csLock.
-            if (_csInbLoaded) return; _csInbLoaded = true;
-            var doc = WsReadJsonFile(CsInbFile());
+            // The flag is set only after the file has been read: a file that is there but cannot
+            // be read now is read again on a later call, and CsInbSave leaves it alone meanwhile.
+            // Callers must hold _csLock.
+            if (_csInbLoaded) return;
+            string f = CsInbFile(), text = null;
+            try { if (File.Exists(f)) text = File.ReadAllText(f, Encoding.UTF8); } catch { return; }
+            _csInbLoaded = true;
+            Dictionary<string, object> doc = null;
+            try { if (text != null) doc = MiniJson.Parse(text) as Dictionary<string, object>; } catch { }
             // Only records from the last 366 days are loaded; older ones fall away on the next
-            // save.
+            // save. Records taken in before the read keep their place after the file's own.
             var min = ChainNowMs() - 366L * 24 * 3600 * 1000;
-            foreach (var o in WsArr(WsGet(doc, "list"))) { var e = CsInbFrom(o as Dictionary<string, object>); if (e != null && e.At >= min) _csInb.Add(e); }
+            var had = new HashSet<string>(StringComparer.Ordinal); foreach (var x in _csInb) had.Add(x.Id);
+            var old = new List<CsInb>();
+            foreach (var o in WsArr(WsGet(doc, "list"))) { var e = CsInbFrom(o as Dictionary<string, object>); if (e != null && e.At >= min && !had.Contains(e.Id)) old.Add(e); }
+            _csInb.InsertRange(0, old);
         }
         private static CsInb CsInbFrom(Dictionary<string, object> o)
         {
@@ -167,7 +175,7 @@ namespace SyraLor
                 // The dirty flag is cleared and the JSON built under the lock, while the file
                 // write happens outside it. A change made during the write sets the flag again and
                 // is saved on the next call.
-                if (!_csInbDirty) return;
+                if (!_csInbDirty || !_csInbLoaded) return;
                 _csInbDirty = false;
                 var sb = new StringBuilder(_csInb.Count * 220 + 32); sb.Append("{\"v\":1,\"list\":[");
                 for (int i = 0; i < _csInb.Count; i++) { if (i > 0) sb.Append(','); CsInbJson(sb, _csInb[i], true); }
