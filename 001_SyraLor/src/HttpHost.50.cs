@@ -131,6 +131,8 @@ namespace SyraLor {
             d.Id = WsStr(o, "id"); d.To = WsStr(o, "to"); d.ToName = WsStr(o, "toName"); d.From = WsStr(o, "from"); d.FromName = WsStr(o, "fromName");
             d.Mode = WsStr(o, "mode"); d.Src = WsStr(o, "src"); d.SupC = WsStr(o, "supC"); d.SupN = WsStr(o, "supN"); d.Inv = WsStr(o, "inv"); d.Status = WsStr(o, "status");
             d.By = WsStr(o, "by"); d.Ts = (long)WsNum(o, "ts"); d.RecvAt = (long)WsNum(o, "recvAt"); d.Pushed = WsBool(o, "pushed"); d.Acked = WsBool(o, "acked");
+            // A receive cut short by a stop is not running any more, so it can be received again.
+            if (d.Status == "recving") d.Status = "wait";
             foreach (var raw in WsArr(WsGet(o, "lines"))) {
                 var l = raw as Dictionary<string, object>; if (l == null) continue;
                 var k = new CsDlvLine();

@@ -25,6 +25,7 @@ namespace SyraLor
                     if (c.Id == did && c.To == ChainMyShop()) d = c;
                 if (d == null) return Json(404, "{\"ok\":false,\"error\":\"none\"}");
                 if (d.Status == "recv") return Json(200, "{\"ok\":true,\"already\":true}");
+                if (d.Status == "recving") return Json(409, "{\"ok\":false,\"error\":\"busy\"}");
                 // Marking the delivery "recving" inside the lock and then doing the stock work
                 // outside it keeps _csLock free during the slow ingest calls. Every exit below
                 // sets the status to "wait" or "recv".
