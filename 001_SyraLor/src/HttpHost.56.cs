@@ -415,8 +415,8 @@ namespace SyraLor {
             // later, so two batches never apply at once.
             if (Interlocked.Exchange(ref _crBusy, 1) == 1) { CrSchedule(500); return; }
             bool failed = false;
+            List<string> batch = null;
             try {
-                List<string> batch;
                 // The whole queue is taken as one batch under the lock; sales queued while the
                 // batch applies wait for the next tick.
                 lock (_crQLock) { batch = new List<string>(_crQ); _crQ.Clear(); }
@@ -427,6 +427,7 @@ namespace SyraLor {
                     failed = true;
                 }
             } catch (Exception ex) {
+                if (batch != null && batch.Count > 0 && !failed) { lock (_crQLock) _crQ.InsertRange(0, batch); failed = true; }
                 try { BootLog.Mark("rsv-credit error " + ex.GetType().Name); } catch { }
             } finally { Interlocked.Exchange(ref _crBusy, 0); }
             bool more;
