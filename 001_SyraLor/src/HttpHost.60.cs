@@ -599,6 +599,11 @@ namespace SyraLor
             try { prods = InsAllProducts(); } catch { prods = new List<ProdLite>(); }
             int low = 0, lowNd = 0;
             var list = new List<ProdLite>();
+            // The rate is a percent, as in the settings (5 means 5 %); without one, AcLexExtraK is
+            // the threshold.
+            double thr;
+            if (double.TryParse((rateRaw ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out thr)) thr /= 100;
+            else thr = AcLexExtraK;
             for (int i = 0; i < prods.Count; i++)
             {
                 var p = prods[i];
@@ -607,7 +612,7 @@ namespace SyraLor
                 if (p == null || p.Price <= 0 || p.Cost <= 0 || p.Cost > p.Price * 5) continue;
                 // Margin is a fraction of price. For example, price 10 and cost 8 give 0.2.
                 double margin = (p.Price - p.Cost) / p.Price;
-                if (margin >= AcLexExtraK) continue;
+                if (margin >= thr) continue;
                 if (p.NoDiscount) { lowNd++; continue; }
                 low++;
                 // The counts cover every low-margin product. The list holds only the first 200 in

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Xunit;
 
@@ -49,6 +50,13 @@ namespace SyraLor.Tests
             Sell("mw-u1", 502, 40, "Efectivo");
             Reply c = Sj.Until(() => _h.Get("/api/memweb?op=cust&cid=502"), r => Sj.N(r["bal"]) > 0);
             Assert.Equal(2.0, Sj.N(c["bal"]));
+            // Low margin below the rate asked for, a percent: 5 % is under 10 %, 20 % only under 25 %.
+            _h.Post("/api/product-add", new { barcode = "8460000000051", name = "Margen Cinco", price = 10, cost = 9.5 });
+            _h.Post("/api/product-add", new { barcode = "8460000000202", name = "Margen Veinte", price = 10, cost = 8 });
+            Func<int, string[]> low = rate => Sj.A(_h.Get("/api/memweb?op=lowmargin&rate=" + rate)["list"]).Select(p => (string)Sj.D(p)["bc"]).ToArray();
+            Assert.Contains("8460000000051", low(10));
+            Assert.DoesNotContain("8460000000202", low(10));
+            Assert.Contains("8460000000202", low(25));
             Assert.Equal("json", _h.Post("/api/memweb", "not json")["error"]);
             Assert.Equal("op", _h.Post("/api/memweb", new { op = "nope" })["error"]);
         }
