@@ -479,9 +479,11 @@ namespace SyraLor
 						bool hit = false;
 						try { hit = FindSaleByTicketDiskIdx(key, out found, out dum); }
 						catch { found = ""; dum = ""; }
-						// A ticket missing from disk ends the round without marking it tried, so
-						// it is retried next round.
-						if (!hit) { break; } // 找不到：本輪到此為止，下一輪再試，不標已試
+						// A ticket missing from disk is marked tried and skipped, so later sales
+						// in the round are still backfilled. While the disk index cannot be built
+						// the round ends here and is retried next round.
+						if (!hit && !EnsureSalesDiskIdx()) { break; }
+						if (!hit) { _ciTried.Add(w[0]); continue; } // 找不到：標已試並跳過，後面的單照常補搬
 						sale = found ?? "";
 					}
 					// The uid is marked tried once a source is found, even if it yields no lines.
