@@ -349,12 +349,16 @@ namespace SyraLor
 
         // ---------- cupones ----------
 
+        private bool _ciLoadBad;
+
         private void CiLoadCouponsLocked()
         {
-            // Loads once: after the first call, even a failed read leaves an empty list in place,
-            // so the file is never read again.
-            if (_ciCoupons != null) return;
-            _ciCoupons = new List<CiCoupon>();
+            // Loads once. A read that throws (file locked, I/O error) is tried again on the next
+            // call, and CiSaveCouponsLocked leaves the file alone until a read succeeds; coupons
+            // made meanwhile stay, after the file's own.
+            if (_ciCoupons != null && !_ciLoadBad) return;
+            if (_ciCoupons == null) _ciCoupons = new List<CiCoupon>();
+            _ciLoadBad = false;
             try
             {
                 string f = CiCouponFile();
@@ -362,13 +366,16 @@ namespace SyraLor
                 byte[] by = File.ReadAllBytes(f);
                 List<string> objs = ShopTicketSync.ObjectsInArray(by, "coupons");
                 HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
+                for (int i = 0; i < _ciCoupons.Count; i++) seen.Add(_ciCoupons[i].Code);
+                List<CiCoupon> got = new List<CiCoupon>();
                 for (int i = 0; i < objs.Count; i++)
                 {
                     CiCoupon c = CiParseCoupon(objs[i]);
                     // Codes are upper-cased before this check, so the first copy of a duplicate
                     // code in the file wins and later ones are dropped.
-                    if (c != null && seen.Add(c.Code)) _ciCoupons.Add(c);
+                    if (c != null && seen.Add(c.Code)) got.Add(c);
                 }
+                _ciCoupons.InsertRange(0, got);
                 List<string> hs = ShopTicketSync.ObjectsInArray(by, "hide");
                 for (int i = 0; i < hs.Count; i++)
                 {
@@ -386,7 +393,7 @@ namespace SyraLor
                     _ciHide[cid] = l;
                 }
             }
-            catch { }
+            catch { _ciLoadBad = true; }
         }
 
         private static CiCoupon CiParseCoupon(string o)
@@ -450,7 +457,7 @@ namespace SyraLor
         }
         private void CiSaveCouponsLocked()
         {
-            if (_ciCoupons == null) return;
+            if (_ciCoupons == null || _ciLoadBad) return;
             while (_ciCoupons.Count > 20000) _ciCoupons.RemoveAt(0);      // tope duro de disco
             StringBuilder sb = new StringBuilder("{\"coupons\":[");
             string today = CiToday();
