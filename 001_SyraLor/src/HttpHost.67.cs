@@ -219,7 +219,7 @@ namespace SyraLor
                 List<ProdLite> all = _prodList;
                 total = all != null ? all.Count : 0;
                 if (q.Length > 0) {
-                    int want = lim;
+                    int want = off > int.MaxValue - lim ? int.MaxValue : off + lim;
                     // At least ProdCodeMaxLen hits are collected, even for a small page limit.
                     if (want < ProdCodeMaxLen) want = ProdCodeMaxLen;
                     CollectProdLiteQueryHits(q, want, hits, indexOnly);

@@ -43,6 +43,16 @@ namespace SyraLor.Tests
         }
 
         [Fact]
+        public void A_query_pages_past_its_first_hits()
+        {
+            for (int i = 0; i < 90; i++)
+                _h.Post("/api/product-add", new { barcode = "84500000" + i.ToString("D5"), name = "Paginado " + i, price = 1, category = "Paginas" });
+            Reply page = _h.Get("/api/products?q=paginado&limit=40&offset=80");
+            Assert.Equal(10, Sj.A(page["products"]).Length);
+            Assert.Equal(90, page["total"]);
+        }
+
+        [Fact]
         public void Product_routes_refuse_a_missing_code_and_the_wrong_method()
         {
             Assert.Equal("barcode", _h.Post("/api/product-add", new { })["error"]);
