@@ -432,7 +432,8 @@ namespace SyraLor {
         // 같은 번호가 바코드가 다른 옛 행과 겹칠 때 옛 행을 선택하는 것을 막는다
       } else cur = null;
       if (cur == null && !string.IsNullOrEmpty(barcode) && _prodByBc != null) _prodByBc.TryGetValue(barcode.Trim(), out cur);
-      if (cur == null && !string.IsNullOrEmpty(id) && _prodById != null) _prodById.TryGetValue(id.Trim(), out cur);
+      if (cur == null && !string.IsNullOrEmpty(id) && _prodById != null && _prodById.TryGetValue(id.Trim(), out cur)
+          && cur != null && !string.IsNullOrEmpty(barcode) && !SameCode(cur.Barcode, barcode)) cur = null;
       // The short code is tried only when neither a barcode nor a real id was given.
       if (cur == null && !string.IsNullOrEmpty(shortCode) && _prodByBc != null && string.IsNullOrEmpty(barcode))
         if (string.IsNullOrEmpty(id) || id.Trim() == "0") _prodByBc.TryGetValue(shortCode.Trim(), out cur);
