@@ -134,6 +134,9 @@ namespace SyraLor
             string target = haveMaps
                 ? CanonSupplierBucket(want, byName2, byCode2)
                 : (IsUnassignedSupplierToken(want) ? "" : want.Trim().ToLowerInvariant());
+            if (target.Length == 0 && !IsUnassignedSupplierToken(want)) {
+                target = "\x01unknown";
+            }
             // Snapshot so the scan is not affected by live _prodList mutations.
             ProdLite[] snap;
             lock (_prodIdxLock) {

@@ -164,6 +164,10 @@ namespace SyraLor.Tests
             var ok = _h.Get("/api/stockouts?supplier=Distribuciones+Sol&mode=ok");
             Assert.Contains(Stk.A(ok["items"]), o => (string)Stk.O(o)["barcode"] == "8410000000017");
             Assert.Empty(Stk.A(_h.Get("/api/stockouts?supplier=Nadie")["items"]));
+            // An unknown supplier's in-stock list does not show the products without a supplier.
+            _h.Post("/api/ingest", "{\"products\":[{\"id\":60,\"barcode\":\"8410000000604\",\"name\":\"Sal\",\"price\":1,\"stock\":9,\"stockShop\":9}]}");
+            Assert.Contains(Stk.A(_h.Get("/api/stockouts?supplier=sin+proveedor&mode=ok")["items"]), o => (string)Stk.O(o)["barcode"] == "8410000000604");
+            Assert.Empty(Stk.A(_h.Get("/api/stockouts?supplier=Nadie&mode=ok")["items"]));
             Assert.Equal(400, _h.Get("/api/stockouts").Code);
 
             Reply tot = Stk.Until(() => _h.Get("/api/supplier-totals"), r => r["ready"] is bool b && b);
