@@ -248,8 +248,8 @@ namespace SyraLor
     // ---------- 规则库存取(假定 _znLock 已持有) ----------
     List<Dictionary<string, object>> ZnDefsLocked()
     {
-      // The parsed rules are cached; a missing or unreadable file caches an empty list until
-      // _znDefs is reset.
+      // The parsed rules are cached; a missing file caches an empty list until _znDefs is reset,
+      // while an unreadable or unparsable file is not cached.
       if (_znDefs != null) return _znDefs;
       var defs = new List<Dictionary<string, object>>();
       try
@@ -257,6 +257,7 @@ namespace SyraLor
         if (File.Exists(ZnFile()))
         {
           var root = WsParse(File.ReadAllText(ZnFile(), Encoding.UTF8)) as Dictionary<string, object>;
+          if (root == null) return defs;
           var arr = root != null ? WsGet(root, "zones") as List<object> : null;
           if (arr != null) foreach (object o in arr)
           {
@@ -265,12 +266,14 @@ namespace SyraLor
           }
         }
       }
-      catch { }
+      catch { return defs; }
       _znDefs = defs;
       return defs;
     }
     bool ZnSaveLocked()
     {
+      // Rules that could not be read are never saved over.
+      if (_znDefs == null) return false;
       try
       {
         var sb = new StringBuilder("{\"v\":1,\"zones\":[");
