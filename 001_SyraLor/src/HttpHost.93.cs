@@ -319,7 +319,7 @@ namespace SyraLor
             // both mean no customer.
             r.Cid = WhCleanText(ShopTicketSync.JsonBare(raw, "cid").Trim('"'), 20); if (r.Cid == "0" || r.Cid == "null") r.Cid = "";
             r.Nif = WhCleanText(ShopTicketSync.JsonStr(raw, "nif"), 30).ToUpperInvariant();
-            r.Name = WhCleanText(ShopTicketSync.JsonStr(raw, "name"), StkExtraDays);
+            r.Name = WhCleanText(ShopTicketSync.JsonStr(raw, "name"), 60);
             r.Uids = WhStrArray(raw, "uids"); r.Nos = WhStrArray(raw, "nos");
             double re;
             if (double.TryParse(ShopTicketSync.JsonBare(raw, "re"), NumberStyles.Float, CultureInfo.InvariantCulture, out re)
