@@ -289,7 +289,7 @@ public sealed partial class HttpHost {
             // details after its file has expired.
             if (x.DoneAt > 0 || x.SrvDoneAt > 0) return Json(200, "{\"ok\":false,\"error\":\"done\",\"item\":" + OffinDoneJson(x, now) + "}");
             if (x.SkipAt > 0) return Json(200, "{\"ok\":false,\"error\":\"skipped\",\"item\":" + OffinDoneJson(x, now) + "}");
-            if (x.Gone || (now - x.At) > 604800000L) return Json(200, "{\"ok\":false,\"error\":\"gone\"}");
+            if (x.Gone || (x.At > 0 && (now - x.At) > 604800000L)) return Json(200, "{\"ok\":false,\"error\":\"gone\"}");
             if (x.File.Length == 0) return Json(200, "{\"ok\":false,\"error\":\"not_yet\"}");
             file = x.File;
             head = "{\"ok\":true,\"id\":" + JsonQuote(x.Id) + ",\"name\":" + JsonQuote(x.Name) + ",\"mime\":" + JsonQuote(x.Mime) + ",\"b64\":\"";
@@ -396,7 +396,7 @@ public sealed partial class HttpHost {
         if (x.SkipAt > 0) return 1;
         // Gone or expired items sort with the done ones at the bottom, since they cannot be
         // downloaded.
-        if (x.Gone || (now - x.At) > 604800000L) return 2;   // 消失也去底（不可下載）
+        if (x.Gone || (x.At > 0 && (now - x.At) > 604800000L)) return 2;   // 消失也去底（不可下載）
         return 0;
     }
 
