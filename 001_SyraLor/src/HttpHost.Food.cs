@@ -518,11 +518,12 @@ namespace SyraLor
                 using (System.Diagnostics.Process pr = System.Diagnostics.Process.Start(psi))
                 {
                     try { pr.PriorityClass = System.Diagnostics.ProcessPriorityClass.BelowNormal; } catch { }
-                    // Stderr is read asynchronously while stdout is read to the end, so a full
-                    // pipe cannot block the engine.
+                    // Stderr and stdout are both read asynchronously, so a full pipe cannot block
+                    // the engine and the wait below can time out.
                     System.Threading.Tasks.Task<string> er = pr.StandardError.ReadToEndAsync();
-                    string outp = pr.StandardOutput.ReadToEnd();
+                    System.Threading.Tasks.Task<string> ot = pr.StandardOutput.ReadToEndAsync();
                     if (!pr.WaitForExit(SlvAlignEveryMs)) { try { pr.Kill(); } catch { } return Json(200, "{\"ok\":false,\"error\":\"timeout\"}"); }
+                    string outp = ot.Result;
                     string line = "";
                     // The last line of stdout that starts with "{" is taken as the engine's
                     // result.
