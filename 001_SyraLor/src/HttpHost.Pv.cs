@@ -57,7 +57,7 @@ namespace SyraLor {
      PvRow r = new PvRow(); r.I = i;
      // A non-object item still gets a row, so row positions keep matching items[] indexes that
      // later build stock-add ids.
-     if (m == null) { list.Add(r); continue; }
+     if (m == null) { r.Bc = ""; r.Name = ""; r.Later = ""; r.PUid = ""; list.Add(r); continue; }
      r.Bc = f.Bc; r.Name = f.Name; r.Found = f.Found; r.PId = f.PId; r.PUid = f.PUid; r.Later = f.Later ?? "";
      r.Qty = Math.Round(WsNum(m, "qty"), 3);
      r.IsNew = WsBool(m, "isNew") || WsNum(m, "isNew") > 0;

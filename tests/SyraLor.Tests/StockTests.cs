@@ -116,6 +116,10 @@ namespace SyraLor.Tests
             Assert.Contains(list, o => (string)Stk.O(o)["uid"] == "pv-po-t1" && (string)Stk.O(o)["voidOf"] == "po-t1");
             Assert.Equal("uid", _h.Post("/api/purchase-log/fix", "{}")["error"]);
             Assert.Equal("missing", _h.Post("/api/purchase-log/fix", "{\"uid\":\"po-none\"}")["error"]);
+            // An order with an empty line still gets its void plan.
+            Assert.Equal(true, _h.Post("/api/purchase-log", "{\"uid\":\"po-t4\",\"id\":9104,\"created_at\":\"2026-01-11 10:00:00\",\"supplier\":\"07\","
+                + "\"items\":[null,{\"barcode\":\"" + bc + "\",\"productId\":1,\"name\":\"Agua 1L\",\"qty\":1,\"cost\":0.5}]}")["ok"]);
+            Assert.Single(Stk.A(Stk.Ok(_h.Post("/api/purchase-log/fix", "{\"uid\":\"po-t4\",\"op\":\"void-plan\"}"))["rows"]));
         }
 
         // Purchases and seen costs feed the supplier views: the cost history per barcode, the
