@@ -652,8 +652,8 @@ namespace SyraLor
         {
             long t = Interlocked.Read(ref _winDigestBucketTicks);
             if (t <= 0) return false;
-            // 1,200,000,000 ticks at 100 ns each is 120 s × 10, which is 20 minutes.
-            return DateTime.UtcNow.Ticks - t < 1200000000L;   // 20 min
+            // 12,000,000,000 ticks at 100 ns each is 1,200 s, which is 20 minutes.
+            return DateTime.UtcNow.Ticks - t < 12000000000L;   // 20 min
         }
 
         // 从机对齐状态，给控制台看
