@@ -295,10 +295,10 @@ namespace SyraLor
             if (!string.IsNullOrEmpty(st.PrevJson)) sb.Append(",\"prev\":").Append(st.PrevJson);
             sb.Append(",\"updatedAt\":").Append(st.UpdatedAt.ToString(CultureInfo.InvariantCulture));
             sb.Append('}');
-            // A failed write is swallowed. The in-memory state stays changed, and the next save
-            // writes it again.
-            try { WriteAtomicOk(VfsStateFile(), Encoding.UTF8.GetBytes(sb.ToString())); }
-            catch { }
+            // A failed write drops the cached state, so the next load reads the file again and
+            // the caller can see that nothing was stored.
+            try { if (!WriteAtomicOk(VfsStateFile(), Encoding.UTF8.GetBytes(sb.ToString()))) _vfs = null; }
+            catch { _vfs = null; }
         }
 
         // start.json para la Caja y el Mirror; solo se reescribe si cambió.
@@ -649,6 +649,7 @@ namespace SyraLor
                         st.Sandbox = box;
                     }
                     VfsSaveLocked(st);
+                    if (_vfs == null) return Json(500, "{\"ok\":false,\"error\":\"write\"}");
                 }
                 try { BootLog.Mark("[vf] " + op + " " + (op == "kind" ? kind : (box ? "on" : "off"))); } catch { }
                 return Json(200, "{\"ok\":true,\"state\":" + VfsFullJson(VfsNow()) + "}");
@@ -679,6 +680,7 @@ namespace SyraLor
                             st.LegalDate = now.LegalDate;
                             st.Nif = now.ShopNif;
                             VfsSaveLocked(st);
+                            if (_vfs == null) return Json(500, "{\"ok\":false,\"error\":\"write\"}");
                         }
                     }
                     try { BootLog.Mark("[vf] manual start by " + (user.Length > 0 ? user : "?")); } catch { }
