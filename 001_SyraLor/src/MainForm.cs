@@ -535,6 +535,7 @@ namespace SyraLor
             // outlive the shell.
             try { RaStopOnClose(); } catch { }   // kill remote-assist child before we go
             try { PosHost.StopHostWatch(); } catch { }
+            Task persistTask = null;
             try { UnregisterHotKey(Handle, HotkeyPrintScreen); } catch { }
             try
             {
@@ -542,18 +543,20 @@ namespace SyraLor
                 // drained below. The order matters: the script runs first, then shop, mirror and
                 // store writes are drained, and only then is the host client disposed.
                 if (_web != null && _web.CoreWebView2 != null)
-                    _web.ExecuteScriptAsync(@"(function(){try{if(typeof stashTicketEditorIfOpen==='function')stashTicketEditorIfOpen();if(typeof persistInvoices==='function')persistInvoices();if(typeof persistCashDrawer==='function')persistCashDrawer();if(typeof persistCashLogs==='function'&&typeof db!=='undefined'&&db&&db.cashLogs)persistCashLogs(db.cashLogs);if(typeof persistMemosNow==='function')persistMemosNow();if(window.TorrelorLocal&&TorrelorLocal.flush)TorrelorLocal.flush();if(typeof persistDbToDiskSync==='function'&&typeof db!=='undefined')persistDbToDiskSync(db);}catch(e){}})();");
+                    persistTask = _web.ExecuteScriptAsync(@"(function(){try{if(typeof stashTicketEditorIfOpen==='function')stashTicketEditorIfOpen();if(typeof persistInvoices==='function')persistInvoices();if(typeof persistCashDrawer==='function')persistCashDrawer();if(typeof persistCashLogs==='function'&&typeof db!=='undefined'&&db&&db.cashLogs)persistCashLogs(db.cashLogs);if(typeof persistMemosNow==='function')persistMemosNow();if(window.TorrelorLocal&&TorrelorLocal.flush)TorrelorLocal.flush();if(typeof persistDbToDiskSync==='function'&&typeof db!=='undefined')persistDbToDiskSync(db);}catch(e){}})();");
             }
             catch { }
-            // Polls for up to 40 × 50 ms = 2 s. Each pass writes any pending snapshot, and the
-            // loop stops early once no writer is busy and nothing is pending. This gives the
-            // page's last persist, sent by the script above, time to arrive.
+            // Polls for up to 40 × 50 ms = 2 s. Each pass pumps pending messages and writes any
+            // pending snapshot, and the loop stops early once the script has finished, no writer
+            // is busy and nothing is pending. This gives the page's last persist, sent by the
+            // script above, time to arrive.
             try
             {
                 for (int i = 0; i < 40; i++)
                 {
+                    Application.DoEvents();
                     FlushPendingShop();
-                    if (_shopFlushBusy == 0)
+                    if (_shopFlushBusy == 0 && (persistTask == null || persistTask.IsCompleted))
                     {
                         bool lk = false;
                         try
@@ -1757,7 +1760,7 @@ return osh.apply(this,arguments);
             {
                 // The app-command number is the high word of lParam with the device bits removed.
                 // For example, 0x0001 (browser back) gives 1.
-                int k = (m.LParam.ToInt32() >> 16) & 0xFFFF & ~FAPPCOMMAND_MASK;
+                int k = (int)((m.LParam.ToInt64() >> 16) & 0xFFFF) & ~FAPPCOMMAND_MASK;
                 if (k == APPCOMMAND_BROWSER_BACKWARD || k == APPCOMMAND_BROWSER_FORWARD) return true;
             }
             return false;
