@@ -321,13 +321,13 @@ namespace SyraLor
             int cnt = ReadIntLine(raw, ref i);
             // The handler is copied to a local first, so a concurrent unsubscribe can't null it
             // between the check and the call.
-            if (shopFlag != 0) { var fn = ShopChanged; if (fn != null) fn(); }
+            if (shopFlag != 0) { var fn = ShopChanged; if (fn != null) { try { fn(); } catch { } } }
             for (int k = 0; k < cnt; k++)
             {
                 string blk = ReadBlock(raw, ref i);
                 if (string.IsNullOrEmpty(blk)) continue;
                 var ig = LiveIngest;
-                if (ig != null) ig(blk);
+                if (ig != null) { try { ig(blk); } catch { } }
             }
             int pn = ReadIntLine(raw, ref i);
             for (int k = 0; k < pn; k++)
