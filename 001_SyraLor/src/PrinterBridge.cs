@@ -509,7 +509,8 @@ namespace SyraLor {
             int w = src.Width, h = src.Height;
             Bitmap clear = new Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             using (Graphics g = Graphics.FromImage(clear)) {
-                g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
+                g.Clear(Color.White);
+                g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
                 g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
                 g.DrawImage(src, new Rectangle(0, 0, w, h), 0, 0, w, h, GraphicsUnit.Pixel);
@@ -527,8 +528,8 @@ namespace SyraLor {
                     // 0–255. Pure red (R=255) gives 76, mid grey 128 gives 128, and both become
                     // black.
                     int lum = (buffer[i] * 29 + buffer[i + 1] * 150 + buffer[i + 2] * 77) >> 8;
-                    // Anything darker than 178 becomes black. Alpha is forced opaque, so
-                    // transparent areas take the colour of the pixels the source drew.
+                    // Anything darker than 178 becomes black. Alpha is forced opaque, and
+                    // transparent areas were drawn over white, so they stay white.
                     byte v = lum < 178 ? (byte)0 : (byte)255;
                     buffer[i] = v; buffer[i + 1] = v; buffer[i + 2] = v; buffer[i + 3] = 255;
                 }
