@@ -132,10 +132,11 @@ namespace SyraLor {
             if (p.HasExited) continue;
             var cmd = CommandLine(p.Id);
             if (cmd == null) continue;
-            // Host and network-access processes share the executable name but never own the
-            // cashier window, so they are never killed here.
+            // Host, network-access and upgrade-backup processes share the executable name but never
+            // own the cashier window, so they are never killed here.
             if (cmd.IndexOf("--host", StringComparison.OrdinalIgnoreCase) >= 0) continue;
             if (cmd.IndexOf("--open-lan", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+            if (cmd.IndexOf("--upgrade-backup", StringComparison.OrdinalIgnoreCase) >= 0) continue;
             double age = (DateTime.Now - p.StartTime).TotalSeconds;
             // A copy younger than 30 seconds may still be starting its window, so it is left
             // alone. If it is the only one found, this start gives up instead of stealing the
