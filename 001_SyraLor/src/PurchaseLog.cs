@@ -428,14 +428,15 @@ namespace SyraLor
         }
 
         /// <summary>
-        /// An optional minus sign followed by digits is written as a bare JSON number, so "42"
-        /// becomes 42. Anything else, including a lone "-", is written as a quoted string.
+        /// An optional minus sign followed by digits with no leading zero is written as a bare JSON
+        /// number, so "42" becomes 42. Anything else, including a lone "-" or "007", is written as
+        /// a quoted string.
         /// </summary>
         static void AppendId(StringBuilder sb, string id)
         {
             if (id == null || id.Length == 0) { sb.Append("\"\""); return; }
             int i = id[0] == '-' ? 1 : 0;
-            bool ok = i < id.Length;
+            bool ok = i < id.Length && !(id[i] == '0' && id.Length - i > 1);
             for (; i < id.Length; i++)
             {
                 if (id[i] < '0' || id[i] > '9') { ok = false; break; }

@@ -114,6 +114,9 @@ namespace SyraLor.Tests
             Assert.Equal("voided", _h.Post("/api/purchase-log/fix", "{\"uid\":\"po-t1\",\"op\":\"fix\",\"items\":[{\"i\":0,\"qty\":1}]}")["error"]);
             var list = Stk.A(_h.Get("/api/purchase-log")["purchases"]);
             Assert.Contains(list, o => (string)Stk.O(o)["uid"] == "pv-po-t1" && (string)Stk.O(o)["voidOf"] == "po-t1");
+            // An order number kept with leading zeros is listed as it was stored.
+            Assert.Equal(true, _h.Post("/api/purchase-log", "{\"uid\":\"po-t0\",\"id\":\"0042\",\"supplier\":\"07\",\"items\":[{\"barcode\":\"" + bc + "\",\"qty\":1}]}")["ok"]);
+            Assert.Contains(Stk.A(_h.Get("/api/purchase-log")["purchases"]), o => (string)Stk.O(o)["uid"] == "po-t0" && Equals("0042", Stk.O(o)["id"]));
             Assert.Equal("uid", _h.Post("/api/purchase-log/fix", "{}")["error"]);
             Assert.Equal("missing", _h.Post("/api/purchase-log/fix", "{\"uid\":\"po-none\"}")["error"]);
             // An order with an empty line still gets its void plan.
