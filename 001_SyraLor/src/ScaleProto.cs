@@ -190,8 +190,14 @@ namespace SyraLor
                 else if (tk == "US") { us = true; }
                 else if (tk == "OL") { ol = true; }
                 else if (tk == "GS" || tk == "NT" || tk == "TR" || tk == "N" || tk == "G"
-                         || (tk.Length > 0 && tk.Length <= 3 && IsDigits(tk))) { }
-                else { break; }  // "0.250,kg" — kg comma, not a token
+                         || (tk.Length > 0 && tk.Length <= 3 && IsDigits(tk) && !DecTail(u, ci))) { }
+                else
+                {
+                    // "0.250,kg" — kg comma, not a token
+                    int lc = u.LastIndexOf(',');
+                    if (lc >= 0 && u.IndexOfAny("0123456789".ToCharArray(), lc + 1) < 0) { u = u.Remove(lc, 1); }
+                    break;
+                }
                 u = u.Substring(ci + 1);
                 multi = true;
             }
@@ -217,6 +223,14 @@ namespace SyraLor
             if (us) { r.Err = "unstable"; }
             if (kg < 0) { r.Stable = false; r.NoStatus = false; r.Err = "under"; }
             return r;
+        }
+
+        private static bool DecTail(string u, int ci)
+        {
+            // True when the field after the comma continues a comma-decimal number, as in "0,250kg".
+            int e = u.IndexOf(',', ci + 1);
+            string f = (e < 0 ? u.Substring(ci + 1) : u.Substring(ci + 1, e - ci - 1)).Trim();
+            return f.Length > 0 && char.IsDigit(f[0]) && f.IndexOf('.') < 0;
         }
 
         private static bool IsDigits(string t)

@@ -193,6 +193,15 @@ namespace SyraLor.Tests
                         chatty.Stream(Encoding.ASCII.GetBytes("ST,GS,+0001.20kg\r\n"));
                         Assert.Equal("stream", Json(h, Read("mettler", chatty.Port, 9600, 0))["error"]);
                     }
+                    // A streaming Dahua scale may write the decimal comma, also before its unit.
+                    foreach (string frame in new[] { "ST,GS,0,250kg\r\n", "ST,GS,0.250,kg\r\n" })
+                        using (var dahua = new PtyScale(b => null))
+                        {
+                            dahua.Stream(Encoding.ASCII.GetBytes(frame));
+                            Reply w = Json(h, Read("dahua", dahua.Port, 9600, 0));
+                            Assert.Equal(true, w["ok"]);
+                            Assert.Equal(0.25, Convert.ToDouble(w["kg"]));
+                        }
                 });
             }
         }
