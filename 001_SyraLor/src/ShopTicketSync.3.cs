@@ -604,11 +604,20 @@ namespace SyraLor
                 np = -1;
             }
             if (np < 0) return false;
-            int s = np;
-            while (s > pk && data[s] != '{') s--;
-            if (s <= pk || data[s] != '{') return false;
-            int eEnd = MatchObject(data, s);
-            if (eEnd < 0 || eEnd > pkEnd) return false;
+            int s = SkipWs(data, pk + 1);
+            int eEnd = -1;
+            while (true)
+            {
+                s = SkipWs(data, s);
+                if (s >= pkEnd) return false;
+                if (data[s] == ',') { s++; continue; }
+                if (data[s] != '{') return false;
+                eEnd = MatchObject(data, s);
+                if (eEnd < 0 || eEnd > pkEnd) return false;
+                if (np <= eEnd) break;
+                s = eEnd + 1;
+            }
+            if (np < s) return false;
             start = s; end = eEnd; return true;
         }
 

@@ -125,6 +125,18 @@ namespace SyraLor.Tests
             Assert.Single(Stk.A(Stk.Ok(_h.Post("/api/purchase-log/fix", "{\"uid\":\"po-t4\",\"op\":\"void-plan\"}"))["rows"]));
         }
 
+        // A product row that holds an object before its id is updated as a whole by a later ingest.
+        [Fact]
+        public void Ingest_updates_a_product_that_holds_an_object()
+        {
+            const string bc = "8410000000970";
+            _h.Post("/api/ingest", "{\"products\":[{\"box\":{\"units\":6},\"id\":97,\"barcode\":\"" + bc + "\",\"name\":\"Sal\",\"price\":1}]}");
+            _h.Post("/api/ingest", "{\"products\":[{\"box\":{\"units\":12},\"id\":97,\"barcode\":\"" + bc + "\",\"name\":\"Sal\",\"price\":1.4}]}");
+            var prod = Stk.O(Array.Find(Stk.A(_h.Get("/api/db")["products"]), o => Equals(bc, Stk.O(o)["barcode"])));
+            Assert.Equal(1.4, Stk.D(prod["price"]));
+            Assert.Equal(12, Stk.D(Stk.O(prod["box"])["units"]));
+        }
+
         // Purchases and seen costs feed the supplier views: the cost history per barcode, the
         // cheaper-supplier list, the product-suppliers overview (costs hidden from a cashier
         // without viewCost) and the supplier list.
