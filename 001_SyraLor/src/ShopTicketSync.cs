@@ -251,8 +251,9 @@ namespace SyraLor
                 string pid = JsonBareRange(file, p, objEnd, "id");
                 string bc = JsonStrRange(file, p, objEnd, "barcode");
                 // Matching prefers uid, then id, then barcode. A row is paired with at most one
-                // incoming entry.
+                // incoming entry, and an entry already applied or retired matches no other row.
                 int hit = HitIncoming(byUid, byProdId, byBarcode, uid, pid, bc);
+                if (hit >= 0 && handled[hit]) hit = -1;
                 if (hit >= 0 && gapFill[hit])
                 {
                     // Gap-fill only patches a row that still carries the same barcode.
