@@ -33,6 +33,7 @@ namespace SyraLor
     DateTime _lastStartUtc = DateTime.MinValue;
     long _lastOkTicks;
 
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     struct OsVersionInfo { public int Size; public int Major; public int Minor; public int Build; public int Platform; [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string CsdVersion; }
     [DllImport("ntdll.dll")] static extern int RtlGetVersion(ref OsVersionInfo info);
     public static bool CanRunOnThisOs()
