@@ -78,6 +78,10 @@ namespace SyraLor {
               if (!rd.IsEmptyElement) rd.Skip();
             } else if ((local == "t" || local == "v") && cur != null) {
               if (!rd.IsEmptyElement) cur.Append(rd.ReadElementContentAsString());
+              // Phonetic runs right after the text are skipped here, since the outer Read would
+              // step into them.
+              while (rd.NodeType == XmlNodeType.Element &&
+                     (rd.LocalName == "rPh" || rd.LocalName == "phoneticPr")) rd.Skip();
               // ReadElementContentAsString moves past </t>; if that lands on </si> the item is
               // closed here because the outer loop's next Read would skip it.
               if (rd.NodeType == XmlNodeType.EndElement && rd.LocalName == "si") {

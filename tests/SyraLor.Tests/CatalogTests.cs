@@ -215,11 +215,14 @@ namespace SyraLor.Tests
             };
             string want = "Codigo,Nombre,Precio\r\n8420000000077,Agua Hoja,0.5\r\n";
 
-            Assert.Equal(want, csv(Zip(
-                Tuple.Create("xl/sharedStrings.xml", "<sst xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><si><t>Codigo</t></si><si><t>Nombre</t></si><si><t>Precio</t></si><si><t>Agua Hoja</t></si></sst>"),
+            Func<string, byte[]> xlsx = lastSi => Zip(
+                Tuple.Create("xl/sharedStrings.xml", "<sst xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><si><t>Codigo</t></si><si><t>Nombre</t></si><si><t>Precio</t></si>" + lastSi + "</sst>"),
                 Tuple.Create("xl/worksheets/sheet1.xml", "<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>"
                     + "<row r=\"1\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"s\"><v>1</v></c><c r=\"C1\" t=\"s\"><v>2</v></c></row>"
-                    + "<row r=\"2\"><c r=\"A2\"><v>8.420000000077E+12</v></c><c r=\"B2\" t=\"s\"><v>3</v></c><c r=\"C2\"><v>0.5</v></c></row></sheetData></worksheet>"))));
+                    + "<row r=\"2\"><c r=\"A2\"><v>8.420000000077E+12</v></c><c r=\"B2\" t=\"s\"><v>3</v></c><c r=\"C2\"><v>0.5</v></c></row></sheetData></worksheet>"));
+            Assert.Equal(want, csv(xlsx("<si><t>Agua Hoja</t></si>")));
+            // A phonetic run (furigana) after the text is not part of the visible string.
+            Assert.Equal(want, csv(xlsx("<si><t>Agua Hoja</t><rPh sb=\"0\" eb=\"4\"><t>アグア</t></rPh><phoneticPr fontId=\"1\"/></si>")));
 
             const string t = "urn:oasis:names:tc:opendocument:xmlns:table:1.0", of = "urn:oasis:names:tc:opendocument:xmlns:office:1.0", tx = "urn:oasis:names:tc:opendocument:xmlns:text:1.0";
             Func<string, string> s = v => "<table:table-cell office:value-type=\"string\"><text:p>" + v + "</text:p></table:table-cell>";
