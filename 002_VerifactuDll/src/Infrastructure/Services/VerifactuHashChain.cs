@@ -35,9 +35,9 @@ public class VerifactuHashChain : IVerifactuHashChain
 
         // The issue date is always dd-MM-yyyy, e.g. 5 March 2024 becomes "05-03-2024".
         var fecha = record.FechaExpedicion.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture);
-        // This format has no explicit culture, unlike the date above; the zzz offset yields e.g.
+        // This format also uses the invariant culture, like the date above; the zzz offset yields e.g.
         // "+01:00".
-        var generatedAt = record.FechaHoraHusoGenRegistro.ToString("yyyy-MM-ddTHH:mm:sszzz");
+        var generatedAt = record.FechaHoraHusoGenRegistro.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture);
 
         // The input text is returned next to the hash so the exact hashed string can be stored or
         // logged; both calls must receive the same arguments.
@@ -85,7 +85,7 @@ public class VerifactuHashChain : IVerifactuHashChain
         }
 
         var fecha = record.FechaExpedicionFacturaAnulada.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture);
-        var generatedAt = record.FechaHoraHusoGenRegistro.ToString("yyyy-MM-ddTHH:mm:sszzz");
+        var generatedAt = record.FechaHoraHusoGenRegistro.ToString("yyyy-MM-ddTHH:mm:sszzz", CultureInfo.InvariantCulture);
 
         // A cancellation hashes fewer fields than an invoice record, so the two fingerprints never
         // share a format.
