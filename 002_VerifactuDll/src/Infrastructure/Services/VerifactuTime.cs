@@ -77,9 +77,9 @@ public static class VerifactuTime
         // server. A midnight that falls in a skipped DST hour makes it throw.
         var localFrom = DateTime.SpecifyKind(storeDate.Date, DateTimeKind.Unspecified);
         var fromUtc = TimeZoneInfo.ConvertTimeToUtc(localFrom, tz);
-        // The range is one fixed 24 hours from local midnight, so on DST change days it ends an
-        // hour off local midnight.
-        return (fromUtc, fromUtc.AddDays(1));
+        // The range ends at the next local midnight, so on DST change days it spans 23 or 25 hours.
+        var toUtc = TimeZoneInfo.ConvertTimeToUtc(localFrom.AddDays(1), tz);
+        return (fromUtc, toUtc);
     }
 
     /// <summary> Returns the half-open UTC range for a store's local calendar day. </summary>
