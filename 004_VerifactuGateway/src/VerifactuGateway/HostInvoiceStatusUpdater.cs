@@ -13,12 +13,10 @@ internal sealed class HostInvoiceStatusUpdater : IVerifactuInvoiceStatusUpdater
     {
         var path = Path.Combine(_paths.VfDir, "cancelled.json");
         var ids = new List<long>();
-        try
-        {
-            if (File.Exists(path))
-                ids = JsonSerializer.Deserialize<List<long>>(File.ReadAllText(path), HostCfg.Json) ?? new List<long>();
-        }
-        catch { }
+        // A read error is thrown rather than starting an empty list, which would overwrite the ids
+        // already recorded.
+        if (File.Exists(path))
+            ids = JsonSerializer.Deserialize<List<long>>(File.ReadAllText(path), HostCfg.Json) ?? new List<long>();
 
         if (!ids.Contains(invoiceId)) ids.Add(invoiceId);
         File.WriteAllText(path, JsonSerializer.Serialize(ids, HostCfg.Json));
