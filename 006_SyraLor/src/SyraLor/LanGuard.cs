@@ -231,7 +231,7 @@ namespace SyraLor
             {
                 // Forced mode first deletes every rule bound to this program plus the three named
                 // rules, so the adds below never create duplicates.
-                RunNetsh("advfirewall firewall delete rule program=\"" + exePath + "\"");
+                RunNetsh("advfirewall firewall delete rule name=all program=\"" + exePath + "\"");
                 RunNetsh("advfirewall firewall delete rule name=\"SYRALOR\"");
                 RunNetsh("advfirewall firewall delete rule name=\"SYRALOR TCP 18765-18769\"");
                 RunNetsh("advfirewall firewall delete rule name=\"SYRALOR UDP 18771\"");
