@@ -103,6 +103,8 @@ namespace SyraLor
                 string uf = UsersFile();
                 if (!File.Exists(uf)) return true;
                 object parsed = WsParse(File.ReadAllText(uf, Encoding.UTF8));
+                // A users file that cannot be parsed lets no one in.
+                if (parsed == null) return false;
                 Dictionary<string, object> root = parsed as Dictionary<string, object>;
                 List<object> users = root != null ? WsGet(root, "users") as List<object> : parsed as List<object>;
                 // A missing users.json or an empty user table lets everyone in. Once any user
