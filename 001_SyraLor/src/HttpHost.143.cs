@@ -511,7 +511,7 @@ namespace SyraLor
                 if (op == "write-store") { WriteStoreFile(QueryVal(req.Path, "name"), b); return Json(200, "{\"ok\":true}"); }
                 if (op == "write-ticket-layout") { WriteTicketLayoutRaw(b); return Json(200, "{\"ok\":true}"); }
                 if (op == "write-held-tickets") { WriteHeldTicketsRaw(b); return Json(200, "{\"ok\":true}"); }
-                if (op == "write-held-vendor-returns") { WriteHeldVendorReturnsRaw(b); return Json(200, "{\"ok\":true}"); }
+                if (op == "write-held-vendor-returns") { bool failed; lock (_heldVrLock) { WriteHeldVendorReturnsRawLocked(b); failed = _heldVrWriteFailed; } return failed ? Json(500, "{\"ok\":false,\"error\":\"write\"}") : Json(200, "{\"ok\":true}"); }
                 if (op == "synchost") { SetMasterHost(b); return Json(200, "{\"ok\":true}"); }
                 if (op == "net") return Json(200, NetJson());
                 if (op == "masterbind") {
