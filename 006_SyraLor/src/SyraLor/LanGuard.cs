@@ -298,9 +298,9 @@ namespace SyraLor
                 psi.RedirectStandardError = true;
                 Process p = Process.Start(psi);
                 if (p == null) return false;
-                // Output is drained before waiting so a full pipe cannot stall netsh; exit code 0
-                // means a rule with that name exists.
-                p.StandardOutput.ReadToEnd();
+                // Output is drained in the background while waiting, so a full pipe cannot stall
+                // netsh and the wait can time out; exit code 0 means a rule with that name exists.
+                p.StandardOutput.ReadToEndAsync();
                 if (!p.WaitForExit(4000)) { try { p.Kill(); } catch { } return false; }
                 return p.ExitCode == 0;
             }
@@ -320,7 +320,7 @@ namespace SyraLor
                 psi.RedirectStandardError = true;
                 Process p = Process.Start(psi);
                 if (p == null) return;
-                p.StandardOutput.ReadToEnd();
+                p.StandardOutput.ReadToEndAsync();
                 // Waits up to 6 seconds and ignores the result; callers check the rules
                 // afterwards.
                 p.WaitForExit(6000);
