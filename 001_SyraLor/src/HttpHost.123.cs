@@ -676,9 +676,9 @@ namespace SyraLor
                 {
                     OffinItem item = _offinItems[i];
                     // Candidates must not be gone, done here or on the server, or downloaded
-                    // already. They must also be no older than 7 days (604,800,000 ms) and within
-                    // the size limit.
-                    if (!item.Gone && item.DoneAt <= 0L && item.SrvDoneAt <= 0L && item.File.Length <= 0 && now - item.At <= 604800000L && item.Size <= OffinMaxBytes)
+                    // already. They must also be no older than 7 days (604,800,000 ms), unless their
+                    // age is unknown, and within the size limit.
+                    if (!item.Gone && item.DoneAt <= 0L && item.SrvDoneAt <= 0L && item.File.Length <= 0 && (item.At <= 0L || now - item.At <= 604800000L) && item.Size <= OffinMaxBytes)
                     {
                         ids.Add(item.Id);
                     }
