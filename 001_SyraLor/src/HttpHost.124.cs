@@ -357,7 +357,7 @@ namespace SyraLor {
             if (ackDue && it.DoneAt > 0L && !it.Acked) {
               pending = true;
             } else if (_offinErr.Length == 0 && !it.Gone && it.DoneAt == 0L && it.SrvDoneAt == 0L && it.File.Length == 0
-                && now - it.At <= 604800000L && it.Size <= 31457280L) {
+                && (it.At <= 0L || now - it.At <= 604800000L) && it.Size <= 31457280L) {
               pending = true;
             }
           }
