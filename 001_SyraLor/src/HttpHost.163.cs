@@ -920,6 +920,7 @@ namespace SyraLor
                 st.StartUser = who;
                 st.KindAtStart = VfStart.GuessKind(nn);
                 VfsSaveLocked(st);
+                if (_vfs == null) return Json(500, "{\"ok\":false,\"error\":\"write\"}");
             }
             try
             {
