@@ -82,8 +82,7 @@ public static class VerifactuTime
         var zone = Zone(timeZoneId);
         var local = new DateTime(localDate.Year, localDate.Month, localDate.Day, 0, 0, 0, DateTimeKind.Unspecified);
         var start = TimeZoneInfo.ConvertTimeToUtc(local, zone);
-        // Adding 24 hours to the start ignores DST, so on 23- or 25-hour days the end is off by
-        // one hour from the next local midnight.
-        return (start, start.AddDays(1));
+        // The end is the next local midnight, so on DST change days the range spans 23 or 25 hours.
+        return (start, TimeZoneInfo.ConvertTimeToUtc(local.AddDays(1), zone));
     }
 }
