@@ -40,7 +40,7 @@ public static class VerifactuTime
     /// required by AEAT validation.
     /// </summary>
     public static string NowForVerifactu(string? timeZoneId = null) =>
-        Now(timeZoneId).ToString("yyyy-MM-dd'T'HH:mm:sszzz");
+        Now(timeZoneId).ToString("yyyy-MM-dd'T'HH:mm:sszzz", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Format a UTC-stored <see cref="DateTime"/> (EF Core stores UTC) into the
