@@ -125,6 +125,9 @@ namespace SyraLor {
               cellT = rd.GetAttribute("t") ?? "";
             } else if ((local == "v" || local == "t") && row != null) {
               string v = rd.ReadElementContentAsString();
+              // An inline string's phonetic runs follow its text; the outer Read would step into them.
+              while (rd.NodeType == XmlNodeType.Element &&
+                     (rd.LocalName == "rPh" || rd.LocalName == "phoneticPr")) rd.Skip();
               if (cellT == "s") {
                 int idx;
                 if (int.TryParse(v, out idx) && idx >= 0 && idx < ss.Count)
