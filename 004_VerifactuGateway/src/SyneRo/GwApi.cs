@@ -261,7 +261,7 @@ namespace SyneRo
         Reply PostConfig(string body)
         {
             if (!TryRead(body, out ConfigPostDto? dto)) return Err(400, "invalid_body");
-            var cfg = _rt.Config();
+            var cfg = _rt.Config(forSave: true);
             if (dto.Enabled is { } on) cfg.Enabled = on;
             if (dto.Environment != null)
             {
@@ -289,8 +289,8 @@ namespace SyneRo
             using (cert)
             {
                 var dest = Path.Combine(_rt.VfDir, "cert.pfx");
+                var cfg = _rt.Config(forSave: true);
                 File.WriteAllBytes(dest, bytes);
-                var cfg = _rt.Config();
                 cfg.CertPath = dest;
                 cfg.CertPassword = dto.Password ?? "";
                 cfg.CertThumbprint = cert.Leaf.Thumbprint;

@@ -27,10 +27,11 @@ public sealed class GwConfig
     };
 
     /// <summary>
-    /// Never throws and never returns null. A missing file or malformed JSON gives a default config
-    /// (disabled, SANDBOX); an IOException is retried 3 times, 50 ms apart.
+    /// Never returns null. A missing file or malformed JSON gives a default config
+    /// (disabled, SANDBOX); an IOException is retried 3 times, 50 ms apart. After that a reader gets
+    /// the default, but a load for a save throws, so the save never replaces a config it could not read.
     /// </summary>
-    public static GwConfig Load(string path)
+    public static GwConfig Load(string path, bool forSave = false)
     {
         for (int i = 0; i < 3; i++)
         {
@@ -50,7 +51,7 @@ public sealed class GwConfig
                 }
                 return cfg;
             }
-            catch (IOException) { System.Threading.Thread.Sleep(50); }
+            catch (IOException) when (!forSave || i < 2) { System.Threading.Thread.Sleep(50); }
             catch (JsonException) { return new GwConfig(); }
         }
         return new GwConfig();

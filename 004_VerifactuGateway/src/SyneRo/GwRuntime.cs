@@ -56,7 +56,7 @@ public sealed class GwRuntime
         Sender = new VfSender(Store, Current, log: log);
     }
 
-    public GwConfig Config() => GwConfig.Load(CfgPath);
+    public GwConfig Config(bool forSave = false) => GwConfig.Load(CfgPath, forSave);
 
     /// <summary>
     /// Reloads start.json only when its write time or length changes. A deleted file gives null,
