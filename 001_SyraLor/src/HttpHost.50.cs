@@ -118,11 +118,16 @@ namespace SyraLor {
         }
         private string CsDlvFile() { return Path.Combine(StoreDir(), "chain-dlv.json"); }
         private void CsDlvEnsureLoadedLocked() {
-            // The loaded flag is set before reading, so a missing or broken file gives an empty
-            // list and is not read again.
-            if (_csDlvLoaded) return; _csDlvLoaded = true;
-            var root = WsReadJsonFile(CsDlvFile());
-            _csDlvSeq = (int)WsNum(root, "seq");
+            // The loaded flag is set once the file has been read: a file that is there but cannot
+            // be read now is read again on a later call, and CsDlvSave leaves it alone meanwhile.
+            if (_csDlvLoaded) return;
+            string f = CsDlvFile(), text = null;
+            try { if (File.Exists(f)) text = File.ReadAllText(f, Encoding.UTF8); } catch { return; }
+            _csDlvLoaded = true;
+            Dictionary<string, object> root = null;
+            try { if (text != null) root = MiniJson.Parse(text) as Dictionary<string, object>; } catch { }
+            // Deliveries made before the read stay in front of the file's own, newest first.
+            _csDlvSeq = Math.Max(_csDlvSeq, (int)WsNum(root, "seq"));
             foreach (var o in WsArr(WsGet(root, "list"))) { var d = CsDlvFrom(o as Dictionary<string, object>); if (d != null) _csDlv.Add(d); }
         }
         private static CsDlv CsDlvFrom(Dictionary<string, object> o) {
@@ -176,6 +181,7 @@ namespace SyraLor {
             string json;
             lock (_csLock) {
                 CsDlvEnsureLoadedLocked();
+                if (!_csDlvLoaded) return;
                 var sb = new StringBuilder("{\"v\":1,\"seq\":" + _csDlvSeq + ",\"list\":[");
                 for (int i = 0; i < _csDlv.Count; i++) { if (i > 0) sb.Append(','); CsDlvJson(sb, _csDlv[i], true, true); }
                 sb.Append("]}"); json = sb.ToString();
