@@ -280,6 +280,11 @@ public sealed partial class HttpHost {
             // Unknown barcodes are collected and reported back, but they do not fail the other
             // lines.
             if (string.IsNullOrEmpty(at)) { miss.Add(code); continue; }
+            // A product already changed by an earlier line of this request continues from that
+            // changed copy, so repeated barcodes accumulate.
+            string prevId = JsonNumber(at, "id");
+            for (int u = up.Count - 1; prevId.Length > 0 && u >= 0; u--)
+                if (JsonNumber(up[u], "id") == prevId) { at = up[u]; break; }
             double before = 0;
             string rawStock = fromWh ? JsonNumber(at, "stockWarehouse")
                                      : JsonNumber(at, "stockShop");
