@@ -654,8 +654,8 @@ namespace SyraLor
                 else if (k == "price") hasPrice = true;
                 else if (k == "ovFields") ovParsed = members[i].Value;
             }
-            // A row is trimmed only when it names fields in ovFields or lacks a name or a price; a
-            // full row without ovFields is kept whole.
+            // A row is trimmed when it names fields in ovFields or is a full row (name and price); a
+            // patch row without ovFields that lacks a name or a price is kept whole.
             if (ovParsed == null && (!hasName || !hasPrice)) return row;
             HashSet<string> keep = new HashSet<string>(StringComparer.Ordinal);
             string[] fixedSet = {
