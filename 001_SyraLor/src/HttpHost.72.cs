@@ -374,7 +374,7 @@ namespace SyraLor
                 // The array must be the value of a "codes" key. Matches in other arrays are
                 // skipped.
                 if (p < 6 || string.CompareOrdinal(shop, p - 6, "\"codes\"", 0, 7) != 0) continue;
-                int left = shop.LastIndexOf('{', p - 6);
+                int left = EnclosingObjectStart(shop, p - 6);
                 if (left < 0) continue;
                 int depth = 0;
                 int end = -1;

@@ -93,6 +93,19 @@ namespace SyraLor
             return end > start;
         }
 
+        // The '{' that opens the object holding position at: the braces of inner objects met on
+        // the way back are skipped.
+        private static int EnclosingObjectStart(string s, int at)
+        {
+            int depth = 0;
+            for (int j = at; j >= 0; j--)
+            {
+                if (s[j] == '}') depth++;
+                else if (s[j] == '{') { if (depth == 0) return j; depth--; }
+            }
+            return -1;
+        }
+
         private static string FindProductObject(string shop, string barcode)
         {
             if (shop == null || barcode == null || barcode.Length == 0) return "";
@@ -104,7 +117,7 @@ namespace SyraLor
                 if (bi < 0) break;
                 int barcodeKey = shop.LastIndexOf("\"barcode\"", bi, StringComparison.OrdinalIgnoreCase);
                 if (barcodeKey < 0 || bi - barcodeKey > 40) { searchFrom = bi + needle.Length; continue; }
-                int start = shop.LastIndexOf('{', bi);
+                int start = EnclosingObjectStart(shop, bi);
                 if (start < 0) { searchFrom = bi + needle.Length; continue; }
                 int depth = 0;
                 int end = -1;
