@@ -268,7 +268,7 @@ namespace SyraLor
                 }
                 // Batches of 2000 keep each ingest request bounded. BhFlushProducts saves state
                 // after every batch, which is what makes resuming possible.
-                if (rows.Count >= 2000) { BhFlushProducts(pk, rows, meta, st); BhProgress(job, 5, "products", done, prods.Count); }
+                if (rows.Count >= BhBatch) { BhFlushProducts(pk, rows, meta, st); BhProgress(job, 5, "products", done, prods.Count); }
             }
             if (rows.Count > 0) BhFlushProducts(pk, rows, meta, st);
             BhProgress(job, 5, "products", prods.Count, prods.Count);
@@ -446,7 +446,7 @@ namespace SyraLor
                 rows.Add("{\"importUpsert\":true,\"id\":" + id + ",\"uid\":" + BhQ(h.Uid) + ",\"barcode\":" + BhQ(h.Barcode)
                     + ",\"codes\":[" + string.Join(",", codesJ.ToArray()) + "]}");
                 added += add.Count;
-                if (rows.Count >= 2000) { BhFlushCodes(rows, st); BhProgress(job, 6, "codes", done, prods.Count); }
+                if (rows.Count >= BhBatch) { BhFlushCodes(rows, st); BhProgress(job, 6, "codes", done, prods.Count); }
             }
             if (rows.Count > 0) BhFlushCodes(rows, st);
             // Every code sent is counted as ok up front; BhFlushCodes subtracts conflicts

@@ -133,7 +133,7 @@ namespace SyraLor
         {
             // Scans from the end and stops as soon as 2000 or fewer remain. Records that are still
             // pending are kept, so the list can stay above 2000.
-            for (int i = _trList.Count - 1; i >= 0 && _trList.Count > 2000; i--)
+            for (int i = _trList.Count - 1; i >= 0 && _trList.Count > TrKeep; i--)
             {
                 TrRec r = _trList[i];
                 // Kept: our side not yet applied, an ack still owed, or, on the hq, either leg not

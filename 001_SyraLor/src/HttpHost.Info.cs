@@ -576,7 +576,7 @@ namespace SyraLor {
         void OfficeOnSessionEnding(object sender, SessionEndingEventArgs e) {
           // Each handler waits a bounded time for the final push thread and then lets shutdown
           // proceed.
-          try { OfficeFinalJoin(OfficeFinalPushBegin(), 3000); } catch { }
+          try { OfficeFinalJoin(OfficeFinalPushBegin(), OfficeFinalCapMs); } catch { }
         }
 
         void OfficeOnProcessExit(object sender, EventArgs e) {
@@ -608,7 +608,7 @@ namespace SyraLor {
             try {
               // What is left of a 3 s budget, minus 100 ms, becomes the push timeout, with a 500
               // ms floor. For example, 2.6 s spent gives 300, which is raised to 500.
-              int rest = 3000 - (int)(OfficeUnixMs() - t0) - 100;
+              int rest = OfficeFinalCapMs - (int)(OfficeUnixMs() - t0) - 100;
               if (rest < 500) rest = 500;
               string err;
               OfficePushCore(st, true, rest, out err);

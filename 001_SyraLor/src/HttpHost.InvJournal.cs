@@ -454,7 +454,7 @@ namespace SyraLor
 
         private void InvJournalCompactSoon()
         {
-            InvJournalCompactSoon(20000);
+            InvJournalCompactSoon(InvCompactDelayMs);
         }
 
         private void InvJournalCompactSoon(int delayMs)
@@ -669,7 +669,7 @@ namespace SyraLor
         {
             try
             {
-                _invPendTimer = new Timer(delegate { try { InvRecoverPending("tick"); } catch { } }, null, 30000, 30000);
+                _invPendTimer = new Timer(delegate { try { InvRecoverPending("tick"); } catch { } }, null, InvPendTickMs, InvPendTickMs);
             }
             catch { }
         }

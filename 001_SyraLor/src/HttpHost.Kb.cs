@@ -14,7 +14,7 @@ namespace SyraLor
             if (ev == null) return;
             lock (_kbPending)
             {
-                if (_kbPending.Count >= 20000) return;
+                if (_kbPending.Count >= KbMaxPending) return;
                 if (!ev.ContainsKey("at")) ev["at"] = KbNowIso();
                 if (_kbPending.Count == 0) _kbPendingSince = DateTime.UtcNow.Ticks;
                 _kbPending.Add(ev);
@@ -253,7 +253,7 @@ namespace SyraLor
                         KbRotateOutbox();
                         if (KbAppend(KbOutboxFile(), outbox.ToString())) _kbOutboxN += nOutbox;
                     }
-                    if (_kbJournalLines >= 3000) KbCompactLocked();
+                    if (_kbJournalLines >= KbCompactLines) KbCompactLocked();
                 }
                 try { KbUploadTick(cfg); } catch { }
             }

@@ -325,14 +325,14 @@ namespace SyraLor {
       _liveNoteSeq++;
       var n=new LiveNote(); n.Seq=_liveNoteSeq; n.Kind=kind; n.Json=json; _liveNotes.Add(n);
       // Keeps only the newest 10000 notes and drops the oldest ones.
-      if (_liveNotes.Count>10000) _liveNotes.RemoveRange(0,_liveNotes.Count-10000);
+      if (_liveNotes.Count>LiveNoteCap) _liveNotes.RemoveRange(0,_liveNotes.Count-LiveNoteCap);
     }
 
     long CopyLiveNotesLocked(long since, string epochQuery, List<string> products, List<string> catalog, List<string> suppliers, List<string> customers) { return CopyLiveNotesLocked(since,epochQuery,products,catalog,suppliers,customers,null); }
     long CopyLiveNotesLocked(long since, string epochQuery, List<string> products, List<string> catalog, List<string> suppliers, List<string> customers, List<string> stocks) {
       int start=0;
       // A client that is behind is resent the last 2000 notes, starting from sequence 0.
-      if(LiveClientBehindLocked(epochQuery,since)){since=0;start=_liveNotes.Count-2000;if(start<0)start=0;}
+      if(LiveClientBehindLocked(epochQuery,since)){since=0;start=_liveNotes.Count-LiveNoteResyncTail;if(start<0)start=0;}
       for (int i=start;i<_liveNotes.Count;i++) { var n=_liveNotes[i]; if(n==null||n.Seq<=since||string.IsNullOrEmpty(n.Json))continue;
         if(n.Kind=="product"){if(products!=null)products.Add(n.Json);}
         else if(n.Kind=="catalog"){if(catalog!=null)catalog.Add(n.Json);}

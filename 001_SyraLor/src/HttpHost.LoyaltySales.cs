@@ -531,7 +531,7 @@ namespace SyraLor
                 if (reqId.Length > 0)
                 {
                     _loyReqDone[reqId] = resp; _loyReqOrder.Add(reqId);
-                    while (_loyReqOrder.Count > 300) { _loyReqDone.Remove(_loyReqOrder[0]); _loyReqOrder.RemoveAt(0); }
+                    while (_loyReqOrder.Count > LoyReqCap) { _loyReqDone.Remove(_loyReqOrder[0]); _loyReqOrder.RemoveAt(0); }
                 }
             }
             LoyWebTouch();

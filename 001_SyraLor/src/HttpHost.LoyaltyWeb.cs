@@ -147,7 +147,7 @@ namespace SyraLor
                 // trimmed ids put back at the front in their old order, and the booked vale
                 // dropped and rewritten. Ids trimmed past 300 lose their stored reply only after
                 // the save succeeds.
-                _loyReqDone[req] = canned; _loyReqOrder.Add(req); var old = new List<string>(); while (_loyReqOrder.Count > 300) { old.Add(_loyReqOrder[0]); _loyReqOrder.RemoveAt(0); } if (!LoySaveLockedOk()) { c.Points = oldPts; c.PtsAt = oldAt; _loyReqDone.Remove(req); _loyReqOrder.Remove(req); for (int i = old.Count - 1; i >= 0; i--) _loyReqOrder.Insert(0, old[i]); bool dlk=false; try { System.Threading.Monitor.Enter(_liveLock, ref dlk); DropLiveVoucherLocked(code); } finally { if (dlk) System.Threading.Monitor.Exit(_liveLock); } LoyWriteLiveNow(); return Json(200, "{\"ok\":false,\"error\":\"write\"}"); } for (int i = 0; i < old.Count; i++) _loyReqDone.Remove(old[i]);
+                _loyReqDone[req] = canned; _loyReqOrder.Add(req); var old = new List<string>(); while (_loyReqOrder.Count > LoyReqCap) { old.Add(_loyReqOrder[0]); _loyReqOrder.RemoveAt(0); } if (!LoySaveLockedOk()) { c.Points = oldPts; c.PtsAt = oldAt; _loyReqDone.Remove(req); _loyReqOrder.Remove(req); for (int i = old.Count - 1; i >= 0; i--) _loyReqOrder.Insert(0, old[i]); bool dlk=false; try { System.Threading.Monitor.Enter(_liveLock, ref dlk); DropLiveVoucherLocked(code); } finally { if (dlk) System.Threading.Monitor.Exit(_liveLock); } LoyWriteLiveNow(); return Json(200, "{\"ok\":false,\"error\":\"write\"}"); } for (int i = 0; i < old.Count; i++) _loyReqDone.Remove(old[i]);
                 LoyLog(cid, "redeem", -pts, 0, amount, code, c.Points, req);
             }
             // Notify, push and merge run only after the loyalty lock is released.
@@ -212,7 +212,7 @@ namespace SyraLor
                 canned = bb.ToString();
                 _loyReqDone[req] = canned; _loyReqOrder.Add(req);
                 var old = new List<string>();
-                while (_loyReqOrder.Count > 300) { old.Add(_loyReqOrder[0]); _loyReqOrder.RemoveAt(0); }
+                while (_loyReqOrder.Count > LoyReqCap) { old.Add(_loyReqOrder[0]); _loyReqOrder.RemoveAt(0); }
                 if (!LoySaveLockedOk())
                 {
                     c.Points = oldPts; c.PtsAt = oldAt;

@@ -483,14 +483,14 @@ namespace SyraLor
             // signature are recorded, so a push happens only after the file changes later.
             if (boot || at <= 0)
             {
-                Interlocked.Exchange(ref _office15At, now + 900000);
+                Interlocked.Exchange(ref _office15At, now + Office15Ms);
                 _office15Sig = Office15SalesSig();
                 return false;
             }
             if (now < at) return false;
             // The next time is moved forward 15 minutes before the close and signature checks, so
             // a check that is skipped still waits a full interval.
-            Interlocked.Exchange(ref _office15At, now + 900000);
+            Interlocked.Exchange(ref _office15At, now + Office15Ms);
             // 收市之后不再推
             if (nowMin > _officeCloseMin) return false;
             string sig = Office15SalesSig();
@@ -504,7 +504,7 @@ namespace SyraLor
         /// <summary>刚推过 all,把 15 分钟节拍和销售文件签名一起重置。</summary>
         private void Office15Pushed(long now)
         {
-            Interlocked.Exchange(ref _office15At, now + 900000);
+            Interlocked.Exchange(ref _office15At, now + Office15Ms);
         _office15Sig = Office15SalesSig();
     }
 

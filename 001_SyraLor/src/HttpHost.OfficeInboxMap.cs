@@ -243,7 +243,7 @@ namespace SyraLor {
           _offinMap.Remove(key);
         } else {
           // 满 3000 条时淘汰最旧的一条
-          if (!_offinMap.ContainsKey(key) && _offinMap.Count >= 3000) {
+          if (!_offinMap.ContainsKey(key) && _offinMap.Count >= OffinMapMax) {
             string oldest = null;
             long oldestAt = long.MaxValue;
             foreach (var kv in _offinMap) {

@@ -48,11 +48,11 @@ namespace SyraLor {
     void PaNoteHandPrintLocked(string id, double price) {
         if (string.IsNullOrEmpty(id) || !(price > 0)) return;
         long now = DateTime.UtcNow.Ticks;
-        if (_paHandPrinted.Count >= 5000) {
+        if (_paHandPrinted.Count >= PaHandPrintMax) {
             var gone = new List<string>();
             foreach (var kv in _paHandPrinted) if (now - kv.Value.Ticks > PaHandPrintWindow) gone.Add(kv.Key);
             for (int i = 0; i < gone.Count; i++) _paHandPrinted.Remove(gone[i]);
-            if (_paHandPrinted.Count >= 5000) _paHandPrinted.Clear();
+            if (_paHandPrinted.Count >= PaHandPrintMax) _paHandPrinted.Clear();
         }
         _paHandPrinted[id] = new PaHandPrint { Price = price, Ticks = now };
     }
@@ -327,7 +327,7 @@ namespace SyraLor {
         // Once the list passes 20500 items, the oldest are trimmed back to 20000. Key entries are
         // removed only if they still point to the trimmed object.
         if (_paItems.Count > 20500) {
-            int drop = _paItems.Count - 20000;
+            int drop = _paItems.Count - PaMaxItems;
             for (int i = 0; i < drop; i++) { PaItem d = _paItems[i]; PaItem live; if (d != null && d.Key != null && _paByKey.TryGetValue(d.Key, out live) && object.ReferenceEquals(d, live)) _paByKey.Remove(d.Key); }
             _paItems.RemoveRange(0, drop);
         }

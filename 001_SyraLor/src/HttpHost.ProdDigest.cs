@@ -91,7 +91,7 @@ namespace SyraLor
             // The span of 1000 must match the Id / 1000 bucketing used below and in
             // ProdDigestBuckets. Epoch and seq are read together under _liveLock so they form a
             // consistent pair.
-            return "{\"ok\":true,\"span\":" + 1000 + ",\"rev\":" + JsonQuote(rev ?? "") + ",\"epoch\":" + JsonQuote(ep) + ",\"seq\":" + sq.ToString(CultureInfo.InvariantCulture);
+            return "{\"ok\":true,\"span\":" + DigestBucketSpan + ",\"rev\":" + JsonQuote(rev ?? "") + ",\"epoch\":" + JsonQuote(ep) + ",\"seq\":" + sq.ToString(CultureInfo.InvariantCulture);
         }
 
         private HttpRes ProdDigestSummary()
@@ -132,7 +132,7 @@ namespace SyraLor
         {
             // Bucket = id / 1000. For example, id 12345 falls in bucket 12 together with ids
             // 12000..12999.
-            int idx = x.Id / 1000;
+            int idx = x.Id / DigestBucketSpan;
             long[] bv;
             if (!b.TryGetValue(idx, out bv)) { bv = new long[2]; b[idx] = bv; }
             // Only the low 32 bits of the running sum matter: the cast folds it back to uint
@@ -164,7 +164,7 @@ namespace SyraLor
             for (i = 0; i < outp.Count; i++)
             {
                 ProdLite p = outp[i];
-                if (!want.Contains(p.Id / 1000)) continue;
+                if (!want.Contains(p.Id / DigestBucketSpan)) continue;
                 if (!first) sb.Append(',');
                 first = false;
                 sb.Append('[').Append(p.Id).Append(',')

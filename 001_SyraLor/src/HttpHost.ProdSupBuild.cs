@@ -835,9 +835,9 @@ namespace SyraLor
                 // The last case stops handing out ids far below ids others now use.
                 if (_bhIdNext <= 0 || _bhIdNext >= _bhIdEnd || _bhIdNext < _shopNextId - 2000)
                 {
-                    int start = BhReserveIds(2000);
+                    int start = BhReserveIds(BhIdBlock);
                     _bhIdNext = start;
-                    _bhIdEnd = start + 2000;
+                    _bhIdEnd = start + BhIdBlock;
                 }
                 return _bhIdNext++;
             }

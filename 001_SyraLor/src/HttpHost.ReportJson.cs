@@ -255,8 +255,8 @@ namespace SyraLor
                 // comparison of amounts and quantities.
                 RptGroupAdd(prevCats, cat, cat, kv.Value, p, false);
             }
-            sb.Append(",\"cats\":"); RptGroupsJson(sb, cats, 500, cost, prevCats);
-            sb.Append(",\"sups\":"); RptGroupsJson(sb, sups, 500, cost, null);
+            sb.Append(",\"cats\":"); RptGroupsJson(sb, cats, RptGroupMax, cost, prevCats);
+            sb.Append(",\"sups\":"); RptGroupsJson(sb, sups, RptGroupMax, cost, null);
             // 商品按金额降序，topAmt 取前 10
             List<RptItem> arr = RptCollapse(items, prodOf);
             // Sorting is by sales amount, descending. prodN counts the items after RptCollapse

@@ -119,7 +119,7 @@ namespace SyraLor
                 var evicted = new List<string>();
                 // The done-set keeps only the newest 300 request ids; evicted keys are removed
                 // from the map only after a successful save so rollback can restore them.
-                while (_loyReqOrder.Count > 300)
+                while (_loyReqOrder.Count > LoyReqCap)
                 {
                     evicted.Add(_loyReqOrder[0]);
                     _loyReqOrder.RemoveAt(0);

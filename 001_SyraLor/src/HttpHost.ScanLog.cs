@@ -472,7 +472,7 @@ namespace SyraLor
                 // the add.
                 int drop = 0;
                 while (drop < _stkMoment.Count
-                    && (now - _stkMoment[drop].At > StkMomentKeep || _stkMoment.Count - drop >= 20000))
+                    && (now - _stkMoment[drop].At > StkMomentKeep || _stkMoment.Count - drop >= StkMomentCap))
                     drop++;
                 if (drop > 0) _stkMoment.RemoveRange(0, drop);
                 StkMomentRow row = new StkMomentRow();

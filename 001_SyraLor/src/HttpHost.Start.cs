@@ -193,7 +193,7 @@ namespace SyraLor
             try { ClearHostPortFile(); } catch { }
             // The office push gets whatever remains of a 3 s budget counted from the start of
             // Stop; this may be zero or negative if shutdown was slow.
-            try { OfficeFinalJoin(officeFinalPushThr, 3000 - (Environment.TickCount - T0)); } catch { }
+            try { OfficeFinalJoin(officeFinalPushThr, OfficeFinalCapMs - (Environment.TickCount - T0)); } catch { }
         }
 
         void AcceptLoop()

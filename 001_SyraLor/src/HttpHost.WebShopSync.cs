@@ -401,7 +401,7 @@ namespace SyraLor
                 _wsBuilds.TryGetValue(plat, out build);
                 // Unforced: skip while the map is younger than ten minutes,
                 // unless a build is in progress.
-                if (!force && exists && now - (long)WsNum(st, "mapAt") < 600000L && build == null) return true;
+                if (!force && exists && now - (long)WsNum(st, "mapAt") < WsMapRefreshMs && build == null) return true;
                 // A forced build always starts over.
                 if (force) build = null;
                 if (build == null)

@@ -502,7 +502,7 @@ namespace SyraLor
     /// 时晚于收料时刻的返回 0。margin：有标定值 1 分钟，否则 10 分钟。</summary>
     static long SsSaleHostMs(string saleJson, out long margin)
     {
-      margin = _ssClientNow > 0 ? 60000 : 600000;
+      margin = _ssClientNow > 0 ? SsMarginClientMs : SsMarginRawMs;
       long dev;
       if (!long.TryParse(JsonNumber(saleJson, "created_ms"), NumberStyles.Integer,
             CultureInfo.InvariantCulture, out dev) || dev <= 0) return 0;
