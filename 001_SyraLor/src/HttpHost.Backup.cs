@@ -276,7 +276,7 @@ namespace SyraLor
                         try { sum += new FileInfo(files[i]).Length; } catch { }
             }
             catch { }
-            return (sum / 4) + (long)1024 * 1024;
+            return (sum / 4) + 1024 * 1024;
         }
 
         static long FreeBytes(string dir)
@@ -303,7 +303,7 @@ namespace SyraLor
         {
             Directory.CreateDirectory(dir);
             long need = EstimateBackupBytes(dir);
-            const long reserve = (long)512 * 1024 * 1024;
+            const long reserve = 512 * 1024 * 1024;
             while (FreeBytes(dir) < need * 2 + reserve)
             {
                 List<FileInfo> ex = ListManagedBackups(dir);
@@ -311,7 +311,7 @@ namespace SyraLor
                 try { ex[ex.Count - 1].Delete(); }
                 catch { break; }
             }
-            if (FreeBytes(dir) < need + (long)64 * 1024 * 1024)
+            if (FreeBytes(dir) < need + 64 * 1024 * 1024)
             {
                 try { BootLog.Mark("backup skipped: disk full"); } catch { }
                 return false;

@@ -459,7 +459,7 @@ namespace SyraLor
             // The wait clock starts on the first call. Unpushed changes can delay a rebuild by at
             // most 600000 ms, which is 10 minutes, measured in 100 ns ticks.
             if (_rbWaitSince <= 0) { _rbWaitSince = now; return false; }
-            long cap = (long)(600000.0) * 10000L;
+            long cap = 600000L * 10000L;
             return (now - _rbWaitSince) >= cap;
         }
 
@@ -689,7 +689,7 @@ namespace SyraLor
                 // Within an hour of the last rebuild, a new one waits unless there are 200 or more
                 // mismatches or the difference has been wide for 6 checks in a row.
                 bool recentRebuild = _rbLastDoneTicks > 0
-                    && (DateTime.UtcNow.Ticks - _rbLastDoneTicks) < (long)(3600000.0) * 10000L;
+                    && (DateTime.UtcNow.Ticks - _rbLastDoneTicks) < 3600000L * 10000L;
                 // A rebuild is needed at 20 or more mismatches, or when mismatches appear in 2
                 // checks in a row, or when the difference is wide 3 times in a row.
                 bool needRebuild = mism >= 20
