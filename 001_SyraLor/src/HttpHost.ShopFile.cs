@@ -323,7 +323,7 @@ public sealed partial class HttpHost {
         return cnt;
     }
 
-    /// <summary>КС#372: почему новый shop.json опасен. null = можно писать.</summary>
+    /// <summary>Почему новый shop.json опасен. null = можно писать.</summary>
     private static string ShopProtectError(byte[] incoming, byte[] disk) {
         // A missing side means there is nothing to compare, so the save is allowed.
         if (incoming == null || disk == null) return null;
