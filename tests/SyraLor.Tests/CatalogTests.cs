@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SyraLor.Tests
 {
-    // J4: products and catalogue.
+    // Products and catalogue.
     [Collection("sales-shop")]
     public class CatalogTests
     {

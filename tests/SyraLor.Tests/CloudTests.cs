@@ -129,7 +129,7 @@ namespace SyraLor.Tests
             Assert.Equal(403, _h.Get("/api/yun-all").Code);
         }
 
-        // J15: the chain page runs on this till; creating a group needs the chain licence, and the
+        // The chain page runs on this till; creating a group needs the chain licence, and the
         // relay the group lives on is reached only behind it.
         [Fact]
         public void Chain_runs_up_to_its_licence_and_the_relay()
@@ -165,7 +165,7 @@ namespace SyraLor.Tests
             Assert.True(_sink.Saw("POST /relay/g/create"));
         }
 
-        // J16: relay status and the web-join window; the relay agent stops at the missing licence.
+        // Relay status and the web-join window; the relay agent stops at the missing licence.
         [Fact]
         public void Relay_status_and_web_join_window()
         {
@@ -200,7 +200,7 @@ namespace SyraLor.Tests
             }
         }
 
-        // J17: yun images need a real yun code; the submit agent needs an owner's consent, then the licence.
+        // Yun images need a real yun code; the submit agent needs an owner's consent, then the licence.
         [Fact]
         public void Yun_images_and_submit()
         {
@@ -227,7 +227,7 @@ namespace SyraLor.Tests
             Assert.Equal(true, _h.Post("/api/yun-submit?action=set", new { on = false })["ok"]);
         }
 
-        // J18: a web shop's keys are saved, the sync is switched on only with the webshop licence, and
+        // A web shop's keys are saved, the sync is switched on only with the webshop licence, and
         // the connection test reaches the shop's URL, which is down.
         [Fact]
         public void Web_shop_settings_licence_and_test()
@@ -248,7 +248,7 @@ namespace SyraLor.Tests
             Assert.Equal(405, _h.Get("/api/webshop/hook").Code);
         }
 
-        // J20: office-POS link and close time; linking asks the office cloud, which is down; the inbox
+        // Office-POS link and close time; linking asks the office cloud, which is down; the inbox
         // answers from this till.
         [Fact]
         public void Office_pos_and_inbox()
@@ -270,7 +270,7 @@ namespace SyraLor.Tests
         }
     }
 
-    // J15 on a till of its own (a second host beside the shared ones waits for its port): a
+    // The chain hub on a till of its own (a second host beside the shared ones waits for its port): a
     // chain.json set to on/hq by hand does not open the head-office board or its refresh; without
     // the chain licence the hub refuses, as the other chain routes do.
     public class ChainHubTests

@@ -18,7 +18,7 @@ namespace SyraLor.Tests
 
         static Reply Op(InProc h, string json) { return InProc.Res(h.Call("FoodOpLocked", Body(json))); }
 
-        // J21: the restaurant routes belong to the restaurant industry, which comes with the
+        // The restaurant routes belong to the restaurant industry, which comes with the
         // licence: a retail till refuses them. Behind that gate a waiter opens a table, orders and
         // sends the round to the kitchen, and the floor's rules hold.
         [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 namespace SyraLor.Tests
 {
     /// <summary>
-    /// A till of its own for J1, J2, J13, J26 and J28: an owner, a cashier without remote assist
+    /// A till of its own for the host jobs: an owner, a cashier without remote assist
     /// and one with it, a shop file, and the daily backup agent woken after 2 s with a 1 s idle
     /// window (TORRELOR_BK_*).
     /// </summary>
@@ -46,7 +46,7 @@ namespace SyraLor.Tests
         readonly PosProc _h;
         public DiscoveryAndUiBridgeTests(StartsHost h) { _h = h.P; }
 
-        // J1: loopback is the till itself (paired, with the join code); the peer check knows no
+        // Loopback is the till itself (paired, with the join code); the peer check knows no
         // such key; a LAN stranger is told to pair and never sees the join code.
         [Fact]
         public void Info_and_peer_check_tell_the_till_from_a_stranger()
@@ -65,7 +65,7 @@ namespace SyraLor.Tests
             }
         }
 
-        // J2: the window's bridge: meta, users and notify for loopback, ui-rpc ops (a store write
+        // The window's bridge: meta, users and notify for loopback, ui-rpc ops (a store write
         // read back through /api/store), and its refusals: no op, GET, an unknown op, a LAN caller.
         [Fact]
         public void Ui_bridge_serves_the_window_only()
@@ -92,7 +92,7 @@ namespace SyraLor.Tests
         readonly PosProc _h;
         public UsersAndRightsTests(StartsHost h) { _h = h.P; }
 
-        // J13: the users file (passwords only for loopback), logins, and the refusals of the users
+        // The users file (passwords only for loopback), logins, and the refusals of the users
         // route: an empty body, a list without users (kept), users-admin from this PC.
         [Fact]
         public void Users_and_login_keep_their_rules()
@@ -126,7 +126,7 @@ namespace SyraLor.Tests
             return r;
         }
 
-        // J13: per-user screen settings and device names, with their bad inputs.
+        // Per-user screen settings and device names, with their bad inputs.
         [Fact]
         public void User_ui_and_device_names_are_kept_per_user_and_device()
         {
@@ -143,7 +143,7 @@ namespace SyraLor.Tests
             Assert.Equal("device", _h.Post("/api/device-name", "{\"deviceId\":\"a\\\"b\",\"name\":\"x\"}")["error"]);
         }
 
-        // J13: a voice settings change needs a confirm token bound to key and value; keys outside
+        // A voice settings change needs a confirm token bound to key and value; keys outside
         // the voice list, a wrong token, and a non-owner from the LAN are refused.
         [Fact]
         public void Settings_toggle_needs_a_confirmation_and_an_owner()
@@ -176,7 +176,7 @@ namespace SyraLor.Tests
 
         static Dictionary<string, string> As(string user) { return new Dictionary<string, string> { { "X-Torrelor-User", user } }; }
 
-        // J26: who may ask (the owner, or a user whose pack allows remoteAssist), the device
+        // Remote assist: who may ask (the owner, or a user whose pack allows remoteAssist), the device
         // number's shape, and the token: the till has no registration key, and the licence cloud it
         // would register with is never reached (test mode lets only a loopback cloud be called).
         [Fact]
@@ -201,7 +201,7 @@ namespace SyraLor.Tests
         readonly PosProc _h;
         public BackupTests(StartsHost h) { _h = h.P; }
 
-        // J28: the daily agent writes today's shop zip (shop, store modules, device id); the ui-rpc
+        // The daily agent writes today's shop zip (shop, store modules, device id); the ui-rpc
         // export writes a zip where asked (zip only), and the zip import restores from it after a
         // before-restore copy; a missing file is refused.
         [Fact]

@@ -8,7 +8,7 @@ namespace SyraLor.Tests
         readonly PosProc _h;
         public HealthTests(SharedHost h) { _h = h.P; }
 
-        // J1: the --host start binds a test port, writes host.port and answers health and info.
+        // The --host start binds a test port, writes host.port and answers health and info.
         [Fact]
         public void Host_answers_health_and_info()
         {

@@ -20,7 +20,7 @@ namespace SyraLor.Tests
         static Dictionary<string, object> Parse(InProc ip, string json) { return (Dictionary<string, object>)ip.Call("WsParse", json); }
         static Reply Res(object r) { return InProc.Res(r); }
 
-        // J6 merma: a till whose licence on record does not verify is refused before anything
+        // Merma: a till whose licence on record does not verify is refused before anything
         // else, a retail till by its industry; behind the gate a write-off takes stock off once,
         // shows in today's list, and is undone.
         [Fact]
@@ -52,7 +52,7 @@ namespace SyraLor.Tests
             }
         }
 
-        // J12: the supermarket config is refused on a retail till; behind the gate it is saved
+        // The supermarket config is refused on a retail till; behind the gate it is saved
         // under a rev, a write from an older rev is refused, and a read with the current rev is "same".
         [Fact]
         public void Supermarket_config_refused_then_saved_by_rev()
@@ -72,7 +72,7 @@ namespace SyraLor.Tests
             }
         }
 
-        // J22: claw machines are refused on a retail till; behind the gate a machine is made,
+        // Claw machines are refused on a retail till; behind the gate a machine is made,
         // stocked from the shop, a prize leaves it (shop stock down), and coins bought on an
         // account can be taken up to the balance.
         [Fact]
@@ -100,7 +100,7 @@ namespace SyraLor.Tests
             }
         }
 
-        // J7 wholesale: behind IsWholesale, a quote gets a PR number that a resend keeps, a shared
+        // Wholesale: behind IsWholesale, a quote gets a PR number that a resend keeps, a shared
         // delivery note is stored and listed, and the debt list answers.
         [Fact]
         public void Wholesale_quotes_shares_and_debt_behind_the_gate()
@@ -127,7 +127,7 @@ namespace SyraLor.Tests
             }
         }
 
-        // J27 behind the signature: the package's plan (what an import would do) is worked out
+        // Behind the signature: the package's plan (what an import would do) is worked out
         // from its files: one supplier known by name, one new; one new product, one already in the
         // shop (to update), one without a barcode (skipped), one extra code already taken.
         [Fact]
@@ -152,7 +152,7 @@ namespace SyraLor.Tests
             }
         }
 
-        // J13 industry settings: the industry on record (supermarket) is no longer the licence's
+        // Industry settings: the industry on record (supermarket) is no longer the licence's
         // (it does not verify: retail), so the settings the supermarket gave are frozen and the
         // state shows the values in force.
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SyraLor.Tests
 {
-    // J23: loyalty points, member balance, credit and reservations, member codes, memos, layout.
+    // Loyalty points, member balance, credit and reservations, member codes, memos, layout.
     [Collection("sales-shop")]
     public class LoyaltyTests
     {

@@ -230,7 +230,7 @@ namespace SyraLor.Tests
             Assert.Contains(Directory.GetFiles(Path.Combine(_ui.P.Data, "backups")), f => Path.GetFileName(f).StartsWith("TORRELOR-before-restore-"));
         }
 
-        // J26 from the window: the build puts the helper in remote/; it is not in the signed
+        // Remote assist from the window: the build puts the helper in remote/; it is not in the signed
         // program list, so the tamper gate refuses it before anything starts.
         [Fact]
         public void Remote_assist_finds_the_helper_and_stops_at_the_tamper_gate()

@@ -63,7 +63,7 @@ namespace SyraLor.Tests
         internal const string Ticket = "{\"sale\":{\"uid\":\"pr-1\",\"ticket_number\":\"PR1\",\"total\":3,\"payment_method\":\"cash\","
             + "\"items\":[{\"name\":\"Pan\",\"quantity\":3,\"price\":1,\"subtotal\":3}]}}";
 
-        // J10: a test till sends the ticket down the whole path to the direct printer it is set to,
+        // A test till sends the ticket down the whole path to the direct printer it is set to,
         // and stops at the device: printing and the drawer answer test_mode, nothing is sent.
         [Fact]
         public void Test_till_stops_at_the_printer()

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace SyraLor.Tests
 {
-    // J5: promotions, coupons, gift vouchers and price alerts.
+    // Promotions, coupons, gift vouchers and price alerts.
     [Collection("sales-shop")]
     public class PromoTests
     {

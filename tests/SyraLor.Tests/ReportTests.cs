@@ -7,7 +7,7 @@ using Xunit;
 namespace SyraLor.Tests
 {
     /// <summary>
-    /// A till of its own for the reports (J9): an owner and a cashier in users.json, a catalogue,
+    /// A till of its own for the reports: an owner and a cashier in users.json, a catalogue,
     /// yesterday's ticket stored in store/sales.json and today's still pending in live-tickets.json:
     /// the reports count both. The AI gate is read before the owner consents.
     /// </summary>
@@ -58,7 +58,7 @@ namespace SyraLor.Tests
         static object[] Arr(object o) { return (object[])o; }
         static double Num(object o) { return Convert.ToDouble(o, CultureInfo.InvariantCulture); }
 
-        // J9: a fresh till refuses the reports until the owner consents to the AI terms; then the
+        // A fresh till refuses the reports until the owner consents to the AI terms; then the
         // report of the live tickets runs, a reversed range is swapped and a comparison period given.
         [Fact]
         public void Reports_run_once_the_owner_consents()

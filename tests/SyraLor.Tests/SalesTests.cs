@@ -58,7 +58,7 @@ namespace SyraLor.Tests
         }
     }
 
-    // J3: sales/checkout record and tickets.
+    // Sales/checkout record and tickets.
     [Collection("sales-shop")]
     public class SalesTests
     {

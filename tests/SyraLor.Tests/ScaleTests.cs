@@ -137,7 +137,7 @@ namespace SyraLor.Tests
             return Reader.GetMethod("Read", BindingFlags.Public | BindingFlags.Static).Invoke(null, new object[] { brand, port, baud, wait });
         }
 
-        // J11: a retail till refuses the scale (the supermarket industry comes with the licence);
+        // A retail till refuses the scale (the supermarket industry comes with the licence);
         // behind that gate the reader weighs on a Toledo 8217 scale at the end of a serial line.
         [Fact]
         public void Scale_is_supermarket_only_and_weighs_behind_the_gate()

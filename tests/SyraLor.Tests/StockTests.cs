@@ -75,7 +75,7 @@ namespace SyraLor.Tests
         }
     }
 
-    // J6: stock, purchases, suppliers.
+    // Stock, purchases, suppliers.
     [Collection("stock")]
     public class StockTests
     {

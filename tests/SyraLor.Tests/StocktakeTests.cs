@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SyraLor.Tests
 {
-    // J7 warehouse (retail side), J8 stocktake, J27 package import.
+    // Warehouse (retail side), stocktake, package import.
     [Collection("stock")]
     public class StocktakeTests
     {
@@ -137,7 +137,7 @@ namespace SyraLor.Tests
             Assert.Equal("bad", _h.Post("/api/stk-extra", "nope")["error"]);
         }
 
-        // J27: a package is uploaded in chunks (a wrong offset is refused) and opened; its
+        // A package is uploaded in chunks (a wrong offset is refused) and opened; its
         // signature cannot be checked here (no signing key in these sources), so open refuses
         // it, start finds no opened package, and status/list/report answer.
         [Fact]

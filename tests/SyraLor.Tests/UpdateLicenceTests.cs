@@ -12,7 +12,7 @@ namespace SyraLor.Tests
         readonly PosProc _h;
         public UpdateTests(SharedHost h) { _h = h.P; }
 
-        // J24: a test till takes no updates: every /api/update/* route answers test_mode.
+        // A test till takes no updates: every /api/update/* route answers test_mode.
         // Behind that stop, in this process, the package folder serves what it holds.
         [Fact]
         public void Test_till_refuses_updates_and_the_package_folder_serves_behind_it()
@@ -87,7 +87,7 @@ namespace SyraLor.Tests
         readonly PosProc _h;
         public LicenceTests(SharedHost h) { _h = h.P; }
 
-        // J25: a code that cannot be verified is no licence; issuing is never done here; the
+        // A code that cannot be verified is no licence; issuing is never done here; the
         // clock, the refresh and the remote-days routes answer a till without a licence.
         [Fact]
         public void Licence_routes_refuse_what_cannot_be_verified()

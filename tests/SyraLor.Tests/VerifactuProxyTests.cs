@@ -71,7 +71,7 @@ namespace SyraLor.Tests
 
         static string Err(Reply r) { return Convert.ToString(r["error"]); }
 
-        // J19: the start page chooses sandbox and starts (a test till never writes production); the
+        // The start page chooses sandbox and starts (a test till never writes production); the
         // gateway reads the start.json the host wrote. The host's proxy and probe stop at the OS check (Windows 10/11); behind it the bridge
         // reaches the gateway.
         [Fact]

@@ -28,7 +28,7 @@ public sealed class Relay : IDisposable
     public void Dispose() => P.Dispose();
 }
 
-/// <summary>Issue 5: requests, the session, streaming, clipboard, ending, losing the server; viewer.py plays the viewer.</summary>
+/// <summary>Requests, the session, streaming, clipboard, ending, losing the server; viewer.py plays the viewer.</summary>
 public class SessionTests : IClassFixture<Relay>, IDisposable
 {
     readonly Relay relay;

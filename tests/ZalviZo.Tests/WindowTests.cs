@@ -2,7 +2,7 @@ using Microsoft.Win32;
 
 namespace ZalviZo.Tests;
 
-/// <summary>The screens of issue 4, driven in-process on the UI thread.</summary>
+/// <summary>The host window's screens, driven in-process on the UI thread.</summary>
 public class WindowTests
 {
     public WindowTests() => Host.Reset();
