@@ -12,7 +12,7 @@ using Xunit;
 namespace SyraLor.Tests
 {
     /// <summary>
-    /// A test host and the real VerifactuGateway (built beside it in 004_VerifactuGateway) on a test
+    /// A test host and the real VerifactuGateway (built beside it in VerifactuGateway) on a test
     /// port, the gateway on the host's own data folder as the program runs it. SyraLor never starts
     /// the gateway here (VerifactuBridge.CanRunOnThisOs is false under Mono): the test does, and
     /// points the host at it with TORRELOR_TEST_VF_GW / TORRELOR_TEST_VF_PORT.
@@ -49,10 +49,10 @@ namespace SyraLor.Tests
             for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
                 foreach (string cfg in new[] { "Debug", "Release" })
                 {
-                    string f = Path.Combine(d.FullName, "004_VerifactuGateway", "bin", cfg, "net10.0", "VerifactuGateway.dll");
+                    string f = Path.Combine(d.FullName, "VerifactuGateway", "bin", cfg, "net10.0", "VerifactuGateway.dll");
                     if (File.Exists(f)) return f;
                 }
-            throw new FileNotFoundException("VerifactuGateway.dll (build 004_VerifactuGateway first)");
+            throw new FileNotFoundException("VerifactuGateway.dll (build VerifactuGateway first)");
         }
 
         public void Dispose()

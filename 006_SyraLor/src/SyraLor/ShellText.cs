@@ -1,44 +1,37 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.ServiceProcess;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
-
 namespace SyraLor
 {
-    /// <summary>继承安装目录里的显示语言；只自己读 data\store\kv.json 里的 torrelor_lang。</summary>
+    /// <summary>外壳文案：应用名与三语（zh/es/ca）文案选取，语言跟随店数据里 kv.json 的设置。</summary>
     public static class ShellText
     {
         public const string NameEn = "SYRALOR";
-        public const string NameZh = "华速收银";
+        public const string NameZh = "快捷收银";
 
-        static string _installRoot;
-        static string _dataDir;
-        static string _lang;
-        /// <summary>
-        /// TickCount wraps around; the "now - _checkedAt &gt;= 0" check below forces a recheck when
-        /// it does.
-        /// </summary>
-        static int _checkedAt;   // 上次检查 kv.json 时的 Environment.TickCount
-        static readonly object Gate = new object();
-        static string _kvPath = "";
-        static DateTime _kvStamp = DateTime.MinValue;
-        static long _kvLen = -1;
+        private static string _installRoot;
+        private static string _dataDir;
+        private static string _lang;
+        private static int _checkedAt;
 
-        /// <summary>
-        /// A new install root also clears the data directory so it is searched again.
-        /// </summary>
         public static void SetInstallRoot(string dir)
         {
-            lock (Gate) { _installRoot = dir; _dataDir = null; _lang = null; }
+            lock (Gate)
+            {
+                _installRoot = dir;
+                // Clearing the data dir and language forces the next Lang read to search again
+                // from the new install root.
+                _dataDir = null;
+                _lang = null;
+            }
         }
 
-        public static void SetDataDir(string dir)
-        {
-            lock (Gate) { _dataDir = dir; _lang = null; }
-        }
-
+        /// <summary>Windows 界面语言是否为中文。</summary>
         public static bool ZhWindows
         {
             get
@@ -52,21 +45,28 @@ namespace SyraLor
             }
         }
 
+        public static void SetDataDir(string dir)
+        {
+            lock (Gate)
+            {
+                _dataDir = dir;
+                _lang = null;
+            }
+        }
+
         public static string AppName { get { return ZhWindows ? NameZh : NameEn; } }
         public static string OtherAppName { get { return ZhWindows ? NameEn : NameZh; } }
 
-        /// <summary>继承 kv.torrelor_lang（zh / es / ca）。</summary>
+        /// <summary>三语 Tr(zh,es,ca)：按当前语言取对应译文；ca 缺译文落 es，再缺落中文。</summary>
         public static string Tr(string zh, string es, string ca)
         {
-            // Unknown languages fall back to Chinese; Catalan falls back to Spanish, then Chinese,
-            // when its text is empty.
             string l = Lang;
             if (l == "es") return string.IsNullOrEmpty(es) ? zh : es;
             if (l == "ca") return string.IsNullOrEmpty(ca) ? (string.IsNullOrEmpty(es) ? zh : es) : ca;
             return zh;
         }
 
-        /// <summary>语言值缓存 2 秒；之后按 kv.json 的路径、修改时间和长度判断是否需要重读。</summary>
+        /// <summary>当前语言（zh/es/ca）：2 s 节流；按 kv.json 的路径+大小+最后修改时间缓存，变了才重读；读不到就是 zh。</summary>
         public static string Lang
         {
             get
@@ -76,119 +76,121 @@ namespace SyraLor
                     lock (Gate)
                     {
                         int now = Environment.TickCount;
-                        // Within 2 seconds the cached value is returned without touching the disk.
+                        // The non-negative check covers the TickCount wrap after about 24.9 days,
+                        // when now - _checkedAt goes negative.
                         if (_lang != null && now - _checkedAt >= 0 && now - _checkedAt < 2000)
                             return _lang;
                         _checkedAt = now;
                         string kv = KvPathLocked();
-                        // With no kv.json the last known language is kept, or zh on first use.
+                        // With no kv.json a language already read is kept rather than reset to zh.
                         if (kv.Length == 0) { if (_lang == null) _lang = "zh"; return _lang; }
-                        DateTime stamp = DateTime.MinValue; long len = -1;
-                        try { FileInfo fi = new FileInfo(kv); stamp = fi.LastWriteTimeUtc; len = fi.Length; }
+                        DateTime stamp = DateTime.MinValue;
+                        long len = -1;
+                        try
+                        {
+                            FileInfo fi = new FileInfo(kv);
+                            stamp = fi.LastWriteTimeUtc;
+                            len = fi.Length;
+                        }
                         catch { }
-                        // The file is reread only when its path, write time or length changed.
-                        if (_lang != null && kv == _kvPath && stamp == _kvStamp && len == _kvLen)
-                            return _lang;
-                        _kvPath = kv; _kvStamp = stamp; _kvLen = len;
+                        // Path, size and write time all equal means the file is unchanged, so the
+                        // regex read is skipped.
+                        if (_lang != null && kv == _kvPath && stamp == _kvStamp && len == _kvLen) return _lang;
+                        _kvPath = kv;
+                        _kvStamp = stamp;
+                        _kvLen = len;
                         _lang = ReadLang(kv);
                         return _lang;
                     }
                 }
-                catch { }
-                return "zh";
+                catch { return "zh"; }
             }
         }
-
-        static string ReadLang(string kv)
+        private static string ReadLang(string kv)
         {
             try
             {
                 string json;
-                // 只读打开，并允许主程序同时写入或替换 kv.json
-                using (FileStream fs = new FileStream(kv, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                // Sharing write and delete lets the checkout app keep writing kv.json while this
+                // read runs.
+                using (FileStream fs = new FileStream(kv, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete))
                 using (StreamReader sr = new StreamReader(fs, Encoding.UTF8))
                     json = sr.ReadToEnd();
-                // Only zh, es or ca are accepted; anything else yields zh.
-                Match m = Regex.Match(json, "\"torrelor_lang\"\\s*:\\s*\"(zh|es|ca)\"");
+                System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(
+                    json, "\"torrelor_lang\"\\s*:\\s*\"(zh|es|ca)\"");
                 if (m.Success) return m.Groups[1].Value;
             }
             catch { }
             return "zh";
         }
-
-        static string KvPathLocked()
+        private static string KvPathLocked()
         {
-            string root = _dataDir;
-            if (string.IsNullOrEmpty(root))
-            {
-                root = FindDataDirQuiet(_installRoot);
-                // The search result is cached, including an empty one, until SetInstallRoot or
-                // SetDataDir resets it.
-                _dataDir = root;
-            }
-            if (string.IsNullOrEmpty(root)) return "";
+            string d = _dataDir;
+            // The found directory is cached, but an empty result is retried on the next call.
+            if (string.IsNullOrEmpty(d)) { d = FindDataDirQuiet(_installRoot); _dataDir = d; }
+            if (string.IsNullOrEmpty(d)) return "";
             try
             {
-                // store\kv.json is preferred over a kv.json directly in the data folder.
-                string store = Path.Combine(root, "store", "kv.json");
-                if (File.Exists(store)) return store;
-                string flat = Path.Combine(root, "kv.json");
+                string kv = Path.Combine(d, "store", "kv.json");
+                if (File.Exists(kv)) return kv;
+                string flat = Path.Combine(d, "kv.json");
                 if (File.Exists(flat)) return flat;
             }
             catch { }
             return "";
         }
-
-        static bool LooksLikeShop(string dir)
+        /// <summary>店数据目录判据：shop.json/users.json/kv.json/store/kv.json 任一存在。</summary>
+        private static bool LooksLikeShop(string dir)
         {
             try
             {
                 if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return false;
-                return File.Exists(Path.Combine(dir, "shop.json"))
-                    || File.Exists(Path.Combine(dir, "users.json"))
-                    || File.Exists(Path.Combine(dir, "kv.json"))
-                    || File.Exists(Path.Combine(dir, "store", "kv.json"));
+                return File.Exists(Path.Combine(dir, "shop.json")) ||
+                    File.Exists(Path.Combine(dir, "users.json")) ||
+                    File.Exists(Path.Combine(dir, "kv.json")) ||
+                    File.Exists(Path.Combine(dir, "store", "kv.json"));
             }
             catch { return false; }
         }
-
-        static string ReadPointer(string file)
+        private static string ReadPointer(string file)
         {
             try
             {
                 if (!File.Exists(file)) return "";
-                string txt = File.ReadAllText(file, Encoding.UTF8).Trim();
-                // A pointer file holds one path; a relative one is resolved against the current
-                // directory.
-                return txt.Length == 0 ? "" : Path.GetFullPath(txt);
+                string raw = File.ReadAllText(file, Encoding.UTF8).Trim();
+                // GetFullPath resolves a relative pointer against the process working directory,
+                // not the pointer file's folder.
+                return raw.Length == 0 ? "" : Path.GetFullPath(raw);
             }
             catch { return ""; }
         }
-
-        /// <summary>按顺序查找本机的数据目录：安装目录下的 data、data.root 指针、
-        /// ProgramData 里的指针、固定路径、ProgramData 里的 data。</summary>
+        /// <summary>按顺序找店数据目录：安装目录\data、两处指针文件、固定盘符路径、公共数据目录\data；找不到返回空串。</summary>
         public static string FindDataDirQuiet(string installRoot)
         {
             try
             {
-            string root = installRoot;
-            if (string.IsNullOrEmpty(root))
-                root = Path.GetDirectoryName(Application.ExecutablePath);
-            string pd = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SYRALOR");
-            string[] cand = new string[] {
-                Path.Combine(root, "data"),
-                ReadPointer(Path.Combine(root, "data.root")),
-                ReadPointer(Path.Combine(pd, "data-root.txt")),
-                @"D:\syralor windows\data",
-                Path.Combine(pd, "data")
-            };
-            // The first candidate holding shop files wins; empty pointer results fail
-            // LooksLikeShop and are skipped.
-            for (int i = 0; i < cand.Length; i++)
-                if (LooksLikeShop(cand[i])) return cand[i];
+                string inst = installRoot;
+                if (string.IsNullOrEmpty(inst)) inst = Path.GetDirectoryName(Application.ExecutablePath);
+                string com = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SYRALOR");
+                string[] cands = {
+                    Path.Combine(inst, "data"),
+                    ReadPointer(Path.Combine(inst, "data.root")),
+                    ReadPointer(Path.Combine(com, "data-root.txt")),
+                    @"D:\syralor windows\data",
+                    Path.Combine(com, "data")
+                };
+                // The first candidate that holds shop data wins, so install-dir data overrides
+                // every pointer.
+                for (int i = 0; i < cands.Length; i++)
+                    if (LooksLikeShop(cands[i])) return cands[i];
             }
             catch { }
             return "";
         }
+
+        private static readonly object Gate = new object();
+        private static string _kvPath = "";
+        private static DateTime _kvStamp = DateTime.MinValue;
+        private static long _kvLen = -1;
     }
 }
