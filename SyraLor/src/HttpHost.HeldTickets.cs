@@ -271,21 +271,9 @@ HttpRes HandleCostTaxUndo(string method, HttpReq req) {
     if (ki < 0) return json;
     int open = json.LastIndexOf('{', ki);
     if (open < 0) return json;
-    int depth = 0, close = -1;
-    bool inStr = false;
-    // This brace count skips strings, so a brace inside a text value does not shift where the
-    // object is taken to end.
-    for (int i = open; i < json.Length; i++) {
-      char ch = json[i];
-      if (inStr) {
-        if (ch == '\\' && i + 1 < json.Length) { i++; continue; }
-        if (ch == '"') inStr = false;
-        continue;
-      }
-      if (ch == '"') inStr = true;
-      else if (ch == '{') depth++;
-      else if (ch == '}') { depth--; if (depth == 0) { close = i; break; } }
-    }
+    // The match skips strings, so a brace inside a text value does not shift where the object is
+    // taken to end.
+    int close = MatchJsonSpan(json, open);
     if (close < 0) return json;
     int start = open, end = close + 1;
     while (start > 0 && (json[start - 1] == ' ' || json[start - 1] == '\n' || json[start - 1] == '\r' || json[start - 1] == '\t')) start--;
