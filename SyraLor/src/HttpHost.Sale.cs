@@ -661,8 +661,8 @@ namespace SyraLor
 
         /// <summary>
         /// Returns bytes that contain a sales array, or null. The sales file is preferred. The shop
-        /// file is only used up to 2,000,000 bytes and is read from its tail, 8 MiB first and then
-        /// 24 MiB if no array was found.
+        /// file is read from its tail, 8 MiB first and then 24 MiB if no array was found; a split
+        /// shop file over 2,000,000 bytes holds no sales and is not read.
         /// </summary>
         byte[] ReadSalesModuleBytes()
         {
@@ -681,7 +681,7 @@ namespace SyraLor
             try
             {
                 FileInfo fi = new FileInfo(shop);
-                if (fi.Length > 2000000L) return null;
+                if (fi.Length > 2000000L && ShopSplitMarked() && !ShopStillBundledPeek()) return null;
             }
             catch { return null; }
             byte[] tail = null;

@@ -224,5 +224,21 @@ namespace SyraLor.Tests
             Assert.Single(Sj.A(_h.Get("/api/doc-find?q=S3V-0001")["vouchers"]));
             Assert.Equal(405, _h.Post("/api/doc-find", new { q = "x" }).Code);
         }
+
+        // A shop.json over 2 MB that was never split (it holds no products, so the split leaves it
+        // whole) still keeps its sales: a date query reaches the ones past the 80 held in memory.
+        [Fact]
+        public void A_large_unsplit_shop_serves_its_older_sales_by_date()
+        {
+            var sales = new List<object>();
+            for (int i = 0; i < 90; i++) sales.Add(Sale("s3-big" + i, "S3B" + i, 0, "", 1, 1.0, "Efectivo"));
+            sales.Add(new { uid = "s3-old", ticket_number = "S3OLD", created_at = "2026-01-05T10:00:00", total = 2.0, payment_method = "Efectivo" });
+            using (var p = new PosProc(seed: d => File.WriteAllText(Path.Combine(d, "shop.json"),
+                PosProc.Json.Serialize(new { note = new string('x', 2100000), sales }))))
+            {
+                Reply r = p.Get("/api/recent-sales?from=2026-01-05&to=2026-01-05");
+                Assert.Contains(Sj.A(r["sales"]), s => (string)Sj.D(s)["uid"] == "s3-old");
+            }
+        }
     }
 }
