@@ -49,7 +49,7 @@ namespace SyraLor
                 // uid:2, and so on.
                 ln["lid"] = uid + ":" + (order.Count + 1).ToString(CultureInfo.InvariantCulture);
                 ln["qty"] = CN(it, "qty");
-                ln["name"] = ClawClip(CS(it, "name"), StkExtraDays);
+                ln["name"] = ClawClip(CS(it, "name"), 120);
                 ln["notes"] = ClawClip(CS(it, "notes"), 300);
                 // The order list records each station the first time it appears, so jobs come out
                 // in the order of the first item for each station.

@@ -381,9 +381,9 @@ namespace SyraLor
         private static string StkExcelClean(string s)
         {
             s = (s ?? "").Trim();
-            // Text is cut to StkExtraDays characters before separators are replaced, so the output
-            // has the same length as the cut input.
-            if (s.Length > StkExtraDays) s = s.Substring(0, StkExtraDays);
+            // Text is cut to 120 characters before separators are replaced, so the output has the
+            // same length as the cut input.
+            if (s.Length > 120) s = s.Substring(0, 120);
             return s.Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ');
         }
         private static string StkExcelKey(string po, string bc)

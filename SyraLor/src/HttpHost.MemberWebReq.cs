@@ -555,7 +555,7 @@ namespace SyraLor
             string nif = (get("shopNif") ?? "").Trim();
             if (nif.Length > 0) {
                 string legalPart = legal.Length > 0 && legal.ToUpperInvariant() != title ? " (" + legal.ToUpperInvariant() + ")" : "";
-                head.Add(MwClip("CIF:" + nif.ToUpperInvariant() + legalPart, StkExtraDays));
+                head.Add(MwClip("CIF:" + nif.ToUpperInvariant() + legalPart, 120));
             }
             string phone = (get("shopPhone") ?? "").Trim();
             if (phone.Length > 0) {

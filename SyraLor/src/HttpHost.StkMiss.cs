@@ -440,8 +440,8 @@ namespace SyraLor
             if (!StkMissIdOk(r.Id)) return null;
             r.Bc = StkMissStr(top, "barcode", ProdCodeMaxLen);
             if (r.Bc.Length == 0) return null;
-            // The cap on po is StkExtraDays, not a fixed length.
-            r.Po = StkMissStr(top, "po", StkExtraDays);
+            // A po is capped at 120 characters, as in the stocktake Excel keys.
+            r.Po = StkMissStr(top, "po", 120);
             r.Name = StkMissStr(top, "name", 300);
             r.NameZh = StkMissStr(top, "nameZh", 300);
             r.Hist = StkMissStr(top, "hist", 100);

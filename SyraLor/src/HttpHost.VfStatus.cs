@@ -839,9 +839,9 @@ namespace SyraLor
             {
                 who = who.Substring(0, 60);
             }
-            if (nm.Length > StkExtraDays)
+            if (nm.Length > 120)
             {
-                nm = nm.Substring(0, StkExtraDays);
+                nm = nm.Substring(0, 120);
             }
             // The NIF is checked after normalisation and must be 8 to 12 characters long.
             if (nn.Length < 8 || nn.Length > 12)
